@@ -1,0 +1,7 @@
+namespace DPService
+{
+    using ServiceInterfaces;
+    using System.ServiceProcess;
+
+    using System.Configuration.Install;
+}

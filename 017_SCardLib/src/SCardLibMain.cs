@@ -1,0 +1,14 @@
+using System.Runtime.Serialization.Json;
+
+namespace SCardLib
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    public class SCardLibMain
+    {
+        public SCardLibMain()
+        {
+        }
+    }
+}
