@@ -1,5 +1,4 @@
 using System;
-using ProcessingControlTypes;
 using System.ServiceProcess;
 using System.Runtime.Remoting;
 using System.Security;

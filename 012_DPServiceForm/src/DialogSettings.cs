@@ -108,7 +108,7 @@ namespace DPServiceForm
                         {
                             // A failing module only shows its message. The other modules still
                             // load, and the dialog stays open.
-                            if (obj.SetSettings(docIni, ref error) == false)
+                            if (obj.SetSettings(docIni, out error) == false)
                             {
                                 throw new Exception(error);
                             }
@@ -195,7 +195,7 @@ namespace DPServiceForm
                         {
 
                             // Проверить на корректность значения на закладках
-                            if (obj.CheckSettings(ref error) == false)
+                            if (obj.CheckSettings(out error) == false)
                             {
                                 // Modules are checked and saved one at a time. The first failure
                                 // stops the loop, and the modules before it have already written
@@ -204,7 +204,7 @@ namespace DPServiceForm
                             }
 
                             // Сохранить настройки из объекта обмена
-                            if (obj.GetSettings(docIni, ref error) == false)
+                            if (obj.GetSettings(docIni, out error) == false)
                             {
                                 throw new Exception(error);
                             }

@@ -300,7 +300,7 @@ namespace DPServiceForm
             {                 
                 // Any non-zero result is treated as failure, and text becomes the exception
                 // message.
-                if (processingControl.Init(docIni, ref text) != 0)  
+                if (processingControl.Init(docIni, out text) != 0)  
                 {
                     throw new Exception(text);
                 }
@@ -997,7 +997,16 @@ namespace DPServiceForm
            
             controller = null;
 
-            ServiceController[] services = ServiceController.GetServices();
+            ServiceController[] services;
+            try
+            {
+                services = ServiceController.GetServices();
+            }
+            catch (NotImplementedException)
+            {
+                // No service control manager (Mono): no installed service.
+                services = new ServiceController[0];
+            }
             for (int i = 0; i < services.Length; i++)
             {
                 if (services[i].ServiceName == ServiceName)
@@ -1225,10 +1234,6 @@ namespace DPServiceForm
                 ServerObject.ServerObject.onEventCustomCommand += new ServiceInterfaces.EventCustomCommand(ServerObject_onEventCustomCommand);
                 ServerObject.ServerObject.onEventEnabledButtons += new ServiceInterfaces.EventEnabledButtons(ServerObject_onEventEnabledButtons);
 
-                RemotingConfiguration.RegisterWellKnownServiceType(typeof(ServerObject.ServerObject),
-                                                                    "DPMessage",
-                                                                    WellKnownObjectMode.Singleton);
-
                 //Регистрируем объект
                 RemotingServices.Marshal(appServerObject, "DPMessage");
 
@@ -1390,7 +1395,7 @@ namespace DPServiceForm
             try
             {
                 string error = "";
-                List<ServiceInterfaces.IMultiEditSettings> list = processingControl.GetEditSettings(ref error);
+                List<ServiceInterfaces.IMultiEditSettings> list = processingControl.GetEditSettings(out error);
                 
                 // A non-empty error from the plug-in aborts the dialog before it opens.
                 if(error.Length > 0)

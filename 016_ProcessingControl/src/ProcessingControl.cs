@@ -328,7 +328,7 @@ namespace ProcessingControl
                         currentDll = pinfo.dll;
                         // currentDll brackets only the Run call. That lets SetCustomCommand
                         // forward commands to the module that is executing right now.
-                        err = pinfo.dll.Run(listParameters, pinfo.docSettings, ref errMessage);
+                        err = pinfo.dll.Run(listParameters, pinfo.docSettings, out errMessage);
                         currentDll = null;
                          // Используется сигнализация об успешном старте и ошибке. Можно использовать любые коды
                         if (err != 0)
@@ -493,7 +493,7 @@ namespace ProcessingControl
                         // A failing or module-less entry is skipped silently, so one module cannot
                         // hide the settings of the others. errMessage is shared and can be
                         // overwritten by each module in turn.
-                        editSettings = pinfo.dll.GetEditSettings(pinfo.parentNode, ref errMessage);
+                        editSettings = pinfo.dll.GetEditSettings(pinfo.parentNode, out errMessage);
                         if (editSettings != null)
                             listEditSettingsRet.Add(editSettings);
                     }
@@ -609,7 +609,7 @@ namespace ProcessingControl
                             // A non-zero Init result is only reported. The module is still added
                             // to the list and will still run. Only an exception in loading or Init
                             // keeps a module out of the list.
-                            if (processingInfo.dll.Init(processingInfo.docSettings, ref err) != 0)
+                            if (processingInfo.dll.Init(processingInfo.docSettings, out err) != 0)
                             {
                                 if(this.eventSetText != null)
                                     this.eventSetText(1, "", "Модуль '" + processingInfo.title + "' : "  + err, null);

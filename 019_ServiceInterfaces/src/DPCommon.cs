@@ -28,7 +28,19 @@ namespace ServiceInterfaces
         FailedDll = 6,  // На прошлом запуске произошла фатальная ошибка (DLL)
         FailedAll = 7,  // На прошлом запуске произошла фатальная ошибка (весь сервис)
         Stopped = 8,    // Остановлена
-        Error = 9       // Ошибка
+        Error = 9,      // Ошибка
+        Unknown = 0,
+        Running = 10,
+        OK = 11,
+        Ended = 12,
+        EndedWithErrors = 13,
+        ErrorConnect = 14,
+        Stop = 15,
+        ErrorSave = 16,
+        Disconnect = 17,
+        Save = 18,
+        Processing = 19,
+        EndProgramm = 20
     }
     // Команда в модуле
     public enum DPServiceCommand
@@ -44,7 +56,9 @@ namespace ServiceInterfaces
     {
         Test = 1,           // Только тестирование
         Txt = 2,            // ЗУ->Txt
-        TxtXml = 3          // Txt->Xml
+        TxtXml = 3,         // Txt->Xml
+        Normal = 4,
+        Swipe = 5
     }
     // Тип ошибки в обработке
     public enum DPErrorType

@@ -1,0 +1,15 @@
+namespace DPServiceForm
+{
+    using System;
+    using System.Windows.Forms;
+
+    internal static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new FormService());
+        }
+    }
+}
