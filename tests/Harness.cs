@@ -3,6 +3,7 @@ namespace Tests
     using System.Collections.Generic;
     using System.IO;
     using System.Reflection;
+    using System.Text;
     using System.Xml;
     using ServiceInterfaces;
 
@@ -29,6 +30,37 @@ namespace Tests
             doc.LoadXml("<?xml version=\"1.0\" encoding=\"windows-1251\"?><Settings><SettingsRun>" + settingsRun +
                         "</SettingsRun><Processing><Modules>" + modulesXml + "</Modules></Processing></Settings>");
             return doc;
+        }
+
+        /// <summary>Writes DPService.xml beside DPService.exe and DPServiceForm.exe, as the programs read it.</summary>
+        public static void WriteServiceSettings(string modulesXml, string settingsRun)
+        {
+            Settings(modulesXml, settingsRun).Save(Path.Combine(BinDir, "DPService.xml"));
+        }
+
+        /// <summary>A fresh folder with in/ and out/ for one test.</summary>
+        public static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dptest", Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(dir, "in"));
+            Directory.CreateDirectory(Path.Combine(dir, "out"));
+            return dir;
+        }
+
+        public static void WriteCp1251(string file, string text)
+        {
+            File.WriteAllText(file, text, Encoding.GetEncoding(1251));
+        }
+
+        /// <summary>Polls until the condition holds or the time runs out.</summary>
+        public static bool WaitFor(System.Func<bool> condition, int milliseconds = 15000)
+        {
+            for (int waited = 0; waited < milliseconds; waited += 100)
+            {
+                if (condition()) return true;
+                System.Threading.Thread.Sleep(100);
+            }
+            return condition();
         }
 
         public string AllText

@@ -17,7 +17,7 @@ namespace DP_TxtToExcelConverter
         public string				pathIn				            = "";
         public string				pathOut				            = "";
         private string              SearchPattern                   = "*.txt";
-        public InputFileLoadAction  inputFileActionD                = InputFileLoadAction.IFL_Delete;
+        public InputFileLoadAction  inputFileActionD                = InputFileLoadAction.Delete;
         private string              Delimiter                       = "\t";
         private bool                bOnlyCurrentFiles               = true;
         #endregion реквизиты
@@ -32,12 +32,12 @@ namespace DP_TxtToExcelConverter
         private void SetLog(string text, string textError)
             {
             if (onEventSetTextD != null)
-                onEventSetTextD((uint)TypeMessage.TM_AddLog, text, textError, null);
+                onEventSetTextD((int)TypeMessage.TM_AddLog, text, textError, null);
             }
         private void SetLog(string text, string textError, Object color)
             {
             if (onEventSetTextD != null)
-                onEventSetTextD((uint)TypeMessage.TM_AddLog, text, textError, color);
+                onEventSetTextD((int)TypeMessage.TM_AddLog, text, textError, color);
             }
         #endregion вывод сообщений
 
@@ -180,12 +180,12 @@ namespace DP_TxtToExcelConverter
                 if (nd != null && nd.InnerText.Trim().Length > 0) SearchPattern = nd.InnerText.Trim();
 
                 // With no InputFileAction node, "None" is parsed, so that enum name must exist or
-                // Init fails; the IFL_Delete default only lasts until Enum.Parse returns, because
+                // Init fails; the Delete default only lasts until Enum.Parse returns, because
                 // a parse failure throws.
                 txt = "None";
                 nd = docSettings.DocumentElement.SelectSingleNode("Settings/Common/InputFileAction");
                 if (nd != null && nd.InnerText.Trim().Length > 0) txt = nd.InnerText.Trim();
-                this.inputFileActionD = InputFileLoadAction.IFL_Delete;
+                this.inputFileActionD = InputFileLoadAction.Delete;
                 try
                     {
                     // Enum.Parse is case sensitive here, so the setting must match a member name
@@ -376,10 +376,10 @@ namespace DP_TxtToExcelConverter
                             System.GC.Collect();
 
                             // we need to do the releasing to avoid the sometimes orphaned Excel.exe process hanging around after we have quit our application
-                            if (rg != null) { Marshal.FinalReleaseComObject(rg); rg = null; }
-                            if (ws != null) { Marshal.FinalReleaseComObject(ws); ws = null; }
-                            Marshal.FinalReleaseComObject(exl.Workbooks);
-                            Marshal.FinalReleaseComObject(exl);
+                            if (rg != null && Marshal.IsComObject(rg)) { Marshal.FinalReleaseComObject(rg); rg = null; }
+                            if (ws != null && Marshal.IsComObject(ws)) { Marshal.FinalReleaseComObject(ws); ws = null; }
+                            if (Marshal.IsComObject(exl.Workbooks)) Marshal.FinalReleaseComObject(exl.Workbooks);
+                            if (Marshal.IsComObject(exl)) Marshal.FinalReleaseComObject(exl);
                             exl = null;
                             System.Windows.Forms.Application.DoEvents();
                             }
@@ -387,7 +387,7 @@ namespace DP_TxtToExcelConverter
                         // Runs after every file whether it converted or failed; fok tells the
                         // action whether the conversion succeeded, so the input file is handled by
                         // inputFileActionD in both cases.
-                        CommonFunctions.EndPersoFileAction(inputFileActionD, f, fok, false);
+                        CommonFunctions.EndPersoFileAction(inputFileActionD, f, !fok, false);
                         }
                     }
                 #endregion обрабатываем файлы

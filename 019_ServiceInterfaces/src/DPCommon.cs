@@ -42,6 +42,11 @@ namespace ServiceInterfaces
         Processing = 19,
         EndProgramm = 20
     }
+    // Тип сообщения, передаваемый как id в EventSetText
+    public enum TypeMessage
+    {
+        TM_AddLog = 1       // Добавить в журнал
+    }
     // Команда в модуле
     public enum DPServiceCommand
     {
