@@ -790,6 +790,7 @@ namespace LorroDex
 			listSettings["PathOut"] = s2;
 			s2 = InitPath(docSettings, "Settings/Common/PathSettings", "файлов настроек");
 			listSettings["PathSettings"] = s2;
+			pathSettings = s2;
 			s2 = "*.xml";
 			node = docSettings.DocumentElement.SelectSingleNode("Settings/Common/SearchPattern");
 			if (node != null && node.InnerText.Trim().Length > 0)

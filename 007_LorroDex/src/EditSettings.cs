@@ -32,6 +32,8 @@ namespace LorroDex
                     this.userControl = new UserControlEditSettings();
                 }
             }
+            if (this.userControl == null)
+                this.userControl = new UserControlES();
         }
 
         public string GetNamePage()

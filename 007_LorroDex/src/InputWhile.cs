@@ -898,7 +898,7 @@ namespace LorroDex
                     if (bCreateRsp)
                     {
                         //создание файла RESPONSE
-                        if (File.Exists(pData.fileRsp))
+                        if (pData != null && File.Exists(pData.fileRsp))
                         {
                             throw new Exception("Файл RESPONSE с таким именем уже существует : " + pData.fileRsp);
                         }
@@ -1277,7 +1277,7 @@ namespace LorroDex
                     iAAE.onEventSetText += ae_onEventSetText;
                 }
 
-                result  = addActions.Run(action, inputFile, nc, doc.DocumentElement, this, listParameters, ref o, ref s);
+                result  = addActions.Run(action, inputFile, nc, doc.DocumentElement, this, listParameters, out o, out s);
             }
             finally
             {

@@ -20,6 +20,8 @@ namespace ServiceInterfaces
         DeleteOKNoneError = 7,
         DeleteErrorMoveOK = 8,
         DeleteErrorNoneOK = 9,
+        Append = 10,
+        OverWrite = 11,
     }
 
 }
