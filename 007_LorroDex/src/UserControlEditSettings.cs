@@ -144,6 +144,8 @@ namespace LorroDex
                 tabControl1.TabPages.Remove(tabPageS);
                 tabControl1.TabPages.Remove(tabPageSO);
                 tabControl1.SelectedTab = tabPageUCS;
+                // Mono's TabControl leaves the remaining page hidden after the removals.
+                tabControl1.SelectedTab.Show();
             }
             catch (System.Exception ex)
             {
