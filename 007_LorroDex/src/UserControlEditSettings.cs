@@ -139,11 +139,13 @@ namespace LorroDex
             try
             {
                 // Only tabPageUCS stays; the other three pages are taken out of the tab control at
-                // load.
+                // load. A page used only through SetTextBoxData (no SetSettings, so no parentNode)
+                // keeps the folder page tabPageS instead.
+                TabPage keep = parentNode == null ? tabPageS : tabPageUCS;
                 tabControl1.TabPages.Remove(tabPageE);
-                tabControl1.TabPages.Remove(tabPageS);
+                tabControl1.TabPages.Remove(keep == tabPageS ? tabPageUCS : tabPageS);
                 tabControl1.TabPages.Remove(tabPageSO);
-                tabControl1.SelectedTab = tabPageUCS;
+                tabControl1.SelectedTab = keep;
                 // Mono's TabControl leaves the remaining page hidden after the removals.
                 tabControl1.SelectedTab.Show();
             }

@@ -1017,7 +1017,7 @@ namespace DP_TXTXMLConverter
 					break;
 				case "TLV":
 					Data = CommonFunctions.HexStringToByteArray(line.Substring(idx, 4));
-					CommonFunctions.TLV_GetTag(Data, 0, 2, ref Tag_End_pos, ref Tag, ref TagData);
+					CommonFunctions.TLV_GetTag(Data, 0, 2, out Tag_End_pos, out Tag, out TagData);
 					break;
 				default:
 					throw new Exception("Неизвестный тип длины : " + node.Attributes["TypeLen"].Value.Trim());
@@ -1081,7 +1081,7 @@ namespace DP_TXTXMLConverter
 			string outDesc = "";
 			object outData = null;
 
-			uint ret = addActions.Run(action, sdata, nc, nf, this, ff, ref outData, ref outDesc);
+			uint ret = addActions.Run(action, sdata, nc, nf, this, ff, out outData, out outDesc);
 			// A return of 0 means success with string data, 1 means an empty value, and any other
 			// code throws with the module's description.
 			if (ret == 0)

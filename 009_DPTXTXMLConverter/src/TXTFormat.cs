@@ -267,7 +267,7 @@ namespace DP_TXTXMLConverter
                     name = subNode.InnerText.Trim();
                     try
                     {
-                        val = tc.ParseField(objData, curNode, null, out typeV);
+                        val = tc.ParseField(objData, curNode, null, ref typeV);
                         listCDE[name] = val;
                     }
                     catch (Exception ex)

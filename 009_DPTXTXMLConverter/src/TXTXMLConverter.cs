@@ -268,7 +268,7 @@ namespace DP_TXTXMLConverter {
                     }
                 }
 
-				XmlNode nodePath = parentNode.SelectSingleNode("Settings/ProcessingFormat/ExternalFile/SettingsPath");
+				XmlNode nodePath = parentNode.SelectSingleNode("Settings/ProcessingFormats/Format/ExternalFile/SettingsPath");
                 return new EditSettings(parentNode, nodePath);
 
 			} catch (Exception ff) {

@@ -4,6 +4,7 @@ using System.Text;
 using System.Xml;
 using System.IO;
 using ServiceInterfaces;
+using NetTcp;
 using System.Drawing;
 
 namespace DPXmlConverter

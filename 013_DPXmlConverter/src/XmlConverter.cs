@@ -6,6 +6,7 @@ using System.Xml.Serialization;
 using System.IO;
 using System.Reflection;
 using ServiceInterfaces;
+using LorroDex;
 
 namespace DPXmlConverter
 {

@@ -22,6 +22,7 @@ namespace ServiceInterfaces
         DeleteErrorNoneOK = 9,
         Append = 10,
         OverWrite = 11,
+        ToHis = 12,
     }
 
 }
