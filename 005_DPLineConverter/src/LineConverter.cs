@@ -390,7 +390,7 @@ namespace DP_LineConverter
                     parentNode,
                     ic,
                     listFormats,
-                    out oret, ref errMessage);
+                    out oret, out errMessage);
                     // Return code 0 with an object gives the editor. Code 1 means no editor is
                     // offered, and it is not an error, so the message is cleared. Any other code
                     // returns null with the module's message.
@@ -679,7 +679,7 @@ namespace DP_LineConverter
             object oo = null;
             // Return code 0 gives the module's result object and 1 gives an empty string. Any
             // other code throws with the module's message.
-            uint ret = addActions.Run(action, sdata, nc, null, this, null, out oo, ref errMessage);
+            uint ret = addActions.Run(action, sdata, nc, null, this, null, out oo, out errMessage);
             if (ret == 0)
                 return oo;
             else if (ret == 1)

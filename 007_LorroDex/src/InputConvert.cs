@@ -20,9 +20,13 @@ namespace LorroDex
     {
         #region реквизиты
         private FindFormat findFormat = null;
-        private IAdditionalActions addActions = null;
+        protected IAdditionalActions addActions = null;
+        // The format handed to the field Actions (FindFormat, or a line converter's own format).
+        protected object actionFormat = null;
+        // The key values of the last ParseSettings, for Key fields when there is no FindFormat.
+        protected Dictionary<string, string> listKeyValues = new Dictionary<string, string>();
 
-        private XmlDocument docSet = null;
+        protected XmlDocument docSet = null;
         private string fileSettings = "";
         private string nameInclude = "";
         private string pathTemplates = "";
@@ -72,7 +76,7 @@ namespace LorroDex
             set { numberRecord = value; }
         }
 
-        private void SetLog(string text, string textError, object color)
+        protected void SetLog(string text, string textError, object color)
         {
             if (onSetLog != null)
                 onSetLog(text, textError, color);
@@ -140,6 +144,8 @@ namespace LorroDex
                 throw new Exception("Не найден файл настроек : " + f);
 
             SetSettingsKeys(kv);
+            if (kv != null)
+                listKeyValues = kv;
             if (bFirst)
                 numberRecord = 0;
 
@@ -281,7 +287,7 @@ namespace LorroDex
         }
 
         // The name built from section/Fields/Field against pNode; "" without the section.
-        private string GetNameFile(string section, XmlNode pNode)
+        protected string GetNameFile(string section, XmlNode pNode)
         {
             XmlNodeList fields = docSet.DocumentElement.SelectNodes(section + "/Fields/Field");
             string name = "";
@@ -433,7 +439,7 @@ namespace LorroDex
             }
         }
 
-        private string ParseLine(string xpathFields, XmlNode rec, XmlNode rec2)
+        protected string ParseLine(string xpathFields, XmlNode rec, XmlNode rec2)
         {
             return ParseLine(xpathFields, rec, rec2, null);
         }
@@ -530,9 +536,10 @@ namespace LorroDex
                 }
                 else if ((node = nf.SelectSingleNode("Key")) != null && node.InnerText.Trim().Length > 0)
                 {
-                    if (findFormat == null || !findFormat.listKV.ContainsKey(node.InnerText.Trim()))
+                    Dictionary<string, string> kv = findFormat != null ? findFormat.listKV : listKeyValues;
+                    if (!kv.ContainsKey(node.InnerText.Trim()))
                         throw new Exception("Не найдено значение '" + node.InnerText.Trim() + "'");
-                    sdata = findFormat.listKV[node.InnerText.Trim()];
+                    sdata = kv[node.InnerText.Trim()];
                 }
                 else if (nf.SelectNodes("Field").Count > 0)
                 {
@@ -541,30 +548,9 @@ namespace LorroDex
                 }
                 else
                 {
-                    node = nf.SelectSingleNode("XPath");
-                    if (node == null || node.InnerText.Trim().Length <= 0)
-                        throw new Exception("Не задан путь к данным для поля '" + name + "'");
-                    nd = nc.SelectSingleNode(node.InnerText.Trim(), nsmgr);
-                    if (nd == null && nr != null)
-                        nd = nr.SelectSingleNode(node.InnerText.Trim(), nsmgr);
-                    if (nd == null)
-                    {
-                        if (!bRequired)
-                            return "";
-                        throw new Exception("Не найден элемент данных для поля '" + name + "'");
-                    }
-                    if (xmlDataType == XmlNodeType.Attribute && nd.NodeType != XmlNodeType.Attribute)
-                    {
-                        if (nd.Attributes[xmlAttrName] == null || nd.Attributes[xmlAttrName].Value.Trim().Length <= 0)
-                        {
-                            if (!bRequired)
-                                return "";
-                            throw new Exception("Не найдены данные для поля '" + name + "'");
-                        }
-                        sdata = nd.Attributes[xmlAttrName].Value.Trim();
-                    }
-                    else
-                        sdata = nd.InnerText.Trim();
+                    sdata = GetData(nc, nr, nf, name, bRequired, ref nd);
+                    if (sdata == null)
+                        return "";
                 }
 
                 XmlAttribute action = nf.Attributes["Action"];
@@ -633,9 +619,40 @@ namespace LorroDex
         }
 
         /// <summary>
+        /// The data of a field from its XPath under nc (then nr): the DataValue attribute or the
+        /// text. null for a missing optional field.
+        /// </summary>
+        protected virtual string GetData(XmlNode nc, XmlNode nr, XmlNode nf, string name, bool bRequired, ref XmlNode nd)
+        {
+            XmlNode node = nf.SelectSingleNode("XPath");
+            if (node == null || node.InnerText.Trim().Length <= 0)
+                throw new Exception("Не задан путь к данным для поля '" + name + "'");
+            nd = nc.SelectSingleNode(node.InnerText.Trim(), nsmgr);
+            if (nd == null && nr != null)
+                nd = nr.SelectSingleNode(node.InnerText.Trim(), nsmgr);
+            if (nd == null)
+            {
+                if (!bRequired)
+                    return null;
+                throw new Exception("Не найден элемент данных для поля '" + name + "'");
+            }
+            if (xmlDataType == XmlNodeType.Attribute && nd.NodeType != XmlNodeType.Attribute)
+            {
+                if (nd.Attributes[xmlAttrName] == null || nd.Attributes[xmlAttrName].Value.Trim().Length <= 0)
+                {
+                    if (!bRequired)
+                        return null;
+                    throw new Exception("Не найдены данные для поля '" + name + "'");
+                }
+                return nd.Attributes[xmlAttrName].Value.Trim();
+            }
+            return nd.InnerText.Trim();
+        }
+
+        /// <summary>
         /// Внешние данные по ключам nf (FindFormat.GetExternalData).
         /// </summary>
-        public string GetExternalData(XmlNode nf, XmlNode nc)
+        public virtual string GetExternalData(XmlNode nf, XmlNode nc)
         {
             if (findFormat == null)
                 throw new Exception("Не задан формат для поиска внешних данных.");
@@ -662,7 +679,7 @@ namespace LorroDex
                     events.onEventSetText -= Actions_onEventSetText;
                     events.onEventSetText += Actions_onEventSetText;
                 }
-                ret = addActions.Run(action, sdata, nd, nf, this, findFormat, out data, out errMessage);
+                ret = addActions.Run(action, sdata, nd, nf, this, actionFormat ?? findFormat, out data, out errMessage);
             }
             finally
             {
