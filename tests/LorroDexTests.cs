@@ -17,7 +17,7 @@ namespace Tests
     {
         public static readonly string Example = Path.GetFullPath(Path.Combine(Harness.BinDir, "..", "..", "example", "007"));
 
-        const string StaticFormat =
+        public const string StaticFormat =
             "<FindData><PaymentSystem Type=\"Attribute\" Name=\"PS\">Request</PaymentSystem><PLSC Type=\"Attribute\" Name=\"PLSC\">Request</PLSC></FindData>";
         const string RecordFormat =
             "<Namespaces><Namespace><Uri>http://namespaces.globalplatform.org/systems-messaging/1.0.0</Uri><Prefix>gp</Prefix></Namespace></Namespaces>" +
@@ -172,7 +172,7 @@ namespace Tests
                 "<Templates><EMV>t.tpl</EMV></Templates>" +
                 "<FileNameOut><Fields><Field><Name>P</Name><Value>OUT_</Value></Field><Field><Name>Id</Name><XPath>@Id</XPath><OutputFormat Length=\"4\" PadLeft=\"0\"/></Field></Fields></FileNameOut>" +
                 "<Fields><Field><Name>Chip</Name><Template>EMV</Template><Field><Name>5A</Name><XPath>PAN</XPath><TLV>5A</TLV></Field></Field>" +
-                "<Field><Name>PS</Name><Key>PaymentSystem</Key></Field></Fields></Converter>");
+                "<Field><Name>PS</Name><KeyValue>PaymentSystem</KeyValue></Field></Fields></Converter>");
             InputConvert ic = new InputConvert(new FindFormat(), null);
             ic.FindFormat.listKV["PaymentSystem"] = "VISA";
             ic.ParseSettings("rules.xml", dir + "\\", ic.FindFormat.listKV, true);

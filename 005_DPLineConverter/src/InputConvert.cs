@@ -30,7 +30,7 @@ namespace DP_LineConverter
         }
 
         /// <summary>
-        /// pathOut + the name from FileNameOut/Fields (Value and Key fields, as there is no
+        /// pathOut + the name from FileNameOut/Fields (Value and KeyValue fields, as there is no
         /// document), default the input name with .txt.
         /// </summary>
         public new string GetNameFileOut(string pathOut, string fileIn, XmlDocument doc, XmlNamespaceManager ns)

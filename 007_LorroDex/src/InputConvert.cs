@@ -23,7 +23,7 @@ namespace LorroDex
         protected IAdditionalActions addActions = null;
         // The format handed to the field Actions (FindFormat, or a line converter's own format).
         protected object actionFormat = null;
-        // The key values of the last ParseSettings, for Key fields when there is no FindFormat.
+        // The key values of the last ParseSettings, for KeyValue fields when there is no FindFormat.
         protected Dictionary<string, string> listKeyValues = new Dictionary<string, string>();
 
         protected XmlDocument docSet = null;
@@ -482,7 +482,7 @@ namespace LorroDex
         }
 
         /// <summary>
-        /// Значение поля Field: Value ("???" is a space), Find (external data), Key (a value of
+        /// Значение поля Field: Value ("???" is a space), Find (external data), KeyValue (a value of
         /// FindFormat.listKV), nested Field elements joined, or XPath under nc (then nr); then the
         /// Action of the IAdditionalActions, SubStr, TLV / DGI / Length and OutputFormat. A field
         /// with a Template checks the tags built inside it against that template.
@@ -534,7 +534,7 @@ namespace LorroDex
                 {
                     sdata = GetExternalData(node, nc);
                 }
-                else if ((node = nf.SelectSingleNode("Key")) != null && node.InnerText.Trim().Length > 0)
+                else if ((node = nf.SelectSingleNode("KeyValue")) != null && node.InnerText.Trim().Length > 0)
                 {
                     Dictionary<string, string> kv = findFormat != null ? findFormat.listKV : listKeyValues;
                     if (!kv.ContainsKey(node.InnerText.Trim()))

@@ -219,7 +219,7 @@ namespace XMLActions
 
                         // Recomputes dp, dq and qInv from p, q and e; all three must match the
                         // key's values, ignoring case.
-                        ArithmaCall.ACall.AC_Calc5(p, q, pubex, ref sp, ref sq, ref sqq);
+                        ArithmaCall.ACall.AC_Calc5(p, q, pubex, out sp, out sq, out sqq);
                         if (sp.Length <= 0 || sq.Length <= 0 || sqq.Length <= 0)
                         {
                             throw new Exception("Нулевая длина dp.");

@@ -3,8 +3,11 @@
 // the server to speak first) and answers one reply per request, in the Thales-style command set
 // that 013 sends: A0 (generate a key), A8 (export a key under a ZMK), A6 (import a key from under
 // a ZMK), JE (PIN block from under a ZPK to under the LMK), JG (PIN from under the LMK to an ISO
-// format 2 block under a ZPK) and YU (data from under one key to under another). It does the work
-// with 3DES and its own local master key (LMK); every key it hands out or takes is under that LMK.
+// format 2 block under a ZPK) and YU (data from under one key to under another); and the VH.*
+// commands of 006 and 020: VH.CONN, VH.DCRP (decrypt data under a key), VH.CRPA (encrypt blocks
+// under a key), VH.GPBL (generate a PIN as an ISO format 2 block under a key) and VH.PPCN (print a
+// PIN mailer: written to the console). It does the work with 3DES and its own local master key
+// (LMK); every key it hands out or takes is under that LMK.
 namespace HsmStub
 {
     using System;
@@ -94,6 +97,8 @@ namespace HsmStub
         /// <summary>One reply: the command's response code, then "00" and the data, or an error code.</summary>
         public static string Process(string request)
         {
+            if (request.StartsWith("VH."))
+                return ProcessVh(request);
             string code = request.Length >= 2 ? request.Substring(0, 2) : request;
             string rsp = code.Length == 2 ? code.Substring(0, 1) + (char)(code[1] + 1) : "ZZ";
             try
@@ -112,6 +117,73 @@ namespace HsmStub
             catch (Exception)
             {
                 return rsp + "15";
+            }
+        }
+
+        /// <summary>
+        /// VH.xxxx idx(2) "23" key ...: the reply starts with the command, or is VH.ERR and a code.
+        /// </summary>
+        private static string ProcessVh(string request)
+        {
+            string command = request.Length >= 7 ? request.Substring(0, 7) : request;
+            try
+            {
+                switch (command)
+                {
+                    case "VH.CONN":
+                        return "VH.ACK";
+                    case "VH.DCRP":
+                        {
+                            // key, then "0003" and 108 zeros, then the data
+                            int marker = request.IndexOf("0003" + new string('0', 108), 11);
+                            byte[] key = KeyUnderLmk(request.Substring(11, marker - 11));
+                            return command + ToHex(Decrypt(key, Hex(request.Substring(marker + 112))));
+                        }
+                    case "VH.CRPA":
+                        {
+                            // double-length key, then blocks LLLL + data (the first three padded to 32 hex)
+                            byte[] key = KeyUnderLmk(request.Substring(11, 32));
+                            string data = "";
+                            int pos = 43;
+                            for (int i = 0; pos < request.Length; i++)
+                            {
+                                int length = Convert.ToInt32(request.Substring(pos, 4), 16) * 2;
+                                data += request.Substring(pos + 4, length);
+                                pos += 4 + (i < 3 ? 32 : length);
+                            }
+                            if (data.Length % 16 != 0)
+                                data = data.PadRight(data.Length + 16 - data.Length % 16, '0');
+                            return command + Encrypt(key, Hex(data));
+                        }
+                    case "VH.GPBL":
+                        {
+                            // key, PIN length(4), card number padded with F to 32
+                            byte[] key = KeyUnderLmk(request.Substring(11, request.Length - 47));
+                            int length = Convert.ToInt32(request.Substring(request.Length - 36, 4), 16);
+                            byte[] random = NewKey();
+                            string pin = "";
+                            for (int i = 0; i < length; i++)
+                                pin += (random[i] % 10).ToString();
+                            return command + Encrypt(key, Hex(("2" + length.ToString("X") + pin).PadRight(16, 'F')));
+                        }
+                    case "VH.PPCN":
+                        {
+                            // key, "0003", PIN block under the key(16), card number(16), mailer template
+                            int marker = request.IndexOf("0003", 11);
+                            byte[] key = KeyUnderLmk(request.Substring(11, marker - 11));
+                            string block = ToHex(Decrypt(key, Hex(request.Substring(marker + 4, 16))));
+                            string pin = block.Substring(2, Convert.ToInt32(block.Substring(1, 1), 16));
+                            Console.WriteLine("PIN mailer " + request.Substring(marker + 20, 16).TrimEnd('F') + ": " +
+                                              request.Substring(marker + 36).Replace("#PIN#", pin));
+                            return command + "00";
+                        }
+                    default:
+                        return "VH.ERR68";
+                }
+            }
+            catch (Exception)
+            {
+                return "VH.ERR15";
             }
         }
 

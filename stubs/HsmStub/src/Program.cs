@@ -2,6 +2,8 @@
 //   HsmStub.exe PORT                     listen on 127.0.0.1:PORT until stopped
 //   HsmStub.exe pinblock ZPK ACCOUNT PIN  print the ISO format 0 PIN block under that ZPK (a key
 //                                         under the stand-in's LMK), for making test input
+//   HsmStub.exe encrypt KEY HEX           print HEX (zero-padded to 8-byte blocks) encrypted
+//                                         under KEY (a key under the LMK), as VH.DCRP reads it
 namespace HsmStub
 {
     using System;
@@ -17,10 +19,17 @@ namespace HsmStub
                 Console.WriteLine(HsmServer.Encrypt(zpk, HsmServer.Hex(HsmServer.Iso0(args[3], args[2]))));
                 return 0;
             }
+            if (args.Length == 3 && args[0] == "encrypt")
+            {
+                byte[] key = HsmServer.Decrypt(HsmServer.Lmk, HsmServer.Hex(args[1].TrimStart('U')));
+                string hex = args[2].Length % 16 == 0 ? args[2] : args[2].PadRight(args[2].Length + 16 - args[2].Length % 16, '0');
+                Console.WriteLine(HsmServer.Encrypt(key, HsmServer.Hex(hex)));
+                return 0;
+            }
             int port;
             if (args.Length != 1 || !int.TryParse(args[0], out port))
             {
-                Console.Error.WriteLine("usage: HsmStub.exe PORT | HsmStub.exe pinblock ZPK ACCOUNT PIN");
+                Console.Error.WriteLine("usage: HsmStub.exe PORT | HsmStub.exe pinblock ZPK ACCOUNT PIN | HsmStub.exe encrypt KEY HEX");
                 return 1;
             }
             HsmServer server = new HsmServer(port);
