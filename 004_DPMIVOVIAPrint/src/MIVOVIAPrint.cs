@@ -333,7 +333,7 @@ namespace DP_MIVOVIAPrint
 						{
 							if(IsPrint)
 							{
-								if(!ralveMex.Connect(ref errMessage))
+								if(!ralveMex.Connect(out errMessage))
 								{
 									if(errMessage.Length <= 0) errMessage = "Соединение не установлено.";
 									else errMessage = "Соединение с принтером : "+ errMessage;
@@ -341,7 +341,7 @@ namespace DP_MIVOVIAPrint
 									throw new Exception(errMessage);
 								}
 								
-								if(!ralveMex.WaitForPrinterReady(ref errMessage))
+								if(!ralveMex.WaitForPrinterReady(out errMessage))
 								{
 									errMessage = "Ожидание готовности принтера : "+ errMessage;
 									throw new Exception(errMessage);
@@ -391,7 +391,7 @@ namespace DP_MIVOVIAPrint
 				try
 				{
 					string errMivovia = "";
-					ralveMex.Abort(ref errMivovia);
+					ralveMex.Abort(out errMivovia);
 				}
 				catch {}
 				
@@ -541,12 +541,12 @@ namespace DP_MIVOVIAPrint
 				if(!ralveMex.LoadFile(nameJob, new string[] { PathJob + "\\" + nameJob + "\\job.xml",
 				                                  PathJob + "\\" + nameJob + "\\Photo" + Path.GetExtension(split[13]),
 				                                  PathJob + "\\" + nameJob + "\\Sign" + Path.GetExtension(split[14])
-				                                 }, ref errMessage))
+				                                 }, out errMessage))
 					throw new Exception(errMessage);
 
-				if(!ralveMex.PrintCard(nameJob, ref errMessage))
+				if(!ralveMex.PrintCard(nameJob, out errMessage))
 					throw new Exception(errMessage);
-				if(!ralveMex.WaitForPrinterReady(ref errMessage))
+				if(!ralveMex.WaitForPrinterReady(out errMessage))
 					throw new Exception(errMessage);
 			}
 			
@@ -1055,26 +1055,26 @@ namespace DP_MIVOVIAPrint
 			
 			if(IsPrint)
 			{
-				if(!ralveMex.LoadFile(nameJob, files, ref errMessage)) throw new Exception(errMessage);
+				if(!ralveMex.LoadFile(nameJob, files, out errMessage)) throw new Exception(errMessage);
 				
 				if(chipProtocol != Chip_Protocol.None)
 				{
 					// Перемещение на позицию персонализации
-					if(!ralveMex.MoveToProtocol(chipProtocol.ToString(), ref errMessage)) throw new Exception(errMessage);
+					if(!ralveMex.MoveToProtocol(chipProtocol.ToString(), out errMessage)) throw new Exception(errMessage);
 					
 					string wDir = chipWorkingDir;
 					if(wDir.Length <= 0) wDir = @"d:\ftp\Jobs\" + nameJob;
 					
 					string cmd = wDir + "\\" + chipApplication + " " + param;
 
-					if(!ralveMex.RunExtProcess(cmd, wDir, ref errMessage)) throw new Exception(errMessage);
+					if(!ralveMex.RunExtProcess(cmd, wDir, out errMessage)) throw new Exception(errMessage);
 					
-					if(!ralveMex.Eject(ref errMessage)) throw new Exception(errMessage);
+					if(!ralveMex.Eject(out errMessage)) throw new Exception(errMessage);
 				}
 
-				if(!ralveMex.PrintCard(nameJob, ref errMessage))
+				if(!ralveMex.PrintCard(nameJob, out errMessage))
 					throw new Exception(errMessage);
-				if(!ralveMex.WaitForPrinterReady(ref errMessage))
+				if(!ralveMex.WaitForPrinterReady(out errMessage))
 					throw new Exception(errMessage);
 			}
 		}
@@ -1228,12 +1228,12 @@ namespace DP_MIVOVIAPrint
 			{
 				if(!ralveMex.LoadFile(nameJob, new string[] { PathJob + "\\" + nameJob + "\\job.xml",
 				                                  PathJob + "\\" + nameJob + "\\Photo" + Path.GetExtension(PathImages)
-				                                 }, ref errMessage))
+				                                 }, out errMessage))
 					throw new Exception(errMessage);
 
-				if(!ralveMex.PrintCard(nameJob, ref errMessage))
+				if(!ralveMex.PrintCard(nameJob, out errMessage))
 					throw new Exception(errMessage);
-				if(!ralveMex.WaitForPrinterReady(ref errMessage))
+				if(!ralveMex.WaitForPrinterReady(out errMessage))
 					throw new Exception(errMessage);
 			}
 			

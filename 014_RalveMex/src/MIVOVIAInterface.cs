@@ -262,6 +262,9 @@ namespace RalveMex
 
                 // The reply is cleared before each command so a stale reply from an earlier
                 // command is not taken as this one's answer.
+                // A Disconnect before leaves both stop events set.
+                stopEvent.Reset();
+                stopEventReply.Reset();
                 ClearReply();
                 lmi.Connect();
                 bRes = this.WaitForReply("Connect", out errMessage);

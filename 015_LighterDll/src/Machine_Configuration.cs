@@ -22,7 +22,7 @@ namespace LighterDll {
 		#region Public enumerators
 
 		public enum Sources {
-			Internal, External
+			Internal, External, Integrated_Printer
 		}
 
 		public enum CLIMLI {

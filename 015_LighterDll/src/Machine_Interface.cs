@@ -359,11 +359,10 @@ namespace LighterDll
 			dataSet.Tables["OCR"].Rows[0]["OCR_Num_Ins_Rear"] = ((Enum)Config.Camera_OCR.OCR_Inspection_Rear_Number).ToString().Substring(4);
 			dataSet.Tables["OCR"].Rows[0]["OCR_Name_Ins_Front"] = Config.Camera_OCR.OCR_Inspection_Front_Name;
 			dataSet.Tables["OCR"].Rows[0]["OCR_Name_Ins_Rear"] = Config.Camera_OCR.OCR_Inspection_Rear_Name;
-			// The file is written to the root of drive C first, so the process needs write access
-			// there.
-			dataSet.WriteXml("c:\\Param.xml");
+			// The file is written to the temporary folder first (a drive path has no meaning here).
+			dataSet.WriteXml(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Param.xml"));
 			ftp.Credentials = new NetworkCredential(ftp_n, ftp_p);
-			ftp.UploadFile("ftp://" + IpAddress + "/Jobs/Param.xml", "c:\\Param.xml");
+			ftp.UploadFile("ftp://" + IpAddress + "/Jobs/Param.xml", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Param.xml"));
 			string text = "";
 			if (Coneventi)
 			{
@@ -557,8 +556,6 @@ namespace LighterDll
 			try
 			{
 				thread_read.Abort();
-				// The TcpClient is created only once, when the object is built, so after Close a
-				// fresh Connect on this instance will fail.
 				Client.Close();
 			}
 			catch (Exception ex)
@@ -566,6 +563,9 @@ namespace LighterDll
 				ProjectData.SetProjectError(ex);
 				ProjectData.ClearProjectError();
 			}
+			// A closed TcpClient cannot connect again: the next Connect gets a new one.
+			Client = new TcpClient();
+			_Connected = false;
 		}
 
 		/// <summary>
