@@ -1498,7 +1498,7 @@ namespace ObleTor
                     sPath = findFormat.SourceKey.Substring(0, ki);
 
                 string prefix = "";
-                return findFormat.GetExternalData(sPath + "/" + key, ref prefix);
+                return findFormat.GetExternalData(sPath + "/" + key, out prefix);
             }
             catch (Exception ex)
             {
@@ -1610,7 +1610,7 @@ namespace ObleTor
                 throw new Exception("Не задан объект формата");
             FindFormat ff = (FindFormat)fFormat;
 
-            if (sdata.Length < 12)
+            if (sdata.Length < 13)
                 throw new Exception("Неверные входные данные : " + sdata);
 
             // пин обрабатываемой карты

@@ -1,7 +1,8 @@
 // Stand-in for the hardware security module (HSM) that the converters reach over TCP through
 // NetTcp.NetTcpClient. It listens on 127.0.0.1 only, greets each connection (the client waits for
 // the server to speak first) and answers one reply per request, in the Thales-style command set
-// that 013 sends: A0 (generate a key), A8 (export a key under a ZMK), A6 (import a key from under
+// that 013 and DPHsmService send: NC (diagnostics: the LMK check value), JA (a random PIN under
+// the LMK), BA (a clear PIN to under the LMK), A0 (generate a key), A8 (export a key under a ZMK), A6 (import a key from under
 // a ZMK), JE (PIN block from under a ZPK to under the LMK), JG (PIN from under the LMK to an ISO
 // format 2 block under a ZPK) and YU (data from under one key to under another); and the VH.*
 // commands of 006 and 020: VH.CONN, VH.DCRP (decrypt data under a key), VH.CRPA (encrypt blocks
@@ -111,6 +112,9 @@ namespace HsmStub
                     case "JE": return rsp + "00" + PinToLmk(request);
                     case "JG": return rsp + "00" + PinFromLmk(request);
                     case "YU": return rsp + "00" + TranslateData(request);
+                    case "NC": return rsp + "00" + Encrypt(Lmk, new byte[8]).Substring(0, 16);
+                    case "JA": return rsp + "00" + RandomPin(request);
+                    case "BA": return rsp + "00" + ClearPinToLmk(request);
                     default: return rsp + "68";
                 }
             }
@@ -171,9 +175,11 @@ namespace HsmStub
                             // key, "0003", PIN block under the key(16), card number(16), mailer template
                             int marker = request.IndexOf("0003", 11);
                             byte[] key = KeyUnderLmk(request.Substring(11, marker - 11));
+                            // the block is ISO format 2, or format 0 with the card number
                             string block = ToHex(Decrypt(key, Hex(request.Substring(marker + 4, 16))));
-                            string pin = block.Substring(2, Convert.ToInt32(block.Substring(1, 1), 16));
-                            Console.WriteLine("PIN mailer " + request.Substring(marker + 20, 16).TrimEnd('F') + ": " +
+                            string account = request.Substring(marker + 20, 16).TrimEnd('F');
+                            string pin = block[0] == '0' ? PinFromIso0(block, account) : block.Substring(2, Convert.ToInt32(block.Substring(1, 1), 16));
+                            Console.WriteLine("PIN mailer " + account + ": " +
                                               request.Substring(marker + 36).Replace("#PIN#", pin));
                             return command + "00";
                         }
@@ -234,6 +240,32 @@ namespace HsmStub
             string pin = PinFromIso0(ToHex(Decrypt(Lmk, Hex(lmkPin))), account);
             string block = ("2" + pin.Length.ToString("X") + pin).PadRight(16, 'F');
             return Encrypt(zpk, Hex(block));
+        }
+
+        // JA account(12) length(2): a random PIN, as an ISO format 0 block under the LMK.
+        private static string RandomPin(string request)
+        {
+            string account = request.Substring(2, 12);
+            int length = int.Parse(request.Substring(14, 2));
+            if (length < 4 || length > 12)
+                throw new Exception("length");
+            byte[] random = NewKey();
+            string pin = "";
+            for (int i = 0; i < length; i++)
+                pin += (random[i] % 10).ToString();
+            return Encrypt(Lmk, Hex(Iso0(pin, account)));
+        }
+
+        // BA block(16: "2", length, PIN, F padding) account(12): the PIN under the LMK.
+        private static string ClearPinToLmk(string request)
+        {
+            string block = request.Substring(2, 16);
+            string account = request.Substring(18, 12);
+            int length = Convert.ToInt32(block.Substring(1, 1), 16);
+            string pin = block.Substring(2, length);
+            if (block[0] != '2' || pin.Trim("0123456789".ToCharArray()).Length > 0)
+                throw new Exception("PIN");
+            return Encrypt(Lmk, Hex(Iso0(pin, account)));
         }
 
         // YU flags(5) key1 "002" key2 length(3) data: the data from under key1 to under key2.
