@@ -28,6 +28,8 @@ namespace CardRegistryStub
         public readonly Dictionary<string, Dictionary<string, string>> Holders = new Dictionary<string, Dictionary<string, string>>();
         public readonly List<string> Journal = new List<string>();
         public int TokenLifetime;
+        /// <summary>How many requests came with an expired token.</summary>
+        public int ExpiredCount;
 
         public CardRegistry(string prefix, string dataFile)
         {
@@ -52,6 +54,14 @@ namespace CardRegistryStub
             });
             t.IsBackground = true;
             t.Start();
+        }
+
+        /// <summary>Ends the lifetime of every token given so far.</summary>
+        public void ExpireTokens()
+        {
+            lock (tokens)
+                foreach (string token in new List<string>(tokens.Keys))
+                    tokens[token] = DateTime.Now.AddSeconds(-1);
         }
 
         public void Stop()
@@ -112,6 +122,8 @@ namespace CardRegistryStub
                     known = form["access_token"] != null && tokens.TryGetValue(form["access_token"], out expires) && expires > DateTime.Now;
                 if (!known)
                 {
+                    if (form["access_token"] != null && tokens.ContainsKey(form["access_token"]))
+                        Interlocked.Increment(ref ExpiredCount);
                     Reply(context, 401, Error("invalid_grant", form["access_token"] != null && tokens.ContainsKey(form["access_token"])
                         ? "The access token provided has expired." : "The access token provided is invalid."));
                     return;

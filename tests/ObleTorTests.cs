@@ -1,0 +1,135 @@
+namespace Tests
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Xml;
+    using CardRegistryStub;
+    using HsmStub;
+    using ObleTor;
+    using SCardLib;
+    using Xunit;
+
+    /// <summary>
+    /// ObleTor's actions through module 007 (per record), with the card registry and HSM
+    /// stand-ins on loopback, and CitizenRequest against the registry.
+    /// </summary>
+    public class ObleTorTests
+    {
+        static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static CardRegistry Registry(out string url)
+        {
+            url = "http://127.0.0.1:" + FreePort();
+            CardRegistry registry = new CardRegistry(url + "/", Path.Combine(Harness.BinDir, "citizens.xml"));
+            registry.Start();
+            return registry;
+        }
+
+        const string RecordFormat =
+            "<Namespaces><Namespace><Uri>http://namespaces.globalplatform.org/systems-messaging/1.0.0</Uri><Prefix>gp</Prefix></Namespace></Namespaces>" +
+            "<XPathParent>gp:Card</XPathParent><FindData><PaymentSystem Type=\"Attribute\" Name=\"PS\">gp:Batch</PaymentSystem>" +
+            "<PLSC Type=\"Attribute\" Name=\"PLSC\" Dynamic=\"true\">.</PLSC></FindData>";
+
+        [Fact]
+        public void FieldActionsLookUpCitizensAndTakePinsFromTheHsm()
+        {
+            string url;
+            CardRegistry registry = Registry(out url);
+            HsmServer hsm = new HsmServer(0);
+            hsm.Start();
+            try
+            {
+                string dir = Harness.NewFolder();
+                Directory.CreateDirectory(Path.Combine(dir, "rules"));
+                File.WriteAllText(Path.Combine(dir, "rules", "obl.xml"), File.ReadAllText(Path.Combine(LorroDexTests.Example, "rules", "obl.xml"))
+                    .Replace("http://127.0.0.1:18080", url).Replace("<Port>15000</Port>", "<Port>" + hsm.Port + "</Port>"));
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "citizens.xml"), Path.Combine(dir, "in", "citizens.xml"));
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"), Path.Combine(dir, "in", "unknown.xml"));
+                Harness h = new Harness();
+                string err;
+                Assert.Equal(0, h.Control.Init(Harness.Settings(LorroDexTests.Module(dir,
+                    "<ValidatePassport>TRUE</ValidatePassport><InitialStatus>CREATED</InitialStatus><ProcessingType>Normal</ProcessingType><ExitError>FALSE</ExitError>",
+                    RecordFormat, "<AdditionalActions><Dll>ObleTor.dll</Dll><Class>ObleTor.Actions</Class></AdditionalActions>", Path.Combine(dir, "rules"))), out err));
+                h.Control.Run(out err);
+
+                string[] line = File.ReadAllLines(Path.Combine(dir, "out", "citizens.txt"))[1].Split(';');
+                Assert.Equal(new[] { "4111111111112222", "23456789012", "5805987654321098", "771234567891", "1" }, new ArraySegment<string>(line, 0, 5));
+                string pinLmk = HsmServer.ToHex(HsmServer.Decrypt(HsmServer.Lmk, HsmServer.Hex(line[5])));
+                Assert.Matches("^04[0-9]{4}FFFFFFFFFF$", HsmServer.ToHex(XorAccount(pinLmk, "111111111222")));
+                byte[] pek = HsmServer.Decrypt(HsmServer.Lmk, HsmServer.Hex("11223344556677888877665544332211"));
+                Assert.Matches("^24[0-9]{4}FFFFFFFFFF$", HsmServer.ToHex(HsmServer.Decrypt(pek, HsmServer.Hex(line[6]))));
+                Assert.Matches("^T2kzab" + DateTime.Now.ToString("yyyyMMdd") + "==[0-9]{10}\tT1$", line[7]);
+                Assert.StartsWith("77\t20251231\t0502", line[8]);
+                Assert.Equal("created", registry.Holders["4501 654321"]["status"]);
+
+                Assert.True(File.Exists(Path.Combine(dir, "in", "XmlError", "unknown.err.xml")));
+                Assert.Contains("Не получены данные гражданина : PS:4502 PN:111222",
+                                File.ReadAllText(Path.Combine(dir, "in", "Detail", "unknown.log"), Encoding.GetEncoding(1251)));
+            }
+            finally
+            {
+                registry.Stop();
+                hsm.Stop();
+            }
+        }
+
+        static byte[] XorAccount(string block, string account)
+        {
+            byte[] b = HsmServer.Hex(block), a = HsmServer.Hex("0000" + account);
+            for (int i = 0; i < 8; i++) b[i] ^= a[i];
+            return b;
+        }
+
+        static Dictionary<string, object> Person(string url, string password = "operator1")
+        {
+            return new Dictionary<string, object>
+            {
+                { "BASEURL", url }, { "CLIENTID", "dpservice" }, { "SECRETID", "dpsecret" }, { "USERLOGIN", "operator" }, { "USERPASS", password },
+                { "LASTNAME", "Иванов" }, { "FIRSTNAME", "Иван" }, { "MIDDLENAME", "Иванович" }, { "BIRTHDATE", new DateTime(1980, 1, 31) },
+                { "PASSPORTSERIES", "4500" }, { "PASSPORTNUMBER", "123456" }, { "PASSPORTDATE", new DateTime(2005, 3, 1) }
+            };
+        }
+
+        [Fact]
+        public void CitizenRequestMovesTheStatusAndRenewsAnExpiredToken()
+        {
+            string url;
+            CardRegistry registry = Registry(out url);
+            try
+            {
+                Dictionary<string, object> person = Person(url);
+                CitizenRequest cr = new CitizenRequest(person);
+                Assert.Equal("12345678901", cr.GetCitizenInfo(person)["SNILS"]);
+
+                person["STATUS"] = SCARD_STATUS.IN_PROGRESS;
+                cr.SetStatus(person);
+                Assert.Equal(SCARD_STATUS.IN_PROGRESS, cr.GetCurrentHolderInfo(person)["STATUS"]);
+                person["STATUS"] = SCARD_STATUS.CREATED;
+                cr.SetStatus(person);
+                Assert.Equal(SCARD_STATUS.CREATED, cr.GetCurrentHolderInfo(person)["STATUS"]);
+
+                registry.ExpireTokens();
+                Assert.Equal("771234567890", cr.GetCitizenInfo(person)["CLID"]);
+                Assert.Equal(1, registry.ExpiredCount);
+
+                Exception ex = Assert.ThrowsAny<Exception>(() => new CitizenRequest(Person(url, "wrong")).GetCitizenInfo(Person(url, "wrong")));
+                Assert.Contains("Invalid username and password combination", ex.Message);
+            }
+            finally
+            {
+                registry.Stop();
+            }
+        }
+    }
+}
