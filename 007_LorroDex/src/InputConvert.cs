@@ -299,7 +299,7 @@ namespace LorroDex
 
         /// <summary>
         /// Names of the per-record mode's output files: the data file (FileNameOut/Fields against
-        /// the record), the PIN file (with FieldsPin), the ExLog file (with FieldsExLog,
+        /// the record), the PIN file (with FieldsPin), the CDP program's files, the ExLog file (with FieldsExLog,
         /// FileNameExLog/Fields or &lt;output&gt;_ExLog.txt) and, for ProcessingType Normal, the
         /// RESPONSE file (FileNameRsp/Fields or &lt;input&gt;_RSP.xml), which is registered in
         /// ParseData.listFilesRsp.
@@ -320,6 +320,19 @@ namespace LorroDex
                 pd.sFileNameExLogCommon = pd.sFileNameExLog;
             }
 
+            // The files of the external data-preparation program (CDP) that AFTERPROCESS runs: its
+            // input copy, its result and its data, PIN and processing outputs with their common
+            // files, each named by its section's Fields in pathOut.
+            string dir = pathOut;
+            pd.fileOutCDP = CdpName("FileNameOutCDP", rec, dir);
+            pd.sFileResult = CdpName("FileNameResult", rec, dir);
+            pd.sFileNameData = CdpName("FileNameData", rec, dir);
+            pd.sFileNameDataCommon = CdpName("FileNameDataCommon", rec, dir);
+            pd.sFileNamePin = CdpName("FileNamePinData", rec, dir);
+            pd.sFileNamePinCommon = CdpName("FileNamePinCommon", rec, dir);
+            pd.sFileNameProc = CdpName("FileNameProc", rec, dir);
+            pd.sFileNameProcCommon = CdpName("FileNameProcCommon", rec, dir);
+
             pd.fileRsp = "";
             if (procType == DPProcessingType.Normal)
             {
@@ -335,6 +348,11 @@ namespace LorroDex
                     InputWhile.ParseData.listFilesRsp[pd.fileRsp] = fd;
                 }
             }
+        }
+        private string CdpName(string section, XmlNode rec, string dir)
+        {
+            string name = GetNameFile(section, rec);
+            return name.Length > 0 ? dir + name : "";
         }
         #endregion имена файлов
 

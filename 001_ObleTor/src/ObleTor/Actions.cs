@@ -1537,7 +1537,7 @@ namespace ObleTor
             System.Diagnostics.Process proc = new System.Diagnostics.Process();
             System.Diagnostics.ProcessStartInfo befs = new System.Diagnostics.ProcessStartInfo();
             befs.FileName = sCDP;
-            befs.Arguments = sIni;
+            befs.Arguments = "\"" + sIni + "\"";  // quoted: the path stays one argument
             befs.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
             proc.StartInfo = befs;
             proc.Start();
