@@ -84,6 +84,70 @@ namespace Tests
             }
         }
 
+        // The example's obl.xml and module on dir, with the stand-ins' addresses.
+        static string PersoModule(string dir, string url, int hsmPort, string common, string actions = "")
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "rules"));
+            File.WriteAllText(Path.Combine(dir, "rules", "obl.xml"), File.ReadAllText(Path.Combine(LorroDexTests.Example, "rules", "obl.xml"))
+                .Replace("http://127.0.0.1:18080", url).Replace("<Port>15000</Port>", "<Port>" + hsmPort + "</Port>"));
+            return LorroDexTests.Module(dir, common, RecordFormat,
+                "<AdditionalActions><Dll>ObleTor.dll</Dll><Class>ObleTor.Actions</Class></AdditionalActions>" + actions, Path.Combine(dir, "rules"));
+        }
+
+        [Fact]
+        public void AfterProcessRunsTheCdpAndCommitsOrRollsBackTheCommonFiles()
+        {
+            string url;
+            CardRegistry registry = Registry(out url);
+            HsmServer hsm = new HsmServer(0);
+            hsm.Start();
+            try
+            {
+                string dir = Harness.NewFolder();
+                string output = Path.Combine(dir, "out");
+                File.WriteAllText(Path.Combine(dir, "job.ini"), "Input=" + output + "/cdp_in.txt\nResult=" + output + "/cdp_result.txt\nData=" + output +
+                                  "/cdp_data.txt\nDataFields=0,1\nPin=" + output + "/cdp_pin.txt\nPinFields=0,6\n");
+                string external = Path.Combine(dir, "external.xml");
+                File.WriteAllText(external, File.ReadAllText(Path.Combine(LorroDexTests.Example, "external.xml")).Replace("obl1.ini", Path.Combine(dir, "job.ini")));
+                string module = PersoModule(dir, url, hsm.Port, "<ProcessingType>Normal</ProcessingType>",
+                    "<Actions><Action Name=\"AFTERPROCESS\"><CDP><FileExe>CdpStub.exe</FileExe><PathIni>" + dir + "</PathIni></CDP></Action></Actions>")
+                    .Replace(Path.Combine(LorroDexTests.Example, "external.xml"), external);
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "citizens.xml"), Path.Combine(dir, "in", "citizens.xml"));
+                Harness h = new Harness();
+                string err;
+                Assert.Equal(0, h.Control.Init(Harness.Settings(module), out err));
+                h.Control.Run(out err);
+                Assert.True(File.Exists(Path.Combine(output, "common_data.txt")), h.AllText);
+                Assert.Equal(new[] { "4111111111111111;12345678901", "4111111111112222;23456789012" }, File.ReadAllLines(Path.Combine(output, "common_data.txt")));
+                Assert.Equal(2, File.ReadAllLines(Path.Combine(output, "common_pin.txt")).Length);
+
+                File.WriteAllText(Path.Combine(dir, "job.ini"), File.ReadAllText(Path.Combine(dir, "job.ini")).Replace("PinFields=0,6", "PinFields=0,60"));
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "citizens.xml"), Path.Combine(dir, "in", "again.xml"));
+                h = new Harness();
+                h.Control.Init(Harness.Settings(module), out err);
+                h.Control.Run(out err);
+                Assert.Contains("Возврат CDP : Неверная запись", h.AllText);
+                Assert.Equal(2, File.ReadAllLines(Path.Combine(output, "common_data.txt")).Length);
+            }
+            finally
+            {
+                registry.Stop();
+                hsm.Stop();
+            }
+        }
+
+        [Fact]
+        public void SwipeModeWithTestActionsOffAnswersWithoutTheServers()
+        {
+            string dir = Harness.NewFolder();
+            File.Copy(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"), Path.Combine(dir, "in", "unknown.xml"));
+            Harness h = new Harness();
+            string err;
+            h.Control.Init(Harness.Settings(PersoModule(dir, "http://127.0.0.1:1", 1, "<ProcessingType>Swipe</ProcessingType><TestActions>FALSE</TestActions>")), out err);
+            h.Control.Run(out err);
+            Assert.Equal("4111111111113333;12345678901;;580512345678901;0; ; ; ; ", File.ReadAllText(Path.Combine(dir, "out", "unknown.txt")).TrimEnd('\r', '\n'));
+        }
+
         static byte[] XorAccount(string block, string account)
         {
             byte[] b = HsmServer.Hex(block), a = HsmServer.Hex("0000" + account);
