@@ -148,6 +148,41 @@ namespace Tests
             Assert.Equal("4111111111113333;12345678901;;580512345678901;0; ; ; ; ", File.ReadAllText(Path.Combine(dir, "out", "unknown.txt")).TrimEnd('\r', '\n'));
         }
 
+        [Fact]
+        public void FileNameAndPrepaidActionsAndTheHsmCheckBeforeProcessing()
+        {
+            HsmServer hsm = new HsmServer(0);
+            hsm.Start();
+            try
+            {
+                string dir = Harness.NewFolder();
+                string check = "<Actions><Action Name=\"BEFOREPROCESS\"><Action Name=\"CheckHS\"><Server><Name>HS</Name><Adress>127.0.0.1</Adress><Port>{0}</Port>" +
+                               "</Server></Action></Action></Actions>";
+                string module = PersoModule(dir, "http://127.0.0.1:1", hsm.Port, "<COUNTER>42</COUNTER>", string.Format(check, hsm.Port));
+                File.WriteAllText(Path.Combine(dir, "rules", "obl.xml"), "<Converter><FileSettings><Delimiter>;</Delimiter></FileSettings><Fields>" +
+                    "<Field Action=\"FileNameIn\" NumberRecord=\"TRUE\"><Name>In</Name><Value>-</Value></Field>" +
+                    "<Field Action=\"FileNameRsp\"><Name>Rsp</Name><Value>-</Value></Field>" +
+                    "<Field Action=\"MIRPrePay\"><Name>Mir</Name><Value>P|rest</Value></Field></Fields></Converter>");
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"), Path.Combine(dir, "in", "req_0001.xml"));
+                Harness h = new Harness();
+                string err;
+                h.Control.Init(Harness.Settings(module), out err);
+                h.Control.Run(out err);
+                Assert.Equal(Path.Combine(dir, "in", "req_0001.xml") + ";0;RSP_0001.XML;Pz" + DateTime.Now.ToString("yyyyMMdd") + "==0000000042\trest",
+                             File.ReadAllText(Path.Combine(dir, "out", "req_0001.txt")).TrimEnd('\r', '\n'));
+
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"), Path.Combine(dir, "in", "req_0002.xml"));
+                h = new Harness();
+                h.Control.Init(Harness.Settings(module.Replace(string.Format(check, hsm.Port), string.Format(check, FreePort()))), out err);
+                h.Control.Run(out err);
+                Assert.Contains("Ошибка соединения с сервером", h.AllText);
+            }
+            finally
+            {
+                hsm.Stop();
+            }
+        }
+
         static byte[] XorAccount(string block, string account)
         {
             byte[] b = HsmServer.Hex(block), a = HsmServer.Hex("0000" + account);

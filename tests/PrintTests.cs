@@ -109,6 +109,47 @@ namespace Tests
         }
 
         [Fact]
+        public void PauseStopsAfterTheCurrentCardAndAsksTheOperator()
+        {
+            string dir = Harness.NewFolder();
+            Machine machine = new Machine(IPAddress.Parse(Ip), Path.Combine(dir, "machine"));
+            machine.Start();
+            try
+            {
+                Cards(dir, "d", "p1.png", "p2.png");
+                Harness h = new Harness();
+                ICustomCommand commands = (ICustomCommand)h.Control;
+                List<object> buttons = new List<object>();
+                List<string> asked = new List<string>();
+                List<string> enabled = new List<string>();
+                commands.onEventEnabledButtons += info => enabled.Add(((Dictionary<string, string>)info)["MIVOVIAPrint.Pause"]);
+                h.Control.onEventSetText += (id, text, textError, color) =>
+                {
+                    if (text == "Карта №1")
+                        commands.SetCustomCommand((int)DP_MIVOVIAPrint.CustomCommand.EVENT_COMMAND_5);
+                };
+                commands.onEventCustomCommand += info =>
+                {
+                    asked.Add(((Dictionary<string, string>)info)["MSG"]);
+                    commands.SetCustomCommand((int)DP_MIVOVIAPrint.CustomCommand.EVENT_COMMAND_2);
+                };
+                string err;
+                h.Control.Init(Harness.Settings(Module(dir)), out err);
+                commands.GetCustomButtons(buttons);
+                Assert.Equal((int)DP_MIVOVIAPrint.CustomCommand.EVENT_COMMAND_5, ((System.Windows.Forms.ToolStripItem)Assert.Single(buttons)).Tag);
+                h.Control.Run(out err);
+
+                Assert.Equal("Пауза", Assert.Single(asked));
+                Assert.Equal(2, Directory.GetDirectories(Path.Combine(dir, "machine", "printed")).Length);
+                Assert.Equal(new[] { "Enabled:true", "Enabled:false" }, enabled);
+            }
+            finally
+            {
+                machine.Stop();
+            }
+        }
+
+        [Fact]
         public void AMissingJobTemplateStopsInit()
         {
             string dir = Harness.NewFolder();
