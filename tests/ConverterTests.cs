@@ -12,10 +12,6 @@ namespace Tests
     {
         static readonly string Example = Path.GetFullPath(Path.Combine(Harness.BinDir, "..", "..", "example"));
 
-        static string Read(string file)
-        {
-            return File.ReadAllText(file, Encoding.GetEncoding(1251)).Replace("\r\n", "\n");
-        }
 
         // An example rule set of 013 with its folders in dir.
         static void RuleSet(string dir, string name, string pathIn, int port = 0)
@@ -28,14 +24,6 @@ namespace Tests
             File.WriteAllText(Path.Combine(dir, "ini", name), text);
         }
 
-        static Harness Run(string moduleXml)
-        {
-            Harness h = new Harness();
-            string err;
-            Assert.True(h.Control.Init(Harness.Settings(moduleXml), out err) == 0, err);
-            Assert.Equal(0u, h.Control.Run(out err));
-            return h;
-        }
 
         static string Module013(string dir)
         {
@@ -50,10 +38,10 @@ namespace Tests
             RuleSet(dir, "cards.xml", "in");
             File.Copy(Path.Combine(Example, "013", "requests", "batch1.xml"), Path.Combine(dir, "in", "batch1.xml"));
 
-            Harness h = Run(Module013(dir));
+            Harness h = Harness.Run(Module013(dir));
 
             Assert.Equal("4111111111111111;IVANOV      ;5F2403271231;0202020201;03IVA\n" +
-                         "5500000000000004;PETROV      ;5F2403280131;0202020101;03PET\n", Read(Path.Combine(dir, "out", "cards_0007.txt")));
+                         "5500000000000004;PETROV      ;5F2403280131;0202020101;03PET\n", Harness.Read(Path.Combine(dir, "out", "cards_0007.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "in", "Save", "batch1.xml")));
             Assert.Contains("Добавлено 2 записей.", h.AllText);
         }
@@ -74,10 +62,10 @@ namespace Tests
                     .Replace("<KEK>", "<PEK><P1>U00112233445566778899AABBCCDDEEFF</P1></PEK><KEK>");
                 File.WriteAllText(Path.Combine(dir, "ini", "pins.xml"), rules);
 
-                Harness h = Run(Module013(dir));
+                Harness h = Harness.Run(Module013(dir));
 
                 Assert.True(File.Exists(Path.Combine(dir, "out", "pins1.txt")), h.AllText);
-                string[] lines = Read(Path.Combine(dir, "out", "pins1.txt")).Split('\n');
+                string[] lines = Harness.Read(Path.Combine(dir, "out", "pins1.txt")).Split('\n');
                 byte[] zpk = HsmServer.Decrypt(HsmServer.Lmk, HsmServer.Hex("11223344556677888877665544332211"));
                 byte[] pek = HsmServer.Decrypt(HsmServer.Lmk, HsmServer.Hex("00112233445566778899AABBCCDDEEFF"));
                 string[] first = lines[0].Split(';');
@@ -109,7 +97,7 @@ namespace Tests
             RuleSet(dir, "cards.xml", "in");
             Directory.Delete(Path.Combine(dir, "in"));
 
-            Harness h = Run(Module013(dir));
+            Harness h = Harness.Run(Module013(dir));
             Assert.Contains("Не найден каталог входных файлов", h.AllText);
 
             string err;
@@ -145,7 +133,7 @@ namespace Tests
             Conv009(dir);
             File.Copy(Path.Combine(Example, "009", "requests", "cards.txt"), Path.Combine(dir, "in", "cards.txt"));
 
-            Run(Module009(dir));
+            Harness.Run(Module009(dir));
 
             XmlDocument doc = new XmlDocument();
             doc.Load(Path.Combine(dir, "out", "visa_cl01.xml"));
@@ -161,13 +149,13 @@ namespace Tests
             string dir = Harness.NewFolder();
             string conv = Conv009(dir);
             File.WriteAllText(Path.Combine(dir, "in", "bad.txt"), "MIR;X;1\r\n");
-            Harness h = Run(Module009(dir));
+            Harness h = Harness.Run(Module009(dir));
             Assert.Contains("Не найдено описание формата", h.AllText);
 
             File.Delete(Path.Combine(dir, "in", "bad.txt"));
             File.WriteAllText(conv, File.ReadAllText(conv).Replace("<Field><Name>Name</Name>", "<Field Action=\"Upper\"><Name>Name</Name>"));
             File.Copy(Path.Combine(Example, "009", "requests", "cards.txt"), Path.Combine(dir, "in", "cards.txt"));
-            h = Run(Module009(dir, "<AdditionalActions><Dll>NormeNo.dll</Dll><Class>NormeNo.Actions</Class></AdditionalActions>"));
+            h = Harness.Run(Module009(dir, "<AdditionalActions><Dll>NormeNo.dll</Dll><Class>NormeNo.Actions</Class></AdditionalActions>"));
             Assert.True(h.AllText.Contains("Действие 'Upper' не реализовано"), h.AllText);
         }
 

@@ -63,6 +63,22 @@ namespace Tests
             return condition();
         }
 
+        /// <summary>Init and Run of ProcessingControl on one module; both must succeed.</summary>
+        public static Harness Run(string moduleXml)
+        {
+            Harness h = new Harness();
+            string err;
+            Xunit.Assert.True(h.Control.Init(Settings(moduleXml), out err) == 0, err);
+            Xunit.Assert.Equal(0u, h.Control.Run(out err));
+            return h;
+        }
+
+        /// <summary>A cp1251 output file with its line ends as "\n".</summary>
+        public static string Read(string file)
+        {
+            return File.ReadAllText(file, Encoding.GetEncoding(1251)).Replace("\r\n", "\n");
+        }
+
         public string AllText
         {
             get { lock (Texts) return string.Join("\n", Texts); }

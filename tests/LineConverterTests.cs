@@ -23,19 +23,7 @@ namespace Tests
                    "</File><SettingsPath>PaymentSystem/Settings</SettingsPath></ExternalFile></Format></ProcessingFormats></Settings></Module>";
         }
 
-        static Harness Run(string moduleXml)
-        {
-            Harness h = new Harness();
-            string err;
-            Assert.True(h.Control.Init(Harness.Settings(moduleXml), out err) == 0, err);
-            Assert.Equal(0u, h.Control.Run(out err));
-            return h;
-        }
 
-        static string Read(string file)
-        {
-            return File.ReadAllText(file, Encoding.GetEncoding(1251)).Replace("\r\n", "\n");
-        }
 
         [Fact]
         public void LinesAreConvertedByIndexAndPositionIntoOutputAndPinFiles()
@@ -45,11 +33,11 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(dir, "mir"));
             File.WriteAllText(Path.Combine(dir, "mir", "m.txt"), "2200000000000001;X;20300101;1\r\n");
 
-            Harness h = Run(Module(dir, Dir(Path.Combine(dir, "in"), "VISA") + Dir(Path.Combine(dir, "mir"), "MIR")));
+            Harness h = Harness.Run(Module(dir, Dir(Path.Combine(dir, "in"), "VISA") + Dir(Path.Combine(dir, "mir"), "MIR")));
 
             Assert.Equal("4111111111111111|IVANOV IVAN    |2812|5A084111111111111111|06411111\n" +
-                         "5500000000000004|PETROV PETR    |2906|5A085500000000000004|06550000\n", Read(Path.Combine(dir, "out", "VISA_cards.txt")));
-            Assert.Equal("4111111111111111|1234\n5500000000000004|5678\n", Read(Path.Combine(dir, "out", "VISA_cards.pin")));
+                         "5500000000000004|PETROV PETR    |2906|5A085500000000000004|06550000\n", Harness.Read(Path.Combine(dir, "out", "VISA_cards.txt")));
+            Assert.Equal("4111111111111111|1234\n5500000000000004|5678\n", Harness.Read(Path.Combine(dir, "out", "VISA_cards.pin")));
             Assert.True(File.Exists(Path.Combine(dir, "in", "Save", "cards1.txt")));
             Assert.Contains("Не найдено значение ключа : PaymentSystem[@Value='MIR']", h.AllText);
             Assert.True(File.Exists(Path.Combine(dir, "mir", "Error", "m.txt")));
@@ -60,15 +48,15 @@ namespace Tests
         {
             string dir = Harness.NewFolder();
             File.WriteAllText(Path.Combine(dir, "in", "short.txt"), "4111111111111111;IVANOV\r\n");
-            Harness h = Run(Module(dir, Dir(Path.Combine(dir, "in"), "VISA")));
+            Harness h = Harness.Run(Module(dir, Dir(Path.Combine(dir, "in"), "VISA")));
             Assert.Contains("Поле 'Expiry' : Не заданы данные для поля 'Expiry'", h.AllText);
             Assert.False(File.Exists(Path.Combine(dir, "out", "VISA_cards.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "out", "VISA_cards.pin")));
 
             File.Copy(Path.Combine(Example, "requests", "cards1.txt"), Path.Combine(dir, "in", "cards1.txt"));
-            Run(Module(dir, Dir(Path.Combine(dir, "in"), "VISA"),
+            Harness.Run(Module(dir, Dir(Path.Combine(dir, "in"), "VISA"),
                 "<AdditionalActions><Dll>NormeNo.dll</Dll><Class>NormeNo.Actions</Class></AdditionalActions><Actions><Action Name=\"BEFOREOPENROOT\"/></Actions>"));
-            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"windows-1251\"?>\n<XMLData>", Read(Path.Combine(dir, "in", "Error", "cards1.txt")));
+            Assert.StartsWith("<?xml version=\"1.0\" encoding=\"windows-1251\"?>\n<XMLData>", Harness.Read(Path.Combine(dir, "in", "Error", "cards1.txt")));
         }
     }
 }

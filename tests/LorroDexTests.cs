@@ -34,19 +34,7 @@ namespace Tests
                    "</File><SettingsPath>PaymentSystem/PLSC/Settings</SettingsPath></ExternalFile></Format></ProcessingFormats></Settings></Module>";
         }
 
-        static Harness Run(string moduleXml)
-        {
-            Harness h = new Harness();
-            string err;
-            Assert.True(h.Control.Init(Harness.Settings(moduleXml), out err) == 0, err + h.AllText);
-            Assert.Equal(0u, h.Control.Run(out err));
-            return h;
-        }
 
-        static string Read(string file)
-        {
-            return File.ReadAllText(file, Encoding.GetEncoding(1251)).Replace("\n", "\n");
-        }
 
         static void Copy(string name, string dir)
         {
@@ -60,12 +48,12 @@ namespace Tests
             Copy("r1.xml", dir);
             Copy("r2.xml", dir);
 
-            Harness h = Run(Module(dir, "<PathOutPin>" + Path.Combine(dir, "pin") + "</PathOutPin>", StaticFormat));
+            Harness h = Harness.Run(Module(dir, "<PathOutPin>" + Path.Combine(dir, "pin") + "</PathOutPin>", StaticFormat));
 
             Assert.Equal("4111111111111111;IVANOV IVAN         ;2812;0101105A0841111111111111115F2403281231\n" +
-                         "4111111111112222;PETROV PETR         ;2906;0101105A0841111111111122225F2403290630\n", Read(Path.Combine(dir, "out", "r1.txt")));
-            Assert.Equal("4111111111111111;1234\n4111111111112222;5678\n", Read(Path.Combine(dir, "pin", "r1.pin")));
-            Assert.Equal("****3333|SIDOROV SIDOR|013SIDOROV SIDOR\n", Read(Path.Combine(dir, "out", "r2.txt")));
+                         "4111111111112222;PETROV PETR         ;2906;0101105A0841111111111122225F2403290630\n", Harness.Read(Path.Combine(dir, "out", "r1.txt")));
+            Assert.Equal("4111111111111111;1234\n4111111111112222;5678\n", Harness.Read(Path.Combine(dir, "pin", "r1.pin")));
+            Assert.Equal("****3333|SIDOROV SIDOR|013SIDOROV SIDOR\n", Harness.Read(Path.Combine(dir, "out", "r2.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "pin", "r2.pin")), "cl02 has no FieldsPin");
             Assert.True(File.Exists(Path.Combine(dir, "in", "Save", "r1.xml")));
             Assert.Contains("Обработано 2 файлов, из них с ошибками 0", h.AllText);
@@ -82,7 +70,7 @@ namespace Tests
             File.Copy(Path.Combine(Example, "rules", "cl01.xml"), Path.Combine(dir, "rules", "cl01.xml"));
             File.WriteAllText(Path.Combine(dir, "in", "norules.xml"), "<Request PS=\"VISA\" PLSC=\"CL02\"/>");
 
-            Harness h = Run(Module(dir, "", StaticFormat, "", Path.Combine(dir, "rules")));
+            Harness h = Harness.Run(Module(dir, "", StaticFormat, "", Path.Combine(dir, "rules")));
 
             Assert.Contains("Поле 'PAN' : Не найден элемент данных для поля 'PAN'", h.AllText);
             Assert.False(File.Exists(Path.Combine(dir, "out", "bad.txt")), "the failed output is removed");
@@ -101,14 +89,14 @@ namespace Tests
             string actions = "<AdditionalActions><Dll>NormeNo.dll</Dll><Class>NormeNo.Actions</Class></AdditionalActions>" +
                              "<Actions><Action Name=\"BEFOREOPENROOT\"/></Actions>";
 
-            Run(Module(dir, "", StaticFormat, actions));
-            Assert.Equal("****4444|FIRST ROOT|010FIRST ROOT\n****5555|SECOND ROOT|011SECOND ROOT\n", Read(Path.Combine(dir, "out", "multi.txt")));
+            Harness.Run(Module(dir, "", StaticFormat, actions));
+            Assert.Equal("****4444|FIRST ROOT|010FIRST ROOT\n****5555|SECOND ROOT|011SECOND ROOT\n", Harness.Read(Path.Combine(dir, "out", "multi.txt")));
 
             Directory.CreateDirectory(Path.Combine(dir, "rules"));
             File.WriteAllText(Path.Combine(dir, "rules", "cl02.xml"), "<Converter><XPathSettings><XPathParent>Card</XPathParent></XPathSettings>" +
                 "<Fields><Field Action=\"Upper\"><Name>PAN</Name><XPath>PAN</XPath></Field></Fields></Converter>");
             Copy("r2.xml", dir);
-            Harness h = Run(Module(dir, "", StaticFormat, actions, Path.Combine(dir, "rules")));
+            Harness h = Harness.Run(Module(dir, "", StaticFormat, actions, Path.Combine(dir, "rules")));
             Assert.Contains("Поле 'PAN' : Action 'Upper' : Действие 'Upper' не реализовано", h.AllText);
         }
 
@@ -127,9 +115,9 @@ namespace Tests
 
             Assert.True(module.Run(parameters, settings, out err) == 0, err);
 
-            Assert.Equal("4111111111113333;KUZNETSOV OLEG      ;2701;0101105A0841111111111133335F2403270131\n", Read(Path.Combine(dir, "out", "CL01.txt")));
-            Assert.Equal("****4444|SMIRNOVA ANNA|013SMIRNOVA ANNA\n", Read(Path.Combine(dir, "out", "CL02.txt")));
-            string log = Read(Path.Combine(dir, "in", "Detail", "batch.log"));
+            Assert.Equal("4111111111113333;KUZNETSOV OLEG      ;2701;0101105A0841111111111133335F2403270131\n", Harness.Read(Path.Combine(dir, "out", "CL01.txt")));
+            Assert.Equal("****4444|SMIRNOVA ANNA|013SMIRNOVA ANNA\n", Harness.Read(Path.Combine(dir, "out", "CL02.txt")));
+            string log = Harness.Read(Path.Combine(dir, "in", "Detail", "batch.log"));
             Assert.Contains("Поле 'Expiry' : Не найден элемент данных для поля 'Expiry'", log);
             Assert.Contains("===== Обработано 3 записей. Из них с ошибками 1.", log);
             XmlDocument error = new XmlDocument();
@@ -151,7 +139,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(dir, "in", "empty.xml"),
                 "<gp:Batch xmlns:gp=\"http://namespaces.globalplatform.org/systems-messaging/1.0.0\" PS=\"VISA\"/>");
 
-            Harness h = Run(Module(dir, "<ProcessingType>Normal</ProcessingType>", RecordFormat));
+            Harness h = Harness.Run(Module(dir, "<ProcessingType>Normal</ProcessingType>", RecordFormat));
 
             Assert.Contains("!!!!!!!!!!! Процесс прерван.", h.AllText);
             Assert.False(File.Exists(Path.Combine(dir, "out", "CL01.txt")), "outputs of a stopped file are removed");
