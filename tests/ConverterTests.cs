@@ -178,5 +178,43 @@ namespace Tests
             }
             Assert.Equal(Path.Combine(dir, "ini"), ((LorroDex.UserControlEditSettings)pages[1].UserControlForEdit).GetTexBoxData());
         }
+
+        [Fact]
+        public void TextConverterAfterLorroDexReadsItsSourceDocuments()
+        {
+            string dir = Harness.NewFolder();
+            string batch = Path.Combine(dir, "in", "batch.xml");
+            File.Copy(Path.Combine(LorroDexTests.Example, "requests", "batch.xml"), batch);
+            string module007 = LorroDexTests.Module(dir, "<ProcessingType>Test</ProcessingType><ExitError>FALSE</ExitError>",
+                "<Namespaces><Namespace><Uri>http://namespaces.globalplatform.org/systems-messaging/1.0.0</Uri><Prefix>gp</Prefix></Namespace></Namespaces>" +
+                "<XPathParent>gp:Card</XPathParent><FindData><PaymentSystem Type=\"Attribute\" Name=\"PS\">gp:Batch</PaymentSystem>" +
+                "<PLSC Type=\"Attribute\" Name=\"PLSC\" Dynamic=\"true\">.</PLSC></FindData>");
+            string txt = Path.Combine(dir, "txt");
+            Directory.CreateDirectory(Path.Combine(txt, "in"));
+            File.WriteAllText(Path.Combine(txt, "in", "result.txt"), "VISA;CL01;2;DONE;271231\r\n");
+            string conv = Conv009(txt);
+            File.WriteAllText(conv, File.ReadAllText(conv)
+                .Replace("<XPathParent>Card</XPathParent>", "<Namespace><Uri>http://namespaces.globalplatform.org/systems-messaging/1.0.0</Uri><Prefix>gp</Prefix></Namespace><XPathParent>gp:Card</XPathParent>")
+                .Replace("<DataValue><Type>Attribute</Type><Name>Value</Name></DataValue>", "<DataValue><Type>Text</Type></DataValue>")
+                .Replace("<Field><Name>Name</Name><Index>3</Index>", "<Field><Name>Name</Name><XPath>Name</XPath>")
+                .Replace("<Field><Name>PAN</Name><Index>2</Index>", "<Field><Name>PAN</Name><XPath>PAN</XPath>")
+                .Replace("</Fields>\n</Root>", "</Fields>\n  <NumberRecord><Fields><Field><Name>N</Name><Index>2</Index></Field></Fields></NumberRecord>\n</Root>"));
+            string external = Path.Combine(txt, "external.xml");
+            File.WriteAllText(external, File.ReadAllText(Path.Combine(Example, "009", "external.xml"))
+                .Replace("<FileOut>", "<SourceXml>" + batch + "</SourceXml><FileOut>"));
+            string module009 = Module009(txt).Replace(Path.Combine(Example, "009", "external.xml"), external);
+
+            Harness h = new Harness();
+            string err;
+            Assert.Equal(0, h.Control.Init(Harness.Settings(module007 + module009), out err));
+            h.Control.Run(out err);
+
+            Assert.True(File.Exists(Path.Combine(txt, "out", "visa_cl01.xml")), h.AllText);
+            XmlDocument doc = new XmlDocument();
+            doc.Load(Path.Combine(txt, "out", "visa_cl01.xml"));
+            Assert.True(doc.SelectSingleNode("Batch/Card/PAN/@Value") != null, h.AllText + doc.OuterXml);
+            Assert.Equal("4222222222224444", doc.SelectSingleNode("Batch/Card/PAN/@Value").Value);
+            Assert.Equal("SMIRNOVA ANNA", doc.SelectSingleNode("Batch/Card/Name/@Value").Value);
+        }
     }
 }
