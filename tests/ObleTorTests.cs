@@ -137,6 +137,52 @@ namespace Tests
         }
 
         [Fact]
+        public void ExLogsGoIntoTheirCommonFileWhichTheExcelModuleConverts()
+        {
+            string url;
+            CardRegistry registry = Registry(out url);
+            HsmServer hsm = new HsmServer(0);
+            hsm.Start();
+            try
+            {
+                string dir = Harness.NewFolder();
+                string output = Path.Combine(dir, "out");
+                File.WriteAllText(Path.Combine(dir, "job.ini"), "Input=" + output + "/cdp_in.txt\nResult=" + output + "/cdp_result.txt\nData=" + output +
+                                  "/cdp_data.txt\nDataFields=0\nPin=" + output + "/cdp_pin.txt\nPinFields=0\n");
+                string external = Path.Combine(dir, "external.xml");
+                File.WriteAllText(external, File.ReadAllText(Path.Combine(LorroDexTests.Example, "external.xml")).Replace("obl1.ini", Path.Combine(dir, "job.ini")));
+                string module = PersoModule(dir, url, hsm.Port, "<ProcessingType>Normal</ProcessingType><ExLogDelimiter>;</ExLogDelimiter>" +
+                    "<ExLogSortFieldsIndex>2</ExLogSortFieldsIndex><ExLogUIDFieldsIndex>1</ExLogUIDFieldsIndex>",
+                    "<Actions><Action Name=\"AFTERPROCESS\"><CDP><FileExe>CdpStub.exe</FileExe><PathIni>" + dir + "</PathIni></CDP></Action></Actions>")
+                    .Replace(Path.Combine(LorroDexTests.Example, "external.xml"), external);
+                string rules = Path.Combine(dir, "rules", "obl.xml");
+                File.WriteAllText(rules, File.ReadAllText(rules).Replace("  <Fields>",
+                    "  <FileNameExLog><Fields><Field><Name>N</Name><Value>exlog.txt</Value></Field></Fields></FileNameExLog>" +
+                    "<FileNameExLogCommon><Fields><Field><Name>N</Name><Value>exlog_all.txt</Value></Field></Fields></FileNameExLogCommon>" +
+                    "<FieldsExLog><Field><Name>Nr</Name><Value>0</Value></Field><Field><Name>PAN</Name><XPath>PAN</XPath></Field>" +
+                    "<Field><Name>Name</Name><XPath>LastName</XPath></Field></FieldsExLog>\n  <Fields>"));
+                File.Copy(Path.Combine(LorroDexTests.Example, "requests", "citizens.xml"), Path.Combine(dir, "in", "citizens.xml"));
+                string excel = Harness.NewFolder();
+                Harness h = new Harness();
+                string err;
+                Assert.Equal(0, h.Control.Init(Harness.Settings(module + TxtToExcelTests.Module(excel, "<Delimiter>;</Delimiter>")
+                    .Replace("<InputFileAction>Move</InputFileAction>", "<InputFileAction>None</InputFileAction>")), out err));
+                h.Control.Run(out err);
+
+                Assert.True(File.Exists(Path.Combine(output, "exlog_all.txt")), h.AllText);
+                Assert.Equal(new[] { "Nr;PAN;Name", "1;4111111111111111;Иванов", "2;4111111111112222;Петрова" },
+                             File.ReadAllLines(Path.Combine(output, "exlog_all.txt"), Encoding.GetEncoding(1251)));
+                Assert.Equal(new[] { "Nr|PAN|Name", "1|4111111111111111|Иванов", "2|4111111111112222|Петрова" },
+                             TxtToExcelTests.ReadRows(Path.Combine(excel, "out", "exlog_all.xls")));
+            }
+            finally
+            {
+                registry.Stop();
+                hsm.Stop();
+            }
+        }
+
+        [Fact]
         public void SwipeModeWithTestActionsOffAnswersWithoutTheServers()
         {
             string dir = Harness.NewFolder();

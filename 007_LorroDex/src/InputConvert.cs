@@ -300,7 +300,7 @@ namespace LorroDex
         /// <summary>
         /// Names of the per-record mode's output files: the data file (FileNameOut/Fields against
         /// the record), the PIN file (with FieldsPin), the CDP program's files, the ExLog file (with FieldsExLog,
-        /// FileNameExLog/Fields or &lt;output&gt;_ExLog.txt) and, for ProcessingType Normal, the
+        /// FileNameExLog/Fields or &lt;output&gt;_ExLog.txt) and its common file (FileNameExLogCommon/Fields) and, for ProcessingType Normal, the
         /// RESPONSE file (FileNameRsp/Fields or &lt;input&gt;_RSP.xml), which is registered in
         /// ParseData.listFilesRsp.
         /// </summary>
@@ -317,7 +317,8 @@ namespace LorroDex
                 pd.sPathExLog = Path.GetDirectoryName(pd.fileOut) + "\\";
                 pd.sFileNameExLog = pd.sPathExLog + name;
                 pd.sPathExLogCommon = pd.sPathExLog;
-                pd.sFileNameExLogCommon = pd.sFileNameExLog;
+                name = GetNameFile("FileNameExLogCommon", rec);
+                pd.sFileNameExLogCommon = name.Length > 0 ? pd.sPathExLogCommon + name : pd.sFileNameExLog;
             }
 
             // The files of the external data-preparation program (CDP) that AFTERPROCESS runs: its
@@ -406,7 +407,8 @@ namespace LorroDex
         }
 
         /// <summary>
-        /// One record of the per-record mode: the lines of Fields, FieldsPin and FieldsExLog and,
+        /// One record of the per-record mode: the lines of Fields, FieldsPin and FieldsExLog (a new
+        /// ExLog file first gets the line of its field names) and,
         /// with a RESPONSE, its Response/Record element. Field errors are thrown together, each
         /// under a key ERR_n of the exception's Data, as tolerated (bCErr false); a record that
         /// fails its template check returns false; an error writing the files is critical.
@@ -433,7 +435,18 @@ namespace LorroDex
             if (swPin != null)
                 swPin.WriteLine(pin);
             if (exLog != null && exLog.swWriteLine != null)
+            {
+                // A new ExLog file starts with the names of its fields.
+                exLog.swWriteLine.Flush();
+                if (exLog.swWriteLine.BaseStream.Length == 0)
+                {
+                    List<string> names = new List<string>();
+                    foreach (XmlNode n in docSet.DocumentElement.SelectNodes("FieldsExLog/Field/Name"))
+                        names.Add(n.InnerText.Trim());
+                    exLog.swWriteLine.WriteLine(string.Join(delimiter, names.ToArray()));
+                }
                 exLog.swWriteLine.WriteLine(exl);
+            }
             if (rsp != null && rsp.doc.DocumentElement != null)
             {
                 XmlNode node = docSet.DocumentElement.SelectSingleNode("Response/Record");
