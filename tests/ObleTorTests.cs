@@ -183,6 +183,26 @@ namespace Tests
         }
 
         [Fact]
+        public void PhotoIsFoundUnderPhotoPathInAndCopiedOut()
+        {
+            string dir = Harness.NewFolder();
+            Directory.CreateDirectory(Path.Combine(dir, "photos", "batch1"));
+            File.WriteAllBytes(Path.Combine(dir, "photos", "batch1", "4111111111113333.jpg"), new byte[] { 0xFF, 0xD8, 0xFF });
+            string module = PersoModule(dir, "http://127.0.0.1:1", 1, "<PhotoPathIn>" + Path.Combine(dir, "photos") + "</PhotoPathIn>" +
+                "<PhotoPathOut>" + Path.Combine(dir, "photoout") + "</PhotoPathOut><PhotoFileAction>CopyOut</PhotoFileAction>");
+            File.WriteAllText(Path.Combine(dir, "rules", "obl.xml"),
+                "<Converter><Fields><Field Action=\"GetPhoto\"><Name>Photo</Name><Value>4111111111113333.jpg</Value></Field></Fields></Converter>");
+            File.Copy(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"), Path.Combine(dir, "in", "unknown.xml"));
+            Harness h = new Harness();
+            string err;
+            h.Control.Init(Harness.Settings(module), out err);
+            h.Control.Run(out err);
+            string copy = File.ReadAllText(Path.Combine(dir, "out", "unknown.txt")).Trim();
+            Assert.True(File.Exists(copy), h.AllText);
+            Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, File.ReadAllBytes(copy));
+        }
+
+        [Fact]
         public void SwipeModeWithTestActionsOffAnswersWithoutTheServers()
         {
             string dir = Harness.NewFolder();
