@@ -94,6 +94,20 @@ namespace Tests
                 "<AdditionalActions><Dll>ObleTor.dll</Dll><Class>ObleTor.Actions</Class></AdditionalActions>" + actions, Path.Combine(dir, "rules"));
         }
 
+        // The perso module with AFTERPROCESS running the CDP stand-in on dir/job.ini (Data and Pin
+        // taking the given fields of the output line).
+        static string CdpModule(string dir, string url, int hsmPort, string dataFields, string pinFields, string common)
+        {
+            string output = Path.Combine(dir, "out");
+            File.WriteAllText(Path.Combine(dir, "job.ini"), "Input=" + output + "/cdp_in.txt\nResult=" + output + "/cdp_result.txt\nData=" + output +
+                              "/cdp_data.txt\nDataFields=" + dataFields + "\nPin=" + output + "/cdp_pin.txt\nPinFields=" + pinFields + "\n");
+            string external = Path.Combine(dir, "external.xml");
+            File.WriteAllText(external, File.ReadAllText(Path.Combine(LorroDexTests.Example, "external.xml")).Replace("obl1.ini", Path.Combine(dir, "job.ini")));
+            return PersoModule(dir, url, hsmPort, "<ProcessingType>Normal</ProcessingType>" + common,
+                "<Actions><Action Name=\"AFTERPROCESS\"><CDP><FileExe>CdpStub.exe</FileExe><PathIni>" + dir + "</PathIni></CDP></Action></Actions>")
+                .Replace(Path.Combine(LorroDexTests.Example, "external.xml"), external);
+        }
+
         [Fact]
         public void AfterProcessRunsTheCdpAndCommitsOrRollsBackTheCommonFiles()
         {
@@ -105,13 +119,7 @@ namespace Tests
             {
                 string dir = Harness.NewFolder();
                 string output = Path.Combine(dir, "out");
-                File.WriteAllText(Path.Combine(dir, "job.ini"), "Input=" + output + "/cdp_in.txt\nResult=" + output + "/cdp_result.txt\nData=" + output +
-                                  "/cdp_data.txt\nDataFields=0,1\nPin=" + output + "/cdp_pin.txt\nPinFields=0,6\n");
-                string external = Path.Combine(dir, "external.xml");
-                File.WriteAllText(external, File.ReadAllText(Path.Combine(LorroDexTests.Example, "external.xml")).Replace("obl1.ini", Path.Combine(dir, "job.ini")));
-                string module = PersoModule(dir, url, hsm.Port, "<ProcessingType>Normal</ProcessingType>",
-                    "<Actions><Action Name=\"AFTERPROCESS\"><CDP><FileExe>CdpStub.exe</FileExe><PathIni>" + dir + "</PathIni></CDP></Action></Actions>")
-                    .Replace(Path.Combine(LorroDexTests.Example, "external.xml"), external);
+                string module = CdpModule(dir, url, hsm.Port, "0,1", "0,6", "");
                 File.Copy(Path.Combine(LorroDexTests.Example, "requests", "citizens.xml"), Path.Combine(dir, "in", "citizens.xml"));
                 Harness h = new Harness();
                 string err;
@@ -147,14 +155,8 @@ namespace Tests
             {
                 string dir = Harness.NewFolder();
                 string output = Path.Combine(dir, "out");
-                File.WriteAllText(Path.Combine(dir, "job.ini"), "Input=" + output + "/cdp_in.txt\nResult=" + output + "/cdp_result.txt\nData=" + output +
-                                  "/cdp_data.txt\nDataFields=0\nPin=" + output + "/cdp_pin.txt\nPinFields=0\n");
-                string external = Path.Combine(dir, "external.xml");
-                File.WriteAllText(external, File.ReadAllText(Path.Combine(LorroDexTests.Example, "external.xml")).Replace("obl1.ini", Path.Combine(dir, "job.ini")));
-                string module = PersoModule(dir, url, hsm.Port, "<ProcessingType>Normal</ProcessingType><ExLogDelimiter>;</ExLogDelimiter>" +
-                    "<ExLogSortFieldsIndex>2</ExLogSortFieldsIndex><ExLogUIDFieldsIndex>1</ExLogUIDFieldsIndex>",
-                    "<Actions><Action Name=\"AFTERPROCESS\"><CDP><FileExe>CdpStub.exe</FileExe><PathIni>" + dir + "</PathIni></CDP></Action></Actions>")
-                    .Replace(Path.Combine(LorroDexTests.Example, "external.xml"), external);
+                string module = CdpModule(dir, url, hsm.Port, "0", "0",
+                    "<ExLogDelimiter>;</ExLogDelimiter><ExLogSortFieldsIndex>2</ExLogSortFieldsIndex><ExLogUIDFieldsIndex>1</ExLogUIDFieldsIndex>");
                 string rules = Path.Combine(dir, "rules", "obl.xml");
                 File.WriteAllText(rules, File.ReadAllText(rules).Replace("  <Fields>",
                     "  <FileNameExLog><Fields><Field><Name>N</Name><Value>exlog.txt</Value></Field></Fields></FileNameExLog>" +
