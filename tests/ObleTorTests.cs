@@ -145,6 +145,42 @@ namespace Tests
         }
 
         [Fact]
+        public void AfterProcessChangesTheCardStatusesOfTheCdpRecords()
+        {
+            string url;
+            CardRegistry registry = Registry(out url);
+            HsmServer hsm = new HsmServer(0);
+            hsm.Start();
+            try
+            {
+                string dir = Harness.NewFolder();
+                string module = CdpModule(dir, url, hsm.Port, "0,1,7", "0", "<InitialStatus>CREATED</InitialStatus><ChangeStatus>ISSUED</ChangeStatus>" +
+                    "<SortData>TRUE</SortData><SortFieldsIndex>0</SortFieldsIndex><IndexSNILS>1</IndexSNILS><IndexInfo>2</IndexInfo>");
+                string rules = Path.Combine(dir, "rules", "obl.xml");
+                File.WriteAllText(rules, File.ReadAllText(rules).Replace("<Field Action=\"TransportApplication\">", "<Field><Name>Info</Name><XPath>Info</XPath></Field><Field Action=\"TransportApplication\">"));
+                string person = "<Person><Data DataElement=\"F\" Value=\"Петрова\"/><Data DataElement=\"I\" Value=\"Анна\"/><Data DataElement=\"O\" Value=\"Сергеевна\"/>" +
+                    "<Data DataElement=\"GEND\" Value=\"F\"/><Data DataElement=\"D\" Value=\"1975-06-15\"/><Data DataElement=\"P_DT\" Value=\"2001-09-10\"/>" +
+                    "<Data DataElement=\"P_S\" Value=\"4501\"/><Data DataElement=\"P_N\" Value=\"654321\"/></Person>";
+                string request = File.ReadAllText(Path.Combine(LorroDexTests.Example, "requests", "citizens.xml"))
+                    .Replace("<PassportDate>2001-09-10</PassportDate>", "<PassportDate>2001-09-10</PassportDate><Info>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(person)) + "</Info>")
+                    .Replace("<PassportDate>2005-03-01</PassportDate>", "<PassportDate>2005-03-01</PassportDate><Info>" + Convert.ToBase64String(Encoding.UTF8.GetBytes(person)) + "</Info>");
+                File.WriteAllText(Path.Combine(dir, "in", "citizens.xml"), request);
+                Harness h = new Harness();
+                string err;
+                Assert.Equal(0, h.Control.Init(Harness.Settings(module), out err));
+                h.Control.Run(out err);
+
+                Assert.True(h.AllText.Contains("Изменение статуса на ISSUED"), h.AllText);
+                Assert.Equal("issued", registry.Holders["4501 654321"]["status"]);
+            }
+            finally
+            {
+                registry.Stop();
+                hsm.Stop();
+            }
+        }
+
+        [Fact]
         public void ExLogsGoIntoTheirCommonFileWhichTheExcelModuleConverts()
         {
             string url;
