@@ -241,6 +241,28 @@ namespace Tests
         }
 
         [Fact]
+        public void CitizenIsFoundInThePersoDataFiles()
+        {
+            string dir = Harness.NewFolder();
+            Directory.CreateDirectory(Path.Combine(dir, "perso"));
+            File.WriteAllText(Path.Combine(dir, "perso", "list.txt"), "Серия\tНомер\tСНИЛС\n4502\t111222\t11122233344\t5805\t771234567890\t0\n",
+                              Encoding.GetEncoding(1251));
+            string module = PersoModule(dir, "http://127.0.0.1:1", 1, "<PathPersoData>" + Path.Combine(dir, "perso") + "</PathPersoData>");
+            File.WriteAllText(Path.Combine(dir, "rules", "obl.xml"), "<Converter><FileSettings><Delimiter>;</Delimiter></FileSettings><Fields><Field Action=\"GetSNILSText\"><Name>S</Name><XPath>PassportSeries</XPath>" +
+                "<Field><Name>PS</Name><Index>0</Index></Field><Field><Name>PN</Name><Index>1</Index></Field><Field><Name>SNILS</Name><Index>2</Index></Field>" +
+                "<Field><Name>OMS</Name><Index>3</Index></Field><Field><Name>ClientId</Name><Index>4</Index></Field><Field><Name>Privileges</Name><Index>5</Index></Field>" +
+                "</Field></Fields></Converter>");
+            File.WriteAllText(Path.Combine(dir, "in", "unknown.xml"), File.ReadAllText(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"))
+                .Replace("<PassportSeries>4502</PassportSeries>", "<PassportSeries>4502|111222</PassportSeries>"));
+            Harness h = new Harness();
+            string err;
+            h.Control.Init(Harness.Settings(module), out err);
+            h.Control.Run(out err);
+            Assert.True(File.Exists(Path.Combine(dir, "out", "unknown.txt")), h.AllText);
+            Assert.Equal("11122233344;5805;771234567890;0", File.ReadAllText(Path.Combine(dir, "out", "unknown.txt")).Trim());
+        }
+
+        [Fact]
         public void SwipeModeWithTestActionsOffAnswersWithoutTheServers()
         {
             string dir = Harness.NewFolder();

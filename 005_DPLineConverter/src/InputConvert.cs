@@ -104,6 +104,11 @@ namespace DP_LineConverter
             return line.Substring(index, Math.Min(length, line.Length - index)).Trim();
         }
 
+        protected override bool HasData(XmlNode nf)
+        {
+            return nf.SelectSingleNode("Index") != null || nf.SelectSingleNode("Position") != null;
+        }
+
         public override string GetExternalData(XmlNode nf, XmlNode nc)
         {
             if (findFormat == null)

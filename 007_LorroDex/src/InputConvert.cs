@@ -514,7 +514,7 @@ namespace LorroDex
 
         /// <summary>
         /// Значение поля Field: Value ("???" is a space), Find (external data), KeyValue (a value of
-        /// FindFormat.listKV), nested Field elements joined, or XPath under nc (then nr); then the
+        /// FindFormat.listKV), XPath under nc (then nr), or else nested Field elements joined; then the
         /// Action of the IAdditionalActions, SubStr, TLV / DGI / Length and OutputFormat. A field
         /// with a Template checks the tags built inside it against that template.
         /// </summary>
@@ -572,7 +572,7 @@ namespace LorroDex
                         throw new Exception("Не найдено значение '" + node.InnerText.Trim() + "'");
                     sdata = kv[node.InnerText.Trim()];
                 }
-                else if (nf.SelectNodes("Field").Count > 0)
+                else if (nf.SelectNodes("Field").Count > 0 && !HasData(nf))
                 {
                     foreach (XmlNode n in nf.SelectNodes("Field"))
                         sdata += ParseField(nc, nr, n, template, listTags, ref sdata, ref bCErr);
@@ -647,6 +647,14 @@ namespace LorroDex
                 }
             }
             return result;
+        }
+
+        // A field with its own data source: its child Field elements are then settings of its
+        // Action (such as the columns GetSNILSText reads), not its parts.
+        protected virtual bool HasData(XmlNode nf)
+        {
+            XmlNode node = nf.SelectSingleNode("XPath");
+            return node != null && node.InnerText.Trim().Length > 0;
         }
 
         /// <summary>
