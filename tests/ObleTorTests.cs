@@ -36,6 +36,24 @@ namespace Tests
             return registry;
         }
 
+        // Runs test with the card registry and HSM stand-ins on loopback.
+        static void WithStandIns(Action<CardRegistry, string, HsmServer> test)
+        {
+            string url;
+            CardRegistry registry = Registry(out url);
+            HsmServer hsm = new HsmServer(0);
+            hsm.Start();
+            try
+            {
+                test(registry, url, hsm);
+            }
+            finally
+            {
+                registry.Stop();
+                hsm.Stop();
+            }
+        }
+
         const string RecordFormat =
             "<Namespaces><Namespace><Uri>http://namespaces.globalplatform.org/systems-messaging/1.0.0</Uri><Prefix>gp</Prefix></Namespace></Namespaces>" +
             "<XPathParent>gp:Card</XPathParent><FindData><PaymentSystem Type=\"Attribute\" Name=\"PS\">gp:Batch</PaymentSystem>" +
@@ -44,11 +62,7 @@ namespace Tests
         [Fact]
         public void FieldActionsLookUpCitizensAndTakePinsFromTheHsm()
         {
-            string url;
-            CardRegistry registry = Registry(out url);
-            HsmServer hsm = new HsmServer(0);
-            hsm.Start();
-            try
+            WithStandIns((registry, url, hsm) =>
             {
                 string dir = Harness.NewFolder();
                 Directory.CreateDirectory(Path.Combine(dir, "rules"));
@@ -76,12 +90,7 @@ namespace Tests
                 Assert.True(File.Exists(Path.Combine(dir, "in", "XmlError", "unknown.err.xml")));
                 Assert.Contains("Не получены данные гражданина : PS:4502 PN:111222",
                                 File.ReadAllText(Path.Combine(dir, "in", "Detail", "unknown.log"), Encoding.GetEncoding(1251)));
-            }
-            finally
-            {
-                registry.Stop();
-                hsm.Stop();
-            }
+            });
         }
 
         // The example's obl.xml and module on dir, with the stand-ins' addresses.
@@ -111,11 +120,7 @@ namespace Tests
         [Fact]
         public void AfterProcessRunsTheCdpAndCommitsOrRollsBackTheCommonFiles()
         {
-            string url;
-            CardRegistry registry = Registry(out url);
-            HsmServer hsm = new HsmServer(0);
-            hsm.Start();
-            try
+            WithStandIns((registry, url, hsm) =>
             {
                 string dir = Harness.NewFolder();
                 string output = Path.Combine(dir, "out");
@@ -136,22 +141,13 @@ namespace Tests
                 h.Control.Run(out err);
                 Assert.Contains("Возврат CDP : Неверная запись", h.AllText);
                 Assert.Equal(2, File.ReadAllLines(Path.Combine(output, "common_data.txt")).Length);
-            }
-            finally
-            {
-                registry.Stop();
-                hsm.Stop();
-            }
+            });
         }
 
         [Fact]
         public void AfterProcessChangesTheCardStatusesOfTheCdpRecords()
         {
-            string url;
-            CardRegistry registry = Registry(out url);
-            HsmServer hsm = new HsmServer(0);
-            hsm.Start();
-            try
+            WithStandIns((registry, url, hsm) =>
             {
                 string dir = Harness.NewFolder();
                 string module = CdpModule(dir, url, hsm.Port, "0,1,7", "0", "<InitialStatus>CREATED</InitialStatus><ChangeStatus>ISSUED</ChangeStatus>" +
@@ -172,22 +168,13 @@ namespace Tests
 
                 Assert.True(h.AllText.Contains("Изменение статуса на ISSUED"), h.AllText);
                 Assert.Equal("issued", registry.Holders["4501 654321"]["status"]);
-            }
-            finally
-            {
-                registry.Stop();
-                hsm.Stop();
-            }
+            });
         }
 
         [Fact]
         public void ExLogsGoIntoTheirCommonFileWhichTheExcelModuleConverts()
         {
-            string url;
-            CardRegistry registry = Registry(out url);
-            HsmServer hsm = new HsmServer(0);
-            hsm.Start();
-            try
+            WithStandIns((registry, url, hsm) =>
             {
                 string dir = Harness.NewFolder();
                 string output = Path.Combine(dir, "out");
@@ -212,12 +199,7 @@ namespace Tests
                              File.ReadAllLines(Path.Combine(output, "exlog_all.txt"), Encoding.GetEncoding(1251)));
                 Assert.Equal(new[] { "Nr|PAN|Name", "1|4111111111111111|Иванов", "2|4111111111112222|Петрова" },
                              TxtToExcelTests.ReadRows(Path.Combine(excel, "out", "exlog_all.xls")));
-            }
-            finally
-            {
-                registry.Stop();
-                hsm.Stop();
-            }
+            });
         }
 
         [Fact]

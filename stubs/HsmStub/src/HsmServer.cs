@@ -164,11 +164,7 @@ namespace HsmStub
                             // key, PIN length(4), card number padded with F to 32
                             byte[] key = KeyUnderLmk(request.Substring(11, request.Length - 47));
                             int length = Convert.ToInt32(request.Substring(request.Length - 36, 4), 16);
-                            byte[] random = NewKey();
-                            string pin = "";
-                            for (int i = 0; i < length; i++)
-                                pin += (random[i] % 10).ToString();
-                            return command + Encrypt(key, Hex(("2" + length.ToString("X") + pin).PadRight(16, 'F')));
+                            return command + Encrypt(key, Hex(("2" + length.ToString("X") + RandomDigits(length)).PadRight(16, 'F')));
                         }
                     case "VH.PPCN":
                         {
@@ -249,11 +245,7 @@ namespace HsmStub
             int length = int.Parse(request.Substring(14, 2));
             if (length < 4 || length > 12)
                 throw new Exception("length");
-            byte[] random = NewKey();
-            string pin = "";
-            for (int i = 0; i < length; i++)
-                pin += (random[i] % 10).ToString();
-            return Encrypt(Lmk, Hex(Iso0(pin, account)));
+            return Encrypt(Lmk, Hex(Iso0(RandomDigits(length), account)));
         }
 
         // BA block(16: "2", length, PIN, F padding) account(12): the PIN under the LMK.
@@ -315,6 +307,15 @@ namespace HsmStub
             for (int i = 0; i < x.Length; i++)
                 x[i] ^= y[i];
             return ToHex(x);
+        }
+
+        private static string RandomDigits(int length)
+        {
+            byte[] random = NewKey();
+            string digits = "";
+            for (int i = 0; i < length; i++)
+                digits += (random[i] % 10).ToString();
+            return digits;
         }
 
         private static byte[] NewKey()
