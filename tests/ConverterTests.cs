@@ -130,7 +130,8 @@ namespace Tests
         public void TextConverterBuildsXmlFromTheTemplate()
         {
             string dir = Harness.NewFolder();
-            Conv009(dir);
+            string conv = Conv009(dir);
+            File.WriteAllText(conv, File.ReadAllText(conv).Replace("<Field><Name>Name</Name>", "<Field TypeOut=\"Element\"><Name>Name</Name>"));
             File.Copy(Path.Combine(Example, "009", "requests", "cards.txt"), Path.Combine(dir, "in", "cards.txt"));
 
             Harness.Run(Module009(dir));
@@ -140,6 +141,7 @@ namespace Tests
             Assert.Equal("1.0", doc.SelectSingleNode("Batch/Header/@Value").Value);
             Assert.Equal(2, doc.SelectNodes("Batch/Card").Count);
             Assert.Equal("5F2403280131", doc.SelectSingleNode("Batch/Card[2]/Exp/@Value").Value);
+            Assert.Equal("PETROV", doc.SelectSingleNode("Batch/Card[2]/Name").InnerText);
             Assert.True(File.Exists(Path.Combine(dir, "in", "Save", "cards.txt")));
         }
 
@@ -149,8 +151,14 @@ namespace Tests
             string dir = Harness.NewFolder();
             string conv = Conv009(dir);
             File.WriteAllText(Path.Combine(dir, "in", "bad.txt"), "MIR;X;1\r\n");
-            Harness h = Harness.Run(Module009(dir));
+            // A good file read before the bad one waits for the merged output, which is not written.
+            string first = Path.Combine(dir, "first");
+            Directory.CreateDirectory(first);
+            File.Copy(Path.Combine(Example, "009", "requests", "cards.txt"), Path.Combine(first, "cards.txt"));
+            Harness h = Harness.Run(Module009(dir).Replace("<WorkingDirectories>", "<WorkingDirectories><Dir><Path>" + first + "</Path></Dir>"));
             Assert.Contains("Не найдено описание формата", h.AllText);
+            Assert.True(File.Exists(Path.Combine(first, "cards.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "out", "visa_cl01.xml")));
 
             File.Delete(Path.Combine(dir, "in", "bad.txt"));
             File.WriteAllText(conv, File.ReadAllText(conv).Replace("<Field><Name>Name</Name>", "<Field Action=\"Upper\"><Name>Name</Name>"));

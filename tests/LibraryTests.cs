@@ -72,6 +72,23 @@ namespace Tests
             return list;
         }
 
+        static BigInteger Big(string hex)
+        {
+            return BigInteger.Parse("0" + hex, System.Globalization.NumberStyles.HexNumber);
+        }
+
+        // A key whose qInv is a byte shorter than p.
+        static RSAParameters ShortQInvKey()
+        {
+            BigInteger p = Big("CDB9B49B399B83D4FBAC07CF1B71C8639F8A67115981A7EC5BFA61BD94F50E9C2628AA131CC6B5B63362C8AE14EDDD1E1B4210EE5E5F81BA3297E37DAF328CAB");
+            BigInteger q = Big("EEA582627F4325202439E4DA50C96F0D7EB033136518D7D9BD122F322B1ABA72CA841670AA07EF743C85B64A24977B9093B902A889FEFB8BE1476331FCB1E8AD");
+            BigInteger d = Big("6F202A7DE55CBE237C2370B6D6971C533FC334C188E199A348B3C614CCC34B624EB3364CCF273D06E186C7A869452FAD0236E83D0DCF0EA2506B168A93C43FF4" +
+                               "824684DCF021CE73946FBB4077938F17B12EDD181A1806D5902B3B689C013EB9756A4371EFE61C5D99CAE986CAF107FD5507F0545C3739B7A608C04052A71109");
+            Func<BigInteger, byte[]> b = x => HsmServer.Hex(Hex(x));
+            return new RSAParameters { Modulus = b(p * q), Exponent = b(65537), D = b(d), P = b(p), Q = b(q), DP = b(d % (p - 1)), DQ = b(d % (q - 1)),
+                                       InverseQ = b(BigInteger.ModPow(q, p - 2, p)) };
+        }
+
         [Fact]
         public void Asn1PlqReEncryptsTheKeyComponentsAndRejectsBadKeys()
         {
@@ -86,7 +103,8 @@ namespace Tests
                 RSAParameters k = new RSACryptoServiceProvider(1024).ExportParameters(true);
                 byte[] badDp = (byte[])k.DP.Clone();
                 badDp[badDp.Length - 1] ^= 1;
-                string[] keys = { Encrypted(PrivateKey(k, true)), Encrypted(PrivateKey(k, true, badDp)), Encrypted(PrivateKey(k, false)) };
+                string[] keys = { Encrypted(PrivateKey(k, true)), Encrypted(PrivateKey(k, true, badDp)), Encrypted(PrivateKey(k, false)),
+                                  Encrypted(PrivateKey(ShortQInvKey(), true)) };
                 for (int i = 0; i < keys.Length; i++)
                     File.WriteAllText(Path.Combine(dir, "in", "k" + i + ".xml"), "<Request PS=\"VISA\" PLSC=\"RSA1\"><Card><CommonData PAN=\"4111111111111111\"/>" +
                                       "<Keys><Key><RSA>" + keys[i] + "</RSA></Key></Keys></Card></Request>");
@@ -107,6 +125,7 @@ namespace Tests
                 Assert.Contains("Ошибка проверки PrivateKey : Неверное значение.", h.AllText);
                 Assert.Contains("Неверный формат объекта 'PrivateKey'", h.AllText);
                 Assert.False(File.Exists(Path.Combine(dir, "out", "k1.txt")));
+                Assert.True(File.Exists(Path.Combine(dir, "out", "k3.txt")), "a qInv shorter than p is valid");
             }
             finally
             {
@@ -197,8 +216,16 @@ namespace Tests
             Assert.Equal("LOG", Encoding.ASCII.GetString(log));
             Assert.Equal(new[] { "0A0B0C", "0D" }, parser.DgiData[0x0101].Select(H).ToArray());
             TransKey key = parser.TkData.GetKeyByDgi(0x8002);
-            Assert.Equal("112233445566778899AABB01", key.KeyName);
+            Assert.Equal("112233445566778899AABB", key.KeyName);
             Assert.Equal(0x20, key.KeyType);
+
+            // A PDD2 block whose processing steps run past it.
+            List<byte> badPdd2 = new List<byte>(record);
+            int pdd2 = 3 + badPdd2[2];
+            badPdd2.RemoveRange(pdd2, 2);
+            badPdd2.InsertRange(pdd2, new byte[] { 0, 3, 0, 0, 5 });
+            badPdd2[1] += 3;
+            Assert.Equal(4006u, parser.ParseData(badPdd2.ToArray(), ref log, ref err));
 
             record[1]--;
             Assert.Equal(4001u, parser.ParseData(record, ref log, ref err));
@@ -209,7 +236,7 @@ namespace Tests
         {
             return new Dictionary<string, LPISConverter.KeyDescr>
             {
-                { "112233445566778899AABB01", new LPISConverter.KeyDescr { keyrecrypt = "PIN" } },
+                { "112233445566778899AABB", new LPISConverter.KeyDescr { keyrecrypt = "PIN" } },
                 { "PIN", new LPISConverter.KeyDescr { idxlmk = 1, lmk = Kek } }
             };
         }
@@ -243,5 +270,43 @@ namespace Tests
                 hsm.Stop();
             }
         }
+
+        [Fact]
+        public void PinBlockOfALongPinAndAWrongPinKeptOutOfTheMessage()
+        {
+            Assert.Equal("0A1225476981EEEE", HSMFunctions.xorPIN("1234567890", "4111111111111111"));
+            Exception ex = Assert.ThrowsAny<Exception>(() => HSMFunctions.GetPin(new Dictionary<string, string> { { "PIN", "12a4" } }));
+            Assert.DoesNotContain("12a4", ex.Message);
+        }
+
+        [Fact]
+        public void TemplateChecksEachAlternativeAndAMandatoryFlagWithSpaces()
+        {
+            string dir = Harness.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "t.tpl"), "{5A;08;'4111'*|'5555'*; M }\n");
+            EmvTemplate t = new EmvTemplate("t.tpl");
+            t.ParseTemplate(Path.Combine(dir, "t.tpl"), "");
+            Assert.True(t.CheckTag(new EmvTemplate.TagDescription { Tag = "5A", LenInt = 8, Value = "5555666677778888" }));
+            Assert.ThrowsAny<Exception>(() => t.CheckTag(new EmvTemplate.TagDescription { Tag = "5A", LenInt = 8, Value = "6666666677778888" }));
+            Assert.False(t.CheckList(new Dictionary<string, EmvTemplate.TagDescription>()), "5A is mandatory");
+        }
+
+        [Fact]
+        public void ADamagedCounterFileIsReportedAndKept()
+        {
+            string file = Path.Combine(Harness.BinDir, FileCounter.FileName);
+            string saved = File.Exists(file) ? File.ReadAllText(file) : null;
+            try
+            {
+                File.WriteAllText(file, "<ExchangeData><Counters><Point Code=\"A\" Counter=\"7\"");
+                Assert.ThrowsAny<Exception>(() => FileCounter.GetFileCounter("B"));
+                Assert.Equal("<ExchangeData><Counters><Point Code=\"A\" Counter=\"7\"", File.ReadAllText(file));
+            }
+            finally
+            {
+                if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
+            }
+        }
     }
 }
+

@@ -204,6 +204,25 @@ namespace Tests
             XmlDocument saved = new XmlDocument();
             saved.Load(external);
             Assert.Equal("cl02.xml", saved.SelectSingleNode("MetaData/PaymentSystem/PLSC[@Value='CL02']/Settings").InnerText);
+
+            // A new module, without Settings, opens too.
+            XmlDocument bare = Harness.Settings("<Module><Title>Новый</Title><Dll>LorroDex.dll</Dll><Class>LorroDex.CYTAVOConverter</Class></Module>");
+            h = new Harness();
+            h.Control.Init(bare, out err);
+            page = Assert.Single(h.Control.GetEditSettings(out err));
+            Assert.True(page.SetSettings(bare, out err), err);
+        }
+
+        [Fact]
+        public void WrittenDataMovesItsParentFirst()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<?xml version=\"1.0\"?><R><A/><B/></R>");
+            XmlNamespaceManager nsmgr = new XmlNamespaceManager(doc.NameTable);
+            DPXmlWriter.SetXmlData(doc.DocumentElement, "B/@V", "1", nsmgr);
+            Assert.Equal("<R><B V=\"1\" /><A /></R>", doc.DocumentElement.OuterXml);
+            DPXmlWriter.SetXmlData(doc.DocumentElement, "C", "2", nsmgr);
+            Assert.Equal("<?xml version=\"1.0\"?><R><B V=\"1\" /><A /><C>2</C></R>", doc.OuterXml);
         }
     }
 }

@@ -220,6 +220,13 @@ namespace Tests
             string copy = File.ReadAllText(Path.Combine(dir, "out", "unknown.txt")).Trim();
             Assert.True(File.Exists(copy), h.AllText);
             Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF }, File.ReadAllBytes(copy));
+
+            // MoveDirInOut moves the photo into the input file's subfolder of PhotoPathIn.
+            File.Copy(Path.Combine(LorroDexTests.Example, "requests", "unknown.xml"), Path.Combine(dir, "in", "unknown.xml"));
+            h = new Harness();
+            h.Control.Init(Harness.Settings(module.Replace(">CopyOut<", ">MoveDirInOut<")), out err);
+            h.Control.Run(out err);
+            Assert.True(File.Exists(Path.Combine(dir, "photos", "unknown", "4111111111113333.jpg")), h.AllText);
         }
 
         [Fact]
@@ -291,6 +298,14 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void CdpRecordsAreRemovedByTheirWholeKeyFields()
+        {
+            List<CDPObject> list = new List<CDPObject> { new CDPObject { sData = "ab#c#1" }, new CDPObject { sData = "a#bc#2" } };
+            list.RemoveCDPObject(new CDPObject { sData = "ab#c#3" }, new[] { 0, 1 }, '#');
+            Assert.Equal("a#bc#2", Assert.Single(list).sData);
+        }
+
         static byte[] XorAccount(string block, string account)
         {
             byte[] b = HsmServer.Hex(block), a = HsmServer.Hex("0000" + account);
@@ -298,7 +313,7 @@ namespace Tests
             return b;
         }
 
-        static Dictionary<string, object> Person(string url, string password = "operator1")
+        static Dictionary<string, object> Person(string url, string password = "operator+1&")
         {
             return new Dictionary<string, object>
             {
@@ -332,6 +347,9 @@ namespace Tests
 
                 Exception ex = Assert.ThrowsAny<Exception>(() => new CitizenRequest(Person(url, "wrong")).GetCitizenInfo(Person(url, "wrong")));
                 Assert.Contains("Invalid username and password combination", ex.Message);
+                SCardException sex = Assert.Throws<SCardException>(() => new SCardRequest(url).getInfoResponse(new SCardOauthV2("dpservice", "dpsecret", "operator", "wrong")));
+                Assert.Equal("invalid_grant", sex.error);
+                Assert.Equal("%D0%98%20", new SCardBaseInfo().EncodeURL("И "));
             }
             finally
             {

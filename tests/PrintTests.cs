@@ -1,8 +1,12 @@
 namespace Tests
 {
+    using System;
     using System.Collections.Generic;
     using System.IO;
     using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
     using System.Xml;
     using LighterDll;
     using MachineStub;
@@ -109,6 +113,87 @@ namespace Tests
         }
 
         [Fact]
+        public void AbortKeepsTheFailedCardAndStopsTheRemainingFiles()
+        {
+            string dir = Harness.NewFolder();
+            Machine machine = new Machine(IPAddress.Parse(Ip), Path.Combine(dir, "machine"));
+            machine.Start();
+            try
+            {
+                // Cards right under the root: XPathParent has a single step.
+                foreach (string name in new[] { "c", "e" })
+                {
+                    Cards(dir, name, "missing.png");
+                    string file = Path.Combine(dir, "in", name + ".xml");
+                    File.WriteAllText(file, File.ReadAllText(file).Replace("<Cards>", "").Replace("</Cards>", ""));
+                }
+                Harness h = new Harness();
+                ICustomCommand commands = (ICustomCommand)h.Control;
+                int asked = 0;
+                commands.onEventCustomCommand += info =>
+                {
+                    asked++;
+                    commands.SetCustomCommand((int)DP_MIVOVIAPrint.CustomCommand.EVENT_COMMAND_4);
+                };
+                string err;
+                h.Control.Init(Harness.Settings(Module(dir).Replace("<XPathParent>Cards/Card</XPathParent>", "<XPathParent>Card</XPathParent>")), out err);
+                h.Control.Run(out err);
+
+                Assert.Equal(1, asked);
+                Assert.Single(Directory.GetFiles(Path.Combine(dir, "in"), "*.xml"));
+                XmlDocument failed = new XmlDocument();
+                failed.Load(Assert.Single(Directory.GetFiles(Path.Combine(dir, "failed"))));
+                Assert.Equal(1, failed.SelectNodes("Job/Card").Count);
+            }
+            finally
+            {
+                machine.Stop();
+            }
+        }
+
+        static string Reply(string type, string ret)
+        {
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<Command Type=\"" + type + "\" P1=\"\" P2=\"\" Return=\"" + ret + "\" Error=\"\" />\n\n";
+        }
+
+        [Fact]
+        public void EventModeReportsEachReplySplitOrTogether()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.6"), 25000);
+            listener.Start();
+            Thread server = new Thread(() =>
+            {
+                using (TcpClient c = listener.AcceptTcpClient())
+                {
+                    NetworkStream s = c.GetStream();
+                    Action<string> send = text => { byte[] b = Encoding.ASCII.GetBytes(text); s.Write(b, 0, b.Length); Thread.Sleep(1500); };
+                    send("READY\r\n");
+                    string status = Reply("STATUS", "busy");
+                    send(status.Substring(0, 30));
+                    send(status.Substring(30));
+                    send(Reply("STATUS", "ready") + Reply("PRINT", "done"));
+                    Thread.Sleep(2000);
+                }
+            });
+            server.Start();
+            List<string> replies = new List<string>();
+            Machine_Interface mi = new Machine_Interface(true, "127.0.0.6");
+            mi.Reply += (executed, sender, message) => { lock (replies) replies.Add(sender + " " + message); };
+            try
+            {
+                mi.Connect();
+                Assert.True(Harness.WaitFor(() => { lock (replies) return replies.Count >= 4; }, 10000), string.Join(", ", replies));
+                Assert.Equal(new[] { "Connect ", "Status busy", "Status ready", "Print done" }, replies);
+            }
+            finally
+            {
+                mi.Disconnect();
+                server.Join();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void PauseStopsAfterTheCurrentCardAndAsksTheOperator()
         {
             string dir = Harness.NewFolder();
@@ -178,11 +263,11 @@ namespace Tests
                 Assert.Contains("<Source>INTEGRATED_PRINTER</Source>", File.ReadAllText(Path.Combine(dir, "machine", "Jobs", "Param.xml")));
                 Assert.Equal("T1", mi.GetConfiguration().Template);
                 Assert.Equal("Ok", mi.Report());
-                mi.Display("Hello");
+                mi.Display("Привет");
                 File.WriteAllText(Path.Combine(dir, "front.xlp"), "front");
                 Assert.Equal("OK", mi.LoadTemplate("T2", Path.Combine(dir, "front.xlp")));
                 Assert.Equal("front", File.ReadAllText(Path.Combine(dir, "machine", "Jobs", "T2", "Front.xlp")));
-                Assert.Contains("DISPLAY P1=Hello", machine.Journal.ToString());
+                Assert.Contains("DISPLAY P1=Привет", machine.Journal.ToString());
                 mi.Disconnect();
             }
             finally

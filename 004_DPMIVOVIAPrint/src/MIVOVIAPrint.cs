@@ -359,6 +359,8 @@ namespace DP_MIVOVIAPrint
 							countError++;
 							
 							if(onEventSetText != null) onEventSetText(1, "", ex.Message, null);
+							
+							if(ex.Message == "Прервано пользователем.") throw;
 						}
 					}
 					finally
@@ -614,7 +616,7 @@ namespace DP_MIVOVIAPrint
 			
 			XmlNode newNode = docErr.ImportNode(nc, true);
 			
-			XmlNode nP = docErr.DocumentElement.SelectSingleNode(xpathErr, nsmgr);
+			XmlNode nP = xpathErr.Length > 0 ? docErr.DocumentElement.SelectSingleNode(xpathErr, nsmgr) : docErr.DocumentElement;
 			nP.AppendChild(newNode);
 			
 			SaveFailedXml(file);
@@ -724,7 +726,8 @@ namespace DP_MIVOVIAPrint
 							
 									if(savedComm == (int)CustomCommand.EVENT_COMMAND_1)
 									{
-										// Повторить
+										// Повторить (after a pause the card is already printed)
+										if(ex.Message.ToUpper() == "ПАУЗА") break;
 									}
 									else if(savedComm == (int)CustomCommand.EVENT_COMMAND_2 && ex.Message.ToUpper() == "ПАУЗА")
 									{

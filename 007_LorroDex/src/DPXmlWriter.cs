@@ -146,13 +146,14 @@ namespace LorroDex
 
             _a.InnerText = xtext;
 
-            // The written node's parent moves to the front of its siblings, and nothing is moved
-            // when it is already first.
-            if (_a.ParentNode.ParentNode.FirstChild != _a.ParentNode)
+            // The written node's parent (an attribute's owner element) moves to the front of its
+            // siblings; nothing is moved when it is already first or is the document element.
+            XmlNode _p = _a.NodeType == XmlNodeType.Attribute ? ((XmlAttribute)_a).OwnerElement : _a.ParentNode;
+            if (_p.ParentNode.NodeType != XmlNodeType.Document && _p.ParentNode.FirstChild != _p)
             {
-                _x = _a.ParentNode.ParentNode;
-                _x.RemoveChild(_a.ParentNode);
-                _x.InsertBefore(_a.ParentNode,_x.FirstChild);
+                _x = _p.ParentNode;
+                _x.RemoveChild(_p);
+                _x.InsertBefore(_p,_x.FirstChild);
             }
 
         }

@@ -110,7 +110,7 @@ namespace LorroDex
                 keyValues += values[splitk[i]];
             }
 
-            xNode = docExternal.DocumentElement.SelectSingleNode(xpathKeys);
+            xNode = xpathKeys.Length > 0 ? docExternal.DocumentElement.SelectSingleNode(xpathKeys) : docExternal.DocumentElement;
             // A node whose text is only whitespace counts as not found, the same as a missing
             // node.
             if (xNode == null || xNode.InnerText.Trim().Length <= 0)
@@ -125,7 +125,7 @@ namespace LorroDex
                     //Самый точный найденный узел
                     XmlNode xNodePlsc = null;
 
-                    int pos = xpathKeys.LastIndexOf('/');
+                    int pos = xpathKeys.LastIndexOf("/" + splitk[splitk.Length - 2] + "[@Value=");
                     // pos > 0 means there is at least one key segment above PLSC; a single PLSC
                     // segment has no parent to search and falls through to the not-found error.
                     if (pos > 0 && pos < xpathKeys.Length)

@@ -299,13 +299,17 @@ namespace LorroDex
             foreach (FindInfo fInfo in listFindInfo.Values)
             {
                 data = "";
+                // An entry made static by the previous document's substitute is dynamic again.
+                if (fInfo.Substituted)
+                {
+                    fInfo.Dynamic = true;
+                    fInfo.Substituted = false;
+                }
                 if (fInfo.Dynamic)
                 {
                     // A dynamic entry is skipped here; SetDynamicData fills it later from nodes of
                     // the data file. The exception is a substitute supplied in listDK, which makes
-                    // the entry static from now on for this instance. Clearing Dynamic changes the
-                    // rule itself, so later documents processed by the same instance also treat
-                    // the entry as static.
+                    // the entry static for this document.
                     if ((fInfo.Replaced) && (listDK.ContainsKey(fInfo.key)) && (listDK.ContainsKey("Replaced")))
                     {
                         data = listDK[fInfo.key];
@@ -315,6 +319,7 @@ namespace LorroDex
                         }
                         fInfo.data = data;
                         fInfo.Dynamic = false;
+                        fInfo.Substituted = true;
                     }
 
                     continue;
@@ -631,6 +636,10 @@ namespace LorroDex
             /// Динамический путь
             /// </summary>
             public bool Dynamic = false;
+            /// <summary>
+            /// Dynamic entry made static by the current document's substitute
+            /// </summary>
+            public bool Substituted = false;
             /// <summary>
             /// Тип узла (элемент или атрибут)
             /// </summary>

@@ -389,7 +389,7 @@ namespace LorroDex
             }
             else
             {
-                sPath = Path.GetDirectoryName(sFS);
+                sPath = sFS.Length > 0 ? Path.GetDirectoryName(sFS) : "";
                 if (sPath.Length > 0 && sPath[sPath.Length - 1] == '\\')
                 {
                     sPath = sPath.Remove(sPath.Length - 1);
@@ -758,7 +758,7 @@ namespace LorroDex
 
                                 if (IsExitError || bCErr)
                                 {
-                                    if (pData.ic.procType == DPProcessingType.Test)
+                                    if (pData != null && pData.ic != null && pData.ic.procType == DPProcessingType.Test)
                                     {
                                         Log.WriteLog(logFile_1, LogDelimiter + "(!!!)" + LogDelimiter + line_1 + errorMessage);
                                     }

@@ -62,6 +62,7 @@ namespace LorroDex
             // not remain.
             docSettings.LoadXml("<?xml version=\"1.0\" encoding=\"windows-1251\"?><MetaData></MetaData>"); // изначально конфиг пустой
             parentSetIni = null;
+            parentFormat = null;
             parentSet = parentNode.SelectSingleNode("Settings");
             if(parentSet != null) // 1. Найдено описание КОНФИГА
             {

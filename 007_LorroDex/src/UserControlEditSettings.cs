@@ -191,7 +191,9 @@ namespace LorroDex
             XmlNodeList lnodes = parentSet!.SelectNodes("ProcessingFormats/Format")!;
             foreach (XmlNode node in lnodes)
             {
-                SetExternalData(node);
+                // A module without settings gets a new Format with no external file to show yet.
+                if (parentSetIni != null)
+                    SetExternalData(node);
             }
             // A Settings element with no ProcessingFormats/Format list falls back to a single
             // ProcessingFormat child.
@@ -580,6 +582,7 @@ namespace LorroDex
                 {
                     treeViewPLSC.SelectedNode = null;
                     textBoxPLSC.Text = "";
+                    SetTablePLSC(tablePLSC!, null);
                 }
             }
         }
@@ -646,8 +649,8 @@ namespace LorroDex
         }
 
         /// <summary>
-        /// Fills the table with one row per element child of nodeP, skipping PLSC children in any
-        /// case, and stores nodeP under 'Node'. A null nodeP leaves the table empty.
+        /// Fills the table with one row per leaf element child of nodeP, skipping PLSC children in
+        /// any case, and stores nodeP under 'Node'. A null nodeP leaves the table empty.
         /// </summary>
         private void SetTablePS(DataTable table, XmlNode? nodeP)
         {
@@ -664,6 +667,7 @@ namespace LorroDex
                         if (node.NodeType == XmlNodeType.Element)
                         {
                             if (node.Name.ToUpper() == "PLSC") continue;
+                            if (node.SelectSingleNode("*") != null) continue;
                             row = table.NewRow();
                             row["EName"] = node.Name;
                             row["EValue"] = node.InnerText.Trim();
@@ -951,6 +955,12 @@ namespace LorroDex
                     nEl.InnerText = val;
                     nnew.AppendChild(nEl);
                 }
+                // Children with element children of their own are not in the grid; they are kept.
+                foreach (XmlNode cnode in nOld.node!.ChildNodes)
+                {
+                    if (cnode.NodeType == XmlNodeType.Element && cnode.SelectSingleNode("*") != null)
+                        nnew.AppendChild(cnode.CloneNode(true));
+                }
                 //Заменяем узлы
                 nOld.node!.ParentNode!.ReplaceChild(nnew, nOld.node);
                 // The old node was replaced only after every row passed, so any error leaves the
@@ -1076,9 +1086,10 @@ namespace LorroDex
                 //Заменяем узлы - удаляем все кроме PLSC
                 for (int ix = 0; ix < nOld.node!.ChildNodes.Count; ix++)
                 {
-                    // Every child whose name is not PLSC is removed, text nodes included. ix--
-                    // makes up for the shift after each removal.
-                    if (nOld.node!.ChildNodes[ix].Name != "PLSC")
+                    // Every child whose name is not PLSC is removed, text nodes included, except
+                    // those with element children, which the grid does not show. ix-- makes up
+                    // for the shift after each removal.
+                    if (nOld.node!.ChildNodes[ix].Name != "PLSC" && nOld.node!.ChildNodes[ix].SelectSingleNode("*") == null)
                     {
                         nOld.node!.RemoveChild(nOld.node!.ChildNodes[ix]);
                         ix--;

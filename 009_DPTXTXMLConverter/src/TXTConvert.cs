@@ -891,7 +891,7 @@ namespace DP_TXTXMLConverter
 
 			try
 			{
-				nPosition = nf.SelectSingleNode("Position");
+				nPosition = nf.SelectSingleNode(prefix + "Position");
 				if (nPosition == null || nPosition.InnerText.Trim().Length <= 0)
 					throw new Exception("Не задана позиция данных для поля '" + name + "'");
 				if (nPosition.Attributes["Index"] == null || nPosition.Attributes["Index"].Value.Trim().Length <= 0)
@@ -1449,7 +1449,7 @@ namespace DP_TXTXMLConverter
 			if (node == null)
 				node = CreateNodeFromXPath(pNode, xpath);
 
-			if (ntype == XmlNodeType.Text)
+			if (ntype == XmlNodeType.Text || ntype == XmlNodeType.Element)
 			{
 				node.InnerText = data;
 				return;
@@ -1719,6 +1719,8 @@ namespace DP_TXTXMLConverter
 			currentParent = null;
 
 			fd.count = 0;
+			if (fdXml != null)
+				fdXml.count = 0;
 			int val = 0;
 			// Only a positive integer counts as a record number; anything else leaves count at 0,
 			// which means a new unnumbered record.

@@ -86,9 +86,10 @@ namespace DP_TXTXMLConverter
                         }
                     }
                 }
-                // Reset on every Init so a delimiter from an earlier configuration is not carried
-                // over when the element is missing or empty.
+                // Reset on every Init so a delimiter or its SubStr flag from an earlier
+                // configuration is not carried over when the element is missing or empty.
                 delimiter = "";
+                IsEntirelyDelim = false;
                 xSubNode = xNode.SelectSingleNode("Delimiter");
                 if (xSubNode != null)
                 {
@@ -290,7 +291,9 @@ namespace DP_TXTXMLConverter
                 }
                 else
                 {
+                    tc.onSetLog -= new EventSetLog(tc_onSetLog);
                     tc = listConverters[endKey];
+                    tc.onSetLog += new EventSetLog(tc_onSetLog);
                 }
 
                 tc.SetInitData(listCDE, endKey, vals);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.IO;
 using System.Drawing;
@@ -76,7 +77,7 @@ namespace DP_TXTXMLConverter
                 // Elements matched by xpathParent that have no children are removed before saving.
                 if (bXmlRemoveEmpty) {
                     nl = iDocD.doc.DocumentElement.SelectNodes(iDocD.xpathParent, iDocD.nsmgr);
-                    foreach (XmlNode nD in nl) {
+                    foreach (XmlNode nD in nl.Cast<XmlNode>().ToList()) {
                         if (!nD.HasChildNodes)
                             nD.ParentNode.RemoveChild(nD); 
                     }
@@ -220,7 +221,7 @@ namespace DP_TXTXMLConverter
                     foreach (XmlFileData iDocD in listDocs.Values) {
                         if (bXmlRemoveEmpty) {
                             nl = iDocD.doc.DocumentElement.SelectNodes(iDocD.xpathParent, iDocD.nsmgr);
-                            foreach (XmlNode nD in nl) {
+                            foreach (XmlNode nD in nl.Cast<XmlNode>().ToList()) {
                                 if (!nD.HasChildNodes)
                                     nD.ParentNode.RemoveChild(nD);
                             }

@@ -79,6 +79,8 @@ namespace DP_TXTXMLConverter {
 				StreamReader srReader = null;
 				string[] fNames = null;
                 bool bCompliteFile = false;
+                // In union mode the finished files wait for the merged output to be written.
+                Dictionary<string, InputFileLoadAction> unionFiles = new Dictionary<string, InputFileLoadAction>();
 
                 //Список общих параметров для задания параметров обработки
                 //конкретного формата
@@ -179,9 +181,12 @@ namespace DP_TXTXMLConverter {
                                         Enum.Parse(typeof(InputFileLoadAction), strInputFileAction);
                                 } catch { inputFileAction = InputFileLoadAction.Move; }
                                 // The failure flag is passed so the file can be handled
-                                // differently after an error; this runs for both successful and
-                                // failed files.
-                                CommonFunctions.EndPersoFileAction(inputFileAction, fName, !bCompliteFile, false);
+                                // differently after an error; in union mode a successful file is
+                                // handled only once the merged output is written.
+                                if (bUnV && bCompliteFile)
+                                    unionFiles[fName] = inputFileAction;
+                                else
+                                    CommonFunctions.EndPersoFileAction(inputFileAction, fName, !bCompliteFile, false);
 
 							} catch (Exception fff) {
                                 // Errors from handling the input file are only logged, so the next
@@ -199,6 +204,8 @@ namespace DP_TXTXMLConverter {
                             parser.onSetLog -= new EventSetLog(parser_onSetLog);
                             parser.onSetLog += new EventSetLog(parser_onSetLog);
                             parser.SetResult(bXmlRemoveEmpty);
+                            foreach (string f in unionFiles.Keys)
+                                CommonFunctions.EndPersoFileAction(unionFiles[f], f, false, false);
                         } finally {
                             parser.onSetLog -= new EventSetLog(parser_onSetLog);
                         }
@@ -362,6 +369,7 @@ namespace DP_TXTXMLConverter {
                 }
             }
             //findDuplicate - признак поиска дубликатов записей в выходных файлах
+            strw = "";
             node = docSettings.DocumentElement.SelectSingleNode("Settings/SourceXml/FindAll");
             if (node != null && node.InnerText.Trim().Length > 0)
                 strw = node.InnerText.Trim().ToUpper();
@@ -373,7 +381,7 @@ namespace DP_TXTXMLConverter {
                 foreach (XmlNode nnn in ncm.ChildNodes) {
                     if (nnn.NodeType == XmlNodeType.Element && !listSettings.ContainsKey(nnn.Name)) {
                         strw = nnn.InnerText.Trim();
-                        if (nnn.Name.ToUpper().StartsWith("PATH")) {
+                        if (nnn.Name.ToUpper().StartsWith("PATH") && strw.Length > 0) {
                             if (strw[strw.Length - 1] == '\\')
                                 strw = strw.Remove(strw.Length - 1);
                             if (!Path.IsPathRooted(strw))

@@ -29,7 +29,7 @@ namespace DPService
         /// </summary>
         protected override void OnStart(string[] args)
         {
-            // Start failures are only logged, so the service still reports as running.
+            // A start failure is logged and rethrown, so the service does not report as running.
             try
             {
                 thread.Start();
@@ -39,6 +39,7 @@ namespace DPService
             catch (Exception ee)
             {
                 Log.WriteLog("Ошибка запуска службы : " + ee.Message);
+                throw;
             }
 
         }

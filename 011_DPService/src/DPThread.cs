@@ -84,8 +84,7 @@ namespace DPService
             {
                 lock (objLock)
                 {
-                    // Doubles the assigned value: assigning 30 makes TimeOutStart read 60.
-                    timeOutStart = value * 2;
+                    timeOutStart = value;
                 }
             }
         }

@@ -171,18 +171,22 @@ namespace DPServiceForm
                 {
                     
 
-                    // Сохранить настройки запуска
-                    this.runSettings.IsAutomaticRun = radioButtonA.Checked;
-
-                    // In manual mode the interval and schedule keep the values read from the XML.
-                    if (radioButtonA.Checked)
+                    // Run settings are saved only when their tab was shown and loaded.
+                    if (IsAutomaticRun)
                     {
-                        // Перегрузить настройки запуска из controlss
-                        FromControlsToExchangeSettings();
-                    }
+                        // Сохранить настройки запуска
+                        this.runSettings.IsAutomaticRun = radioButtonA.Checked;
 
-                    // Занести все настройки с формы в XML
-                    SetXMLFromExchangeSettings();
+                        // In manual mode the interval and schedule keep the values read from the XML.
+                        if (radioButtonA.Checked)
+                        {
+                            // Перегрузить настройки запуска из controlss
+                            FromControlsToExchangeSettings();
+                        }
+
+                        // Занести все настройки с формы в XML
+                        SetXMLFromExchangeSettings();
+                    }
 
                     // By this point docIni already holds the new run settings. Cancelling the
                     // close does not take them back.

@@ -27,7 +27,7 @@ namespace DPXmlConverter
         /* Преобразовать массив байт в строку Hex */
         public static string ByteArrayToHexString(byte[] hex)
         {
-            return ByteArrayToHexString(hex, 0, hex.Length);
+            return ByteArrayToHexString(hex, 0, hex == null ? 0 : hex.Length);
         }
         public static string ByteArrayToHexString(byte[] hex, int offset, int len)
         {
@@ -183,7 +183,7 @@ namespace DPXmlConverter
 
                 // Проверить имя тэга
                 if (TagName.Length == LenTag && TagName[0] == TLV[index])
-                    if (LenTag == 1 || TagName[1] == TLV[index + 1])
+                    if (LenTag == 1 || ByteArrayToHexString(TagName) == ByteArrayToHexString(TLV, index, LenTag))
                     {
                         byte[] VAL = new byte[LenValue];
                         Array.Copy(TLV, IndexValue, VAL, 0, LenValue);

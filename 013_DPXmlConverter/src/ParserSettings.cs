@@ -370,8 +370,7 @@ namespace DPXmlConverter
                         {
                             throw new Exception("Длина ключа должна быть кратна 8.");
                         }
-                        if (lenKEK < 32)
-                            delemiterKEK = "";
+                        delemiterKEK = lenKEK < 32 ? "" : "U";
 
                         req = "A8107" + listKeys["ZMK"] + delemiterKEK + nk.InnerText.Trim() + delemiterKEK;
                         rsp = client.SendAndReceive(req).ToUpper();

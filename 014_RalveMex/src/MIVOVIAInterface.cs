@@ -309,6 +309,7 @@ namespace RalveMex
                 if (lmc == null)
                     throw (new Exception("Не задана конфигурация принтера."));
 
+                stopEventReply.Reset(); // a Disconnect before leaves it set
                 ClearReply();
                 lmi.Connect();
                 bConnRes = this.WaitForReply("Connect", out errMessage);
@@ -329,10 +330,11 @@ namespace RalveMex
                         throw (new Exception(sStatus));
                     }
 
-                    // Any reply other than "ready", in any letter case, leaves status 3 only when
-                    // the wait failed; otherwise it stays at 1.
+                    // "ready", in any letter case, gives status 4; any other reply gives 3.
                     if (sStatus.ToLower() == "ready")
                         iStatus = 4; // 4 - READY
+                    else
+                        iStatus = 3; // 3 - INFORMATION UNAVAILABLE
                 }
                 finally
                 {

@@ -45,6 +45,9 @@ namespace LighterDll
 
 		private Thread thread_read;
 
+		/// <summary>What the reader thread has read past the reply it handles.</summary>
+		private string pendingReply = "";
+
 		private bool _Connected = false;
 
 		private bool _Configured = false;
@@ -85,15 +88,17 @@ namespace LighterDll
 					}
 					break;
 				}
-				if (Stream.DataAvailable)
+				if (Stream.DataAvailable || pendingReply.Contains("/>"))
 				{
 					string text;
-					// Bytes are read until the socket buffer is momentarily empty, so one string
-					// may hold part of a reply or several replies; only the first reply's fields
-					// are looked at.
-					for (text = ""; Stream.DataAvailable; text = text + Strings.Chr(Stream.ReadByte()))
+					// Bytes are read until the socket buffer is empty and a whole reply, which ends
+					// with "/>", is in. One reply is handled a pass; what follows it waits in
+					// pendingReply for the next pass.
+					for (text = pendingReply; Stream.DataAvailable || !text.Contains("/>"); text = text + Strings.Chr(Stream.ReadByte()))
 					{
 					}
+					pendingReply = text.Substring(text.IndexOf("/>") + 2);
+					text = text.Substring(0, text.IndexOf("/>") + 2);
 					// The reply is split on double quotes, so attribute values land at odd
 					// indexes: with the Command layout, index 5 is Type, 11 is Return and 13 is
 					// Error. A reply with fewer than 14 pieces throws here and ends the reader
@@ -237,28 +242,13 @@ namespace LighterDll
 		}
 
 		/// <summary>
-		/// Converts each character to one byte through a checked signed-byte cast, so only
-		/// characters 0 to 127 are converted. The first character above 127 throws, the exception
-		/// is swallowed, and the rest of the array stays zero while keeping its full length.
+		/// Converts the command to the UTF-8 bytes its XML declaration names, so characters above
+		/// 127 take more than one byte.
 		/// </summary>
 		private byte[] Arr_byte(string str)
 		{
-			// The length equals str.Length, which is the byte count actually written to the
-			// stream.
-			byte[] array = new byte[str.Length - 1 + 1];
-			try
-			{
-				for (int i = 0; i <= str.Length - 1; i++)
-				{
-					array[i] = checked((byte)(sbyte)str[i]);
-				}
-			}
-			catch (Exception ex)
-			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
-			}
-			return array;
+			// The length is the byte count actually written to the stream.
+			return System.Text.Encoding.UTF8.GetBytes(str);
 		}
 
 		/// <summary>
@@ -271,9 +261,11 @@ namespace LighterDll
 			ftp.Credentials = new NetworkCredential(ftp_n, ftp_p);
 			Machine_Configuration machine_Configuration = new Machine_Configuration();
 			DataSet dataSet = new DataSet();
-			// DataSet.ReadXml opens the URL on its own request, so the credentials set on ftp
-			// above do not apply to this read.
-			dataSet.ReadXml("ftp://" + IpAddress + "/Jobs/Param.xml");
+			// Read through ftp, so the credentials set above apply.
+			using (System.IO.Stream stream = ftp.OpenRead("ftp://" + IpAddress + "/Jobs/Param.xml"))
+			{
+				dataSet.ReadXml(stream);
+			}
 			machine_Configuration.Template = Conversions.ToString(dataSet.Tables["Param"].Rows[0]["Template"]);
 			// Any Source value other than EXTERNAL, whatever its case, maps to Internal. CLI_MLI
 			// and Olo_Front_Rear below fall back to MLI and Rear the same way.
@@ -477,6 +469,7 @@ namespace LighterDll
 							// from a Reply handler during the Connect event still sees the
 							// connection as down.
 							thread_read = new Thread(Responses);
+							thread_read.IsBackground = true;
 							thread_read.Start();
 							_Connected = true;
 							if (this.Reply != null)
@@ -548,14 +541,14 @@ namespace LighterDll
 		}
 
 		/// <summary>
-		/// Aborts the reader thread and then closes the socket. With no earlier Connect in event
-		/// mode, thread_read is null; that exception is swallowed, so Client.Close is skipped.
+		/// Aborts the reader thread, if there is one, and then closes the socket.
 		/// </summary>
 		public void Disconnect()
 		{
 			try
 			{
-				thread_read.Abort();
+				if (thread_read != null)
+					thread_read.Abort();
 				Client.Close();
 			}
 			catch (Exception ex)
@@ -566,6 +559,7 @@ namespace LighterDll
 			// A closed TcpClient cannot connect again: the next Connect gets a new one.
 			Client = new TcpClient();
 			_Connected = false;
+			pendingReply = "";
 		}
 
 		/// <summary>

@@ -60,7 +60,7 @@ namespace SCardLib
         {
             StringBuilder sb = new StringBuilder();
 
-            // Only names are escaped here; other values go to Append unescaped.
+            // Names and passport data are escaped here; other values go to Append unescaped.
             Append(sb, "lastname", Uri.EscapeDataString(lastName));
             Append(sb, "firstname", Uri.EscapeDataString(firstName));
             if (middleName != null)
@@ -69,8 +69,8 @@ namespace SCardLib
             if (birthDate.Year > 1)
                 Append(sb, "birthdate", birthDate);
             Append(sb, "sex", sex);
-            Append(sb, "passport_series", passportSeries);
-            Append(sb, "passport_number", passportNumber);
+            Append(sb, "passport_series", Uri.EscapeDataString(passportSeries));
+            Append(sb, "passport_number", Uri.EscapeDataString(passportNumber));
             if (passportDate.Year > 1)
                 Append(sb, "passport_date", passportDate);
             Append(sb, "snils", snils);

@@ -57,8 +57,8 @@ namespace SCardLib
                 Append(sb, "birthdate", birthDate);
             }
             Append(sb, "sex", sex);
-            Append(sb, "passport_series", passportSeries);
-            Append(sb, "passport_number", passportNumber);
+            Append(sb, "passport_series", Uri.EscapeDataString(passportSeries));
+            Append(sb, "passport_number", Uri.EscapeDataString(passportNumber));
             if (passportDate.Year > 1)
             {
                 Append(sb, "passport_date", passportDate);

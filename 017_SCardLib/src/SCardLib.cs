@@ -238,7 +238,7 @@ namespace SCardLib
 				req.ProtocolVersion = HttpVersion.Version11;
 				if (serverURL.StartsWith("https://"))
 				{
-					System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+					System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 				}
 				req.ContentLength = 0;
 				if (body != null)
@@ -340,8 +340,9 @@ namespace SCardLib
 				throw new Exception("Протокол в SERVERURL должен быть http или https");
 
 			val = (string)GetDataInput(TIMEOUT, inputInfo, false);
-            if (val != null)
-                int.TryParse(val, out timeOut);
+            int t;
+            if (val != null && int.TryParse(val, out t))
+                timeOut = t;
 
             val = (string)GetDataInput(BANKID, inputInfo, false);
             if (val != null && !int.TryParse(val, out bank_id))
@@ -479,8 +480,11 @@ namespace SCardLib
                     sb.Append(c);
                 else
                 {
-                    sb.Append('%');
-                    sb.Append(DecimalToHexadecimal(c).PadLeft(2, '0'));
+                    foreach (byte b in Encoding.UTF8.GetBytes(c.ToString()))
+                    {
+                        sb.Append('%');
+                        sb.Append(DecimalToHexadecimal(b).PadLeft(2, '0'));
+                    }
                 }
             }
             return sb.ToString();
@@ -543,8 +547,8 @@ namespace SCardLib
             if (birthDate.Year > 1)
                 Append(getString, "birthdate", birthDate);
             Append(getString, "sex", sex);
-            Append(getString, "passport_series", passportSeries);
-            Append(getString, "passport_number", passportNumber);
+            Append(getString, "passport_series", Uri.EscapeDataString(passportSeries));
+            Append(getString, "passport_number", Uri.EscapeDataString(passportNumber));
             if (passportDate.Year > 1)
                 Append(getString, "passport_date", passportDate);
             return methodApi + "?" + getString.ToString();

@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Runtime.Serialization.Json;
@@ -27,10 +28,10 @@ namespace SCardLib
         public string postInfo()
         {
             return string.Format("client_id={0}&client_secret={1}&username={2}&password={3}&grant_type=password",
-                                        this.clientId,
-                                        this.clientSecret,
-                                        this.userName,
-                                        this.password);
+                                        Uri.EscapeDataString(this.clientId),
+                                        Uri.EscapeDataString(this.clientSecret),
+                                        Uri.EscapeDataString(this.userName),
+                                        Uri.EscapeDataString(this.password));
         }
         public string getMethod()
         {

@@ -44,7 +44,7 @@ namespace SCardLib
                 {
                     return errors == SslPolicyErrors.None;
                 };
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
 
@@ -131,7 +131,7 @@ namespace SCardLib
                 {
                     return errors == SslPolicyErrors.None;
                 };
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 string sPost = info.postInfo();
                 if (sPost.Length > 0)
@@ -290,9 +290,9 @@ namespace SCardLib
                         throw new SCardException(error.Error, error.ErrorDescription);
                     }
                 }
-                catch (SCardException se)
+                catch (SCardException)
                 {
-                    throw new Exception(se.Message);
+                    throw;
                 }
                 catch (Exception)
                 {

@@ -64,8 +64,8 @@ namespace SCardLib
 
             StringBuilder sb = new StringBuilder();
 
-            Append(sb, "lastname", Uri.EscapeDataString(lastName));
-            Append(sb, "firstname", Uri.EscapeDataString(firstName));
+            Append(sb, "lastname", lastName == null ? null : Uri.EscapeDataString(lastName));
+            Append(sb, "firstname", firstName == null ? null : Uri.EscapeDataString(firstName));
             if (middleName != null)
             {
                 Append(sb, "middlename", Uri.EscapeDataString(middleName));
@@ -75,8 +75,8 @@ namespace SCardLib
                 Append(sb, "birthdate", birthDate);
             }
             Append(sb, "sex", sex);
-            Append(sb, "passport_series", passportSeries);
-            Append(sb, "passport_number", passportNumber);
+            Append(sb, "passport_series", passportSeries == null ? null : Uri.EscapeDataString(passportSeries));
+            Append(sb, "passport_number", passportNumber == null ? null : Uri.EscapeDataString(passportNumber));
             if (passportDate.Year > 1)
             {
                 Append(sb, "passport_date", passportDate);

@@ -157,11 +157,9 @@ namespace ServiceInterfaces
                             {
                                 throw new Exception("Неверный формат файла шаблона.");
                             }
-                            // The last field is not cleaned, so the required flag is read only
-                            // when exactly four fields are given; with more, field 3 may keep
-                            // quotes and spaces. Field 2 keeps its single quotes because they mark
-                            // string constants in the value.
-                            for (int i = 0; i < arTag.Length - 1; i++)
+                            // Every field is cleaned of quotes and spaces. Field 2 keeps its single
+                            // quotes because they mark string constants in the value.
+                            for (int i = 0; i < arTag.Length; i++)
                             {
                                 arTag[i] = arTag[i].Replace("\"", "");
                                 if (i != 2)
@@ -368,7 +366,7 @@ namespace ServiceInterfaces
             }
 
             // Значения звездочка (часть строки)
-            if (CheckValue_Zv(vdescr, tdm, td))
+            if (CheckValue_Zv(vdescrA, tdm, td))
             {
                 return true;
             }
@@ -392,28 +390,27 @@ namespace ServiceInterfaces
             int j1 = -1;
             int j2 = -1;
 
-            // This scans the whole template value, not just the current alternative, so with
-            // several alternatives the quoted part comes from the first one.
-            i1 = tdm.Value.IndexOf('*');
+            // Only the current alternative is scanned, so each alternative has its own quoted part.
+            i1 = vdescr.IndexOf('*');
 
             if (i1 < 0)
             {
                 return false;
             }
 
-            j1 = tdm.Value.IndexOf("'");
+            j1 = vdescr.IndexOf("'");
             if (j1 < 0)
             {   // Не найдена левая кавычка
                 throw new Exception("- Тэг '" + td.Tag + "' :  неизвестное описание значения [" + tdm.Value + "] в шаблоне.");
             }
-            j2 = tdm.Value.IndexOf("'", j1 + 1);
+            j2 = vdescr.IndexOf("'", j1 + 1);
             if (j2 < 0)
             {   // Не найдена правая кавычка
                 throw new Exception("- Тэг '" + td.Tag + "' :  неизвестное описание значения [" + tdm.Value + "] в шаблоне.");
             }
-            sVal = tdm.Value.Substring(j1 + 1, j2 - j1 - 1);
+            sVal = vdescr.Substring(j1 + 1, j2 - j1 - 1);
 
-            i2 = tdm.Value.IndexOf('*', i1 + 1);
+            i2 = vdescr.IndexOf('*', i1 + 1);
             if (i1 >= 0 && i2 > 0)
             {   // Если звездочка в середине строки, то должна быть проверка всей строки 
                 // With stars on both sides, e.g. '*AB*', the value only needs to contain the text,

@@ -39,8 +39,8 @@ namespace ServiceInterfaces
         }
 
         /// <summary>
-        /// Throws if the counter file is missing or not well-formed XML; CreateDoc relies on that
-        /// to fall back to a new document.
+        /// Throws if the counter file is missing or not well-formed XML; CreateDoc falls back to a
+        /// new document only when the file is missing.
         /// </summary>
         static XmlDocument LoadConfiguration()
         {
@@ -103,14 +103,15 @@ namespace ServiceInterfaces
         {
             XmlDocument docConfig = null;
 
-            // Any load failure, including a corrupt file, is swallowed and replaced with an empty
-            // document, which discards all stored counters on the next save.
+            // Only a missing file is replaced with an empty document; a file that can't be read
+            // or parsed is reported, so its counters are not overwritten.
             try
             {
                 docConfig = LoadConfiguration();
             }
             catch
             {
+                if (File.Exists(GetConfigFileName())) throw;
             }
             XmlNode node = null;
             XmlNode nodeRC = null;

@@ -24,12 +24,12 @@ namespace ServiceInterfaces
                 // are not hex digits for the PIN block.
                 if (!char.IsDigit(c))
                 {
-                    throw new Exception("Неверно задан PIN : " + pin);
+                    throw new Exception("Неверно задан PIN");
                 }
             }
             if (pin.Length < 4 || pin.Length > 12)
             {
-                throw new Exception("Неверно задан PIN : " + pin);
+                throw new Exception("Неверно задан PIN");
             } 
             return pin;
         }
@@ -141,7 +141,7 @@ namespace ServiceInterfaces
         {
             // берем только 12 правых цифр PAN
 
-            string pinBlock = "0" + pin.Length + pin;
+            string pinBlock = "0" + pin.Length.ToString("X") + pin;
             pinBlock = pinBlock.PadRight(16, 'F');
 
             // Takes the 12 digits before the last PAN digit, e.g. 4111111111111111 gives

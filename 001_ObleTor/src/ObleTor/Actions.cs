@@ -491,8 +491,7 @@ namespace ObleTor
                         CheckOutPhoto(sout, pfa);
                         sho = sout + "\\" + Path.GetFileNameWithoutExtension(iCon.FileIn);
                         CheckExistsDir(sho);
-                        sin = sin + "\\" + Path.GetFileNameWithoutExtension(iCon.FileIn);
-                        CheckExistsDir(sin);
+                        CheckExistsDir(sin + "\\" + Path.GetFileNameWithoutExtension(iCon.FileIn));
                         sho = sho + "\\" + Path.GetFileName(sfi);
                         File.Copy(sfi, sho, true);
                         MoveDirIn(iCon.FileIn, ssd, sin, sfi);
@@ -541,8 +540,7 @@ namespace ObleTor
                     // are moved into the input subfolder.
                     case PhotoFileAction.MoveOutMoveDirIn:
                         CheckOutPhoto(sout, pfa);
-                        sin = sin + "\\" + Path.GetFileNameWithoutExtension(iCon.FileIn);
-                        CheckExistsDir(sin);
+                        CheckExistsDir(sin + "\\" + Path.GetFileNameWithoutExtension(iCon.FileIn));
                         File.Copy(sfi, sfo, true);
                         MoveDirIn(iCon.FileIn, ssd, sin, sfi);
                         rdata = sfo;

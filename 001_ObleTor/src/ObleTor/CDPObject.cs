@@ -59,16 +59,16 @@ namespace ObleTor
             string s1 = "";
             foreach (int idx in idxSort)
             {
-                // Fields are joined with no padding, so a result of 0 means the joined key texts
-                // are equal.
-                s1 = s1 + dataX[idx];
+                // Fields are joined with the delimiter, so a result of 0 means every key field is
+                // equal.
+                s1 = s1 + dataX[idx] + delimiter;
             }
             string[] dataY = null;
             dataY = y.ToString().Split(delimiter);
             string s2 = "";
             foreach (int idx in idxSort)
             {
-                s2 = s2 + dataY[idx];
+                s2 = s2 + dataY[idx] + delimiter;
             }
             return s1.CompareTo(s2);
         }

@@ -19,7 +19,7 @@ namespace ObleTor
             int i = 0;
             for(i = 0; i < idxID.Length; i++)
             {
-                xKey = xKey + dataX[idxID[i]];
+                xKey = xKey + dataX[idxID[i]] + delimiter;
             }
             for (int j = 0; j < list.Count; j++)
             {
@@ -27,7 +27,7 @@ namespace ObleTor
                 yKey = "";
                 for(i = 0; i < idxID.Length; i++)
                 {
-                    yKey = yKey + dataX[idxID[i]];
+                    yKey = yKey + dataX[idxID[i]] + delimiter;
                 }
                 if(xKey == yKey)
                 {

@@ -221,7 +221,7 @@ namespace DP_LPISConverter
             {
                 try
                 {
-                    pinLen = int.Parse(dgi0131.Substring(4, 2));
+                    pinLen = int.Parse(dgi0131.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
                 }
                 catch
                 {

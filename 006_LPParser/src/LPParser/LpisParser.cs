@@ -184,6 +184,7 @@ namespace LPParser
             catch (System.Exception ex)
             {
               errMessage = "PDD2: (" + type + ") " + ex.Message;
+              return 4006;
             }
           }
           offset += len;

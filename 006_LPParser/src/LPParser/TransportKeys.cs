@@ -19,7 +19,7 @@ namespace LPParser
     public TransKey(byte[] data, uint maxOffset, byte formatTk, ref uint offset)
     {
       DgiList = null;
-      KeyName = CommonFunctions.ByteArrayToHexString(data, (int)offset, 12);
+      KeyName = CommonFunctions.ByteArrayToHexString(data, (int)offset, 11);
       offset += (11);
       KeyVersion = data[offset++];
       if (formatTk == 0)

@@ -49,8 +49,8 @@ namespace NetTcp
       if (client != null && client.Connected)
         return;
 
-      if (client == null)
-        client = new TcpClient();
+      Disconnect();
+      client = new TcpClient();
 
       client.Connect(server, port);
       stream = client.GetStream();

@@ -62,10 +62,9 @@ namespace NetTcp
                 return;
             }
 
-            if (client == null)
-            {
-                client = new TcpClient();
-            }
+            // A dropped or failed connection is closed first; its socket can't connect again.
+            Disconnect();
+            client = new TcpClient();
             client.Connect(server, port);
 
             stream = client.GetStream();

@@ -225,12 +225,13 @@ namespace XMLActions
                             throw new Exception("Нулевая длина dp.");
                         }
 
-                        // Pads the computed qInv to whole bytes before the compare; the key's qq
-                        // may already have been padded to p's length above.
+                        // Pads the computed qInv to whole bytes and to the key's qq, which may
+                        // already have been padded to p's length above.
                         if (sqq.Length % 2 != 0)
                         {
                             sqq = "0" + sqq;
                         }
+                        sqq = sqq.PadLeft(qq.Length, '0');
 
                         if (!(
                                (

@@ -97,11 +97,13 @@ namespace MachineStub
             NetworkStream stream = client.GetStream();
             Write(stream, "READY\r\n");
             byte[] buffer = new byte[8192];
+            char[] chars = new char[buffer.Length];
+            Decoder utf8 = Encoding.UTF8.GetDecoder();
             string pending = "";
             int count;
             while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
             {
-                pending += Encoding.ASCII.GetString(buffer, 0, count);
+                pending += new string(chars, 0, utf8.GetChars(buffer, 0, count, chars, 0));
                 Match m;
                 while ((m = Regex.Match(pending, "<Command Type=\"([^\"]*)\" P1=\"([^\"]*)\" P2=\"([^\"]*)\"[^>]*/>")).Success)
                 {
