@@ -59,7 +59,7 @@ namespace Tests
                 string rules = File.ReadAllText(Path.Combine(dir, "ini", "pins.xml")).Replace("</Fields>",
                     "<Field><Name>Data</Name><Command><Name>TRANSLATEDATA</Name><Keys>KEK/ZPK1,PEK/P1</Keys>" +
                     "<Field><Name>D</Name><Value>0011223344556677</Value></Field></Command></Field></Fields>")
-                    .Replace("<KEK>", "<PEK><P1>U00112233445566778899AABBCCDDEEFF</P1></PEK><KEK>");
+                    .Replace("<KEK>", "<PEK><P1>U00112233445566778899AABBCCDDEEFF</P1></PEK><KEK><Z0>0011223344556677</Z0>");
                 File.WriteAllText(Path.Combine(dir, "ini", "pins.xml"), rules);
 
                 Harness h = Harness.Run(Module013(dir));

@@ -101,6 +101,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ADirectorysSubstituteKeyHoldsForThatDirectoryOnly()
+        {
+            string dir = Harness.NewFolder();
+            string sub = Path.Combine(dir, "sub");
+            Directory.CreateDirectory(sub);
+            File.Copy(Path.Combine(Example, "requests", "batch.xml"), Path.Combine(sub, "batch.xml"));
+            Copy("batch.xml", dir);
+            string module = Module(dir, "<ExitError>FALSE</ExitError>", RecordFormat.Replace("Dynamic=\"true\"", "Dynamic=\"true\" Replaced=\"true\""))
+                .Replace("<WorkingDirectories>", "<WorkingDirectories><Dir><Path>" + sub + "</Path><PLSC>CL01</PLSC><Replaced>TRUE</Replaced></Dir>");
+            Harness h = new Harness();
+            string err;
+            h.Control.Init(Harness.Settings(module), out err);
+            h.Control.Run(out err);
+            Assert.True(File.Exists(Path.Combine(dir, "out", "CL02.txt")), h.AllText);
+        }
+
+        [Fact]
         public void PerRecordModeChoosesRulesForEachRecordAndWritesLogsAndResponse()
         {
             string dir = Harness.NewFolder();
@@ -186,7 +203,10 @@ namespace Tests
         {
             string dir = Harness.NewFolder();
             string external = Path.Combine(dir, "external.xml");
-            File.Copy(Path.Combine(Example, "external.xml"), external);
+            // Parameters with elements of their own are not in the grids and stay as they are.
+            File.WriteAllText(external, File.ReadAllText(Path.Combine(Example, "external.xml"))
+                .Replace("<Settings>cl01.xml</Settings>", "<Settings>cl01.xml</Settings><Nested><A>1</A></Nested>")
+                .Replace("<PaymentSystem Value=\"VISA\">", "<PaymentSystem Value=\"VISA\"><Info><B>2</B></Info>"));
             Harness h = new Harness();
             XmlDocument doc = Harness.Settings(Module(dir, "", RecordFormat, "", null, external));
             string err;
@@ -198,12 +218,17 @@ namespace Tests
             System.Windows.Forms.TreeView tree = (System.Windows.Forms.TreeView)control.Controls.Find("treeViewPS", true)[0];
             Assert.Equal("VISA", Assert.Single(tree.Nodes.Cast<System.Windows.Forms.TreeNode>()).Text);
             Assert.True(page.CheckSettings(out err), err);
+            foreach (string grid in new[] { "dataGridViewPS_Validating", "dataGridViewPLSC_Validating" })
+                typeof(UserControlEditSettings).GetMethod(grid, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(control, new object[] { null, new System.ComponentModel.CancelEventArgs() });
 
             File.Delete(external);
             Assert.True(page.GetSettings(doc, out err), err);
             XmlDocument saved = new XmlDocument();
             saved.Load(external);
             Assert.Equal("cl02.xml", saved.SelectSingleNode("MetaData/PaymentSystem/PLSC[@Value='CL02']/Settings").InnerText);
+            Assert.Equal("1", saved.SelectSingleNode("MetaData/PaymentSystem/PLSC[@Value='CL01']/Nested/A").InnerText);
+            Assert.Equal("2", saved.SelectSingleNode("MetaData/PaymentSystem/Info/B").InnerText);
 
             // A new module, without Settings, opens too.
             XmlDocument bare = Harness.Settings("<Module><Title>Новый</Title><Dll>LorroDex.dll</Dll><Class>LorroDex.CYTAVOConverter</Class></Module>");
