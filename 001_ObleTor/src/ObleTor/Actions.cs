@@ -1649,7 +1649,7 @@ namespace ObleTor
                 foreach (char ch in pv)
                 {
                     if (Char.IsDigit(ch) == false)
-                        throw new Exception("Неверно задан PIN : " + pv);
+                        throw new Exception("Неверно задан PIN");
                 }
 
                 if (ff.listKV.ContainsKey("PEK002") && ff.listKV["PEK002"].Length > 0)
@@ -1657,9 +1657,9 @@ namespace ObleTor
                 if (pe.Length != 32)
                     throw new Exception("Неверная длина PEK002");
 
-                // pv.Length adds more than one digit for PINs of ten or more digits, and such
-                // blocks become longer than 16 characters.
-                pv = "2" + pv.Length + pv;
+                // The length is one hex digit, so PINs of ten to twelve digits keep a 16-character
+                // block.
+                pv = "2" + pv.Length.ToString("X") + pv;
                 pv = pv.PadRight(16, 'F');
             }
 

@@ -233,7 +233,7 @@ namespace DP_LPISConverter
                 if (!IsSvr)
                 {
                     dgi9001 = numUEC.Substring(numUEC.Length - pinLen);
-                    dgi9001 = "2" + pinLen + dgi9001;
+                    dgi9001 = "2" + pinLen.ToString("X") + dgi9001;
                     dgi9001 = dgi9001.PadRight(16, 'F');
                 }
                 else
