@@ -62,7 +62,7 @@ namespace NetTcp
                 return;
             }
 
-            // A dropped or failed connection is closed first; its socket can't connect again.
+            // A dropped or failed connection is closed first, and a new socket connects.
             Disconnect();
             client = new TcpClient();
             client.Connect(server, port);
