@@ -147,16 +147,13 @@ namespace Tests
             string n, d, dp, dq, qinv;
             ArithmaCall.ACall.AC_CalcME(p, q, e, out n, out d);
             Assert.Equal(H(k.Modulus), n);
-            BigInteger D = BigInteger.Parse("0" + d, System.Globalization.NumberStyles.HexNumber);
-            BigInteger P = BigInteger.Parse("0" + p, System.Globalization.NumberStyles.HexNumber);
-            BigInteger Q = BigInteger.Parse("0" + q, System.Globalization.NumberStyles.HexNumber);
-            BigInteger E = BigInteger.Parse("0" + e, System.Globalization.NumberStyles.HexNumber);
+            BigInteger D = Big(d), P = Big(p), Q = Big(q), E = Big(e);
             Assert.Equal(BigInteger.One, D * E % ((P - 1) * (Q - 1)));
 
             ArithmaCall.ACall.AC_Calc5(p, q, e, out dp, out dq, out qinv);
             Assert.Equal(Hex(D % (P - 1)), dp);
             Assert.Equal(Hex(D % (Q - 1)), dq);
-            Assert.Equal(BigInteger.One, BigInteger.Parse("0" + qinv, System.Globalization.NumberStyles.HexNumber) * Q % P);
+            Assert.Equal(BigInteger.One, Big(qinv) * Q % P);
             Exception ex = Assert.ThrowsAny<Exception>(() => ArithmaCall.ACall.AC_Calc5("ZZ", q, e, out dp, out dq, out qinv));
             Assert.Equal("2", ex.Message);
         }
