@@ -12,8 +12,7 @@ namespace ObleTor
         public static void RemoveCDPObject(this List<CDPObject> list, CDPObject x, int[] idxID,
                                           char delimiter)
         {
-            string[] dataX = null;
-            dataX = x.ToString().Split(delimiter);
+            string[] dataX = x.ToString().Split(delimiter);
             string xKey = "";
             string yKey = "";
             int i = 0;

@@ -6,7 +6,7 @@ namespace ObleTor
     public class IdxComparer : IComparer<CDPObject>
     {
         private int[] idxSort;
-        private char delimiter = Convert.ToChar(35); // #
+        private char delimiter = '#';
         public IdxComparer(int[] idxSort, char delimiter)
         {
             this.idxSort = idxSort;
@@ -16,10 +16,9 @@ namespace ObleTor
         {
             //надо разбить строку по #, катать в соответсвии с idxSort
             //каждое значение справа забить пробелами до длины 260 и сравнить значения.
-            string[] dataX = null;
             // ToString picks sData, sPin or sProc by tSort, so x and y are compared on whichever
             // text their tSort selects.
-            dataX = x.ToString().Split(delimiter);
+            string[] dataX = x.ToString().Split(delimiter);
             string s1 = "";
             // Every index in idxSort must be below the field count of the split text, or an
             // IndexOutOfRangeException is thrown.
@@ -31,8 +30,7 @@ namespace ObleTor
                 // characters long.
                 s1 = s1 + dataX[idx].PadRight(260);
             }
-            string[] dataY = null;
-            dataY = y.ToString().Split(delimiter);
+            string[] dataY = y.ToString().Split(delimiter);
             string s2 = "";
             foreach (int idx in idxSort)
             {
@@ -45,7 +43,7 @@ namespace ObleTor
     class IdxEqualityComparer : IComparer<CDPObject>
     {
         private int[] idxSort;
-        private char delimiter = Convert.ToChar(35); // #
+        private char delimiter = '#';
         public IdxEqualityComparer(int[] idxSort, char delimiter)
         {
             this.idxSort = idxSort;
@@ -54,8 +52,7 @@ namespace ObleTor
         public Int32 Compare(CDPObject x, CDPObject y)
         {
             //надо разбить строку по #, катать в соответсвии с idxSort
-            string[] dataX = null;
-            dataX = x.ToString().Split(delimiter);
+            string[] dataX = x.ToString().Split(delimiter);
             string s1 = "";
             foreach (int idx in idxSort)
             {
@@ -63,8 +60,7 @@ namespace ObleTor
                 // equal.
                 s1 = s1 + dataX[idx] + delimiter;
             }
-            string[] dataY = null;
-            dataY = y.ToString().Split(delimiter);
+            string[] dataY = y.ToString().Split(delimiter);
             string s2 = "";
             foreach (int idx in idxSort)
             {

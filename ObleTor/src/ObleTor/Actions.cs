@@ -128,7 +128,7 @@ namespace ObleTor
                         break;
 
                     case "AFTERPROCESS":
-                        AfterProcess2(sdata, nodeData, nodeSettings, inputConvert, fFormat, out data);
+                        AfterProcess(sdata, nodeData, nodeSettings, inputConvert, fFormat, out data);
                         break;
 
                     case "BEFOREOPENROOT":
@@ -951,8 +951,7 @@ namespace ObleTor
                 CultureInfo ci = CultureInfo.InvariantCulture;
                 string sSurName = "";
 
-                string[] sArr = null;
-                sArr = text.Split(pd.ic.delimiter[0]);
+                string[] sArr = text.Split(pd.ic.delimiter[0]);
                 int idxInfo = -1;
                 int idxSNILS = -1;
 
@@ -1423,8 +1422,7 @@ namespace ObleTor
         {
             odata = null;
             string errMess = "";
-            XmlNodeList xnList = null;
-            xnList = nodeData.SelectNodes("Action");
+            XmlNodeList xnList = nodeData.SelectNodes("Action");
             foreach (XmlNode xn in xnList)
             {
                 if (xn.Attributes["Name"] != null && xn.Attributes["Name"].Value != null && xn.Attributes["Name"].Value.Trim().Length > 0)
@@ -1440,8 +1438,7 @@ namespace ObleTor
         private string CreatePath(XmlNode nodeP, string xp)
         {
             string sPath = "";
-            XmlNode xn = null;
-            xn = nodeP.SelectSingleNode(xp);
+            XmlNode xn = nodeP.SelectSingleNode(xp);
             if (xn != null && xn.InnerText.Trim().Length > 0)
             {
                 sPath = xn.InnerText.Trim();
@@ -2487,7 +2484,7 @@ namespace ObleTor
         /// processor for each output file, merges, sorts and splits its results into common files,
         /// and then commits or rolls back every file set together.
         /// </summary>
-        private void AfterProcess2(String sdata, XmlNode nodeData, XmlNode nodeSettings, Object inputConvert, Object fFormat, out Object data)
+        private void AfterProcess(String sdata, XmlNode nodeData, XmlNode nodeSettings, Object inputConvert, Object fFormat, out Object data)
         {
             data = null;
             if (nodeData == null)
@@ -2708,8 +2705,7 @@ namespace ObleTor
                     }
 
                     // формирование ini файла
-                    string sIni = "";
-                    sIni = GetFileKeyData(pd.ic.FindFormat, "Ini", pathIni, true);
+                    string sIni = GetFileKeyData(pd.ic.FindFormat, "Ini", pathIni, true);
 
                     if (pd.sFileResult.Length <= 0)
                         throw new Exception("Не задан файл результата от CDP");
@@ -2997,10 +2993,10 @@ namespace ObleTor
                         CommonFunctions.EndPersoFileAction(pd.FileOutAction, pd.fileOut, false, false);
                         if (pd.filePin.Length > 0)
                             CommonFunctions.EndPersoFileAction(pd.FileOutAction, pd.filePin, false, false);
-                        SetOK2(pd.sFileNameData, pd.sFileNameDataCommon, pd.FileDataAction);
-                        SetOK2(pd.sFileNamePin, pd.sFileNamePinCommon, pd.FilePinAction);
-                        SetOK2(pd.sFileNameProc, pd.sFileNameProcCommon, pd.FileProcAction);
-                        SetOK2(pd.sFileNameExLog, pd.sFileNameExLogCommon, pd.FileExLogAction);
+                        SetOK(pd.sFileNameData, pd.sFileNameDataCommon, pd.FileDataAction);
+                        SetOK(pd.sFileNamePin, pd.sFileNamePinCommon, pd.FilePinAction);
+                        SetOK(pd.sFileNameProc, pd.sFileNameProcCommon, pd.FileProcAction);
+                        SetOK(pd.sFileNameExLog, pd.sFileNameExLogCommon, pd.FileExLogAction);
                     }
                     else
                     {
@@ -3008,10 +3004,10 @@ namespace ObleTor
                         CommonFunctions.EndPersoFileAction(pd.FileOutAction, pd.fileOut, true, false);
                         if (pd.filePin.Length > 0)
                             CommonFunctions.EndPersoFileAction(pd.FileOutAction, pd.filePin, true, false);
-                        SetError2(pd.sFileNameData, pd.sFileNameDataCommon, pd.FileDataAction);
-                        SetError2(pd.sFileNamePin, pd.sFileNamePinCommon, pd.FilePinAction);
-                        SetError2(pd.sFileNameProc, pd.sFileNameProcCommon, pd.FileProcAction);
-                        SetError2(pd.sFileNameExLog, pd.sFileNameExLogCommon, pd.FileExLogAction);
+                        SetError(pd.sFileNameData, pd.sFileNameDataCommon, pd.FileDataAction);
+                        SetError(pd.sFileNamePin, pd.sFileNamePinCommon, pd.FilePinAction);
+                        SetError(pd.sFileNameProc, pd.sFileNameProcCommon, pd.FileProcAction);
+                        SetError(pd.sFileNameExLog, pd.sFileNameExLogCommon, pd.FileExLogAction);
                     }
                 }
             }
@@ -3145,7 +3141,7 @@ namespace ObleTor
         /// backups are removed. The processed source file is then passed to its configured end
         /// action.
         /// </summary>
-        private void SetOK2(string sOut, string sCom, InputFileLoadAction ia)
+        private void SetOK(string sOut, string sCom, InputFileLoadAction ia)
         {
             if (sCom.Length > 0)
             {
@@ -3176,7 +3172,7 @@ namespace ObleTor
         /// Rollback: new .tmp files are deleted and the .old backups are renamed back to their
         /// original names.
         /// </summary>
-        private void SetError2(string sOut, string sCom, InputFileLoadAction ia)
+        private void SetError(string sOut, string sCom, InputFileLoadAction ia)
         {
             if (sCom.Length > 0)
             {
@@ -3278,7 +3274,6 @@ namespace ObleTor
                             + ".tmp";
                         sw.Flush();
                         sw.Close();
-                        sw = null;
                         sw = new StreamWriter(sff, false, Encoding.GetEncoding(encCom));
                         j++;
                     }
