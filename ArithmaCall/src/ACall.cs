@@ -26,23 +26,23 @@ namespace ArithmaCall
             // The native call writes into these buffers, so each is sized to 1000 characters
             // before the call.
             StringBuilder mod = new StringBuilder(1000);
-            StringBuilder prieex = new StringBuilder(1000);
+            StringBuilder priex = new StringBuilder(1000);
 
             try
             {
                 // Now Make Call
-                char rv = CalcME(p, q, pubex, mod, prieex);
+                char rv = CalcME(p, q, pubex, mod, priex);
                 // Only a return of 1 counts as success; any other value or a missing DLL leaves
                 // both outputs empty.
                 if (rv == 1)
                 {
                     smod = mod.ToString();
-                    spriex = prieex.ToString();
+                    spriex = priex.ToString();
                 }
             }
             catch
             {
-                // arithma.dll not presnt.
+                // arithma.dll not present.
             }
         }
         public static void AC_Calc5(string p, string q, string pubex, out string sdp, out string sdq, out string sqinv )
