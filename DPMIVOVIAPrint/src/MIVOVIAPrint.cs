@@ -70,40 +70,13 @@ namespace DP_MIVOVIAPrint
 		{
 			get 
 			{
-				int ret = (int)CustomCommand.IDNOOP;
-				bool lockTaken = false;
-				System.Threading.Monitor.Enter(objLock, ref lockTaken);
-				try 
-				{
-					ret = command; 
-				}
-				finally
-				{
-					if (lockTaken) 
-					{ 
-						System.Threading.Monitor.Exit(objLock); 
-						lockTaken = false;
-					}
-				}
-				return ret;
-				
+				lock (objLock)
+					return command;
 			}
 			set
 			{
-				bool lockTaken = false;
-				System.Threading.Monitor.Enter(objLock, ref lockTaken);
-				try 
-				{ 
-					command = value; 
-				}
-				finally
-				{
-					if (lockTaken) 
-					{ 
-						System.Threading.Monitor.Exit(objLock); 
-						lockTaken = false;
-					}
-				}
+				lock (objLock)
+					command = value;
 			}
 		}
 		
@@ -213,20 +186,20 @@ namespace DP_MIVOVIAPrint
 				#endregion
 
 				#region InputFileAction
-				string errInputFileAction = "None";
+				string inputFileActionText = "None";
 				node = docSettings.DocumentElement.SelectSingleNode("Settings/InputFileAction");
 				if(node == null || node.InnerText.Trim().Length <= 0) throw new Exception("Не заданы действия со входными файлами после обработки.");
 				
-				errInputFileAction = node.InnerText.Trim();
+				inputFileActionText = node.InnerText.Trim();
 				inputFileAction = InputFileLoadAction.Delete;
 				
 				try
 				{
-					inputFileAction = (InputFileLoadAction)Enum.Parse(typeof(InputFileLoadAction), errInputFileAction);
+					inputFileAction = (InputFileLoadAction)Enum.Parse(typeof(InputFileLoadAction), inputFileActionText);
 				}
 				catch
 				{
-					throw new Exception("Неизвестное значение для InputFileAction : " + errInputFileAction);
+					throw new Exception("Неизвестное значение для InputFileAction : " + inputFileActionText);
 				}
 				#endregion
 				
@@ -316,8 +289,7 @@ namespace DP_MIVOVIAPrint
 				if(onEventEnabledButtons != null)
 					onEventEnabledButtons(enabledButtons);
 				
-				string[] files = null;
-				files = Directory.GetFiles(PathIn, SearchPattern);
+				string[] files = Directory.GetFiles(PathIn, SearchPattern);
 				
 				bool isSuccessFile = false;
 				int countFiles = 0;
