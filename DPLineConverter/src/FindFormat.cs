@@ -72,8 +72,7 @@ namespace DP_LineConverter
             nsmgr = new XmlNamespaceManager(xNode.OwnerDocument.NameTable);
             String sUri = "";
 
-            XmlNodeList xlist = null;
-            xlist = xNode.SelectNodes("Namespaces/Namespace");
+            XmlNodeList xlist = xNode.SelectNodes("Namespaces/Namespace");
             foreach (XmlNode xnamespace in xlist)
             {
                 xn = xnamespace.SelectSingleNode("Uri");

@@ -86,8 +86,7 @@ namespace DP_LineConverter
                 InitPaths(docSettings);
 
                 FindFormat ff = null;
-                XmlNodeList nl = null;
-                nl = docSettings.DocumentElement.SelectNodes("Settings/ProcessingFormats/Format");
+                XmlNodeList nl = docSettings.DocumentElement.SelectNodes("Settings/ProcessingFormats/Format");
                 foreach (XmlNode nc in nl)
                 {
                     // bLoadExtDoc is passed to every format, so set it before Init for it to take
@@ -382,8 +381,7 @@ namespace DP_LineConverter
                 if (addActions != null)
                 {
                     object oret = null;
-                    uint ret = 0;
-                    ret = addActions.Run(
+                    uint ret = addActions.Run(
                     "EditSettings",
                     "",
                     null,
@@ -638,8 +636,7 @@ namespace DP_LineConverter
         /// <param name="docIni">Документ настроек</param>
         private void InitAdditionalActions(XmlDocument docIni)
         {
-            XmlNode nc = null;
-            nc = docIni.DocumentElement.SelectSingleNode("Settings/AdditionalActions/Dll");
+            XmlNode nc = docIni.DocumentElement.SelectSingleNode("Settings/AdditionalActions/Dll");
             if (nc == null || nc.InnerText.Trim().Length <= 0)
                 return;
             string nameDll = nc.InnerText.Trim();
@@ -659,8 +656,7 @@ namespace DP_LineConverter
         /// <param name="docIni">Документ настроек</param>
         private void InitActions(XmlDocument docIni)
         {
-            XmlNodeList nl = null;
-            nl = docIni.DocumentElement.SelectNodes("Settings/Actions/Action");
+            XmlNodeList nl = docIni.DocumentElement.SelectNodes("Settings/Actions/Action");
             foreach (XmlNode nc in nl)
             {
                 if (nc.Attributes["Name"] != null && nc.Attributes["Name"].Value != null && nc.Attributes["Name"].Value.Trim().Length > 0)
