@@ -42,8 +42,7 @@ namespace DP_LPISConverter
             }
 
             TransKey tk = null;
-            TransKey tk1 = null;
-            tk1 = parPin.TkData.TkList[0];
+            TransKey tk1 = parPin.TkData.TkList[0];
             tk = parPin.TkData.GetKeyByDgi(0x8001);
             if (tk == null)
             {
@@ -210,7 +209,6 @@ namespace DP_LPISConverter
 
             bSetPIN = true;
             bool bCreateDGI = false;
-            bCreateDGI = false;
             dgi0131 = GetDGIData("A000000432900001", dgiParam, ref num, ref count);
             if (dgi0131.Length < 6)
             {
