@@ -1065,20 +1065,20 @@ namespace LorroDex
             try
             {
                 string[] list = line.Split('#');
-                string[] list1 = null;
+                string[] parts = null;
                 s = list[0] + "#" + list[1];
 
                 for (int i = 3; i < list.Length; i++)
                 {
                     s += "#";
-                    list1 = list[i].Split(':');
+                    parts = list[i].Split(':');
 
-                    for (int j = 0; j < list1.Length; j++)
+                    for (int j = 0; j < parts.Length; j++)
                     {
-                        if (list1[j].ToUpper().IndexOf("ПОЛЕ") < 0 && list1[j].ToUpper().IndexOf("ACTION")<0)
+                        if (parts[j].ToUpper().IndexOf("ПОЛЕ") < 0 && parts[j].ToUpper().IndexOf("ACTION")<0)
                         {
-                            s += list1[j];
-                            if (j < list1.Length - 1)
+                            s += parts[j];
+                            if (j < parts.Length - 1)
                             {
                                 s += ":";
                             }
@@ -1110,7 +1110,7 @@ namespace LorroDex
                 int startN = 0;
 
                 string[] list = line.Split(LogDelimiter[0]);
-                string[] list1 = null;
+                string[] parts = null;
                 s = list[startN];
                 int n = 2 + startN;
 
@@ -1126,30 +1126,30 @@ namespace LorroDex
 
                 n = n + 2;
 
-                var list0 = new List<string>();
+                var errorParts = new List<string>();
                 // ошибки
                 for (int i = n; i < list.Length; i++)
                 {
                     // Drive-letter paths such as "C:\" are masked so the ':' split does not cut
                     // them, then restored.
                     list[i] = list[i].Replace(":\\", "-\\");
-                    list1 = list[i].Split(':');
+                    parts = list[i].Split(':');
 
-                    for (int j = 0; j < list1.Length; j++)
+                    for (int j = 0; j < parts.Length; j++)
                     {
-                        if (list1[j].ToUpper().IndexOf("ПОЛЕ") < 0 && list1[j].ToUpper().IndexOf("ACTION") < 0)
+                        if (parts[j].ToUpper().IndexOf("ПОЛЕ") < 0 && parts[j].ToUpper().IndexOf("ACTION") < 0)
                         {
-                            list0.Add(list1[j].Replace("-\\", ":\\"));
+                            errorParts.Add(parts[j].Replace("-\\", ":\\"));
                         }
                     }
 
                 }
 
-                for (int i = 0; i < list0.Count; i++)
+                for (int i = 0; i < errorParts.Count; i++)
                 {
-                    if (i == 0 || list0[i] != list0[i - 1])
+                    if (i == 0 || errorParts[i] != errorParts[i - 1])
                     {
-                        s += LogDelimiter + list0[i];
+                        s += LogDelimiter + errorParts[i];
                     }
                 }
             }

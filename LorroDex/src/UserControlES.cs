@@ -220,8 +220,7 @@ namespace LorroDex
                 return;
 
             // 1. Определились с файлом
-            XmlNode x0 = null;
-            x0 = xp.SelectSingleNode("ExternalFile/File");
+            XmlNode x0 = xp.SelectSingleNode("ExternalFile/File");
             if (x0 == null || x0.InnerText.Trim().Length <= 0)
                 throw new Exception("Не задан 'ExternalFile/File'");
 

@@ -442,8 +442,7 @@ namespace LorroDex
             string xpathKeys = "";
             XmlNode xNode = null;
 
-            string[] splitk = null;
-            splitk = keys.Split('/');
+            string[] splitk = keys.Split('/');
             for (int i = 0; i < splitk.Length - 1; i++)
             {
                 if (!values.ContainsKey(splitk[i]))

@@ -565,8 +565,7 @@ namespace LorroDex
 				if (addActions != null)
 				{
 					object opar = null;
-					uint ret = 0;
-					ret = addActions.Run("EditSettings", "", null, parentNode, ic, listFormats, out opar, out errMessage);
+					uint ret = addActions.Run("EditSettings", "", null, parentNode, ic, listFormats, out opar, out errMessage);
 					if (ret == 0 && opar != null)
 						return (ServiceInterfaces.IMultiEditSettings)opar;
 					else if (ret == 1)
@@ -698,22 +697,22 @@ namespace LorroDex
 
 
 
-			string s1 = "None";
+			string inputFileActionText = "None";
 			node = docIni.DocumentElement.SelectSingleNode("Settings/InputFileAction");
 			if (node != null && node.InnerText.Trim().Length > 0)
 			{
-				s1 = node.InnerText.Trim();
+				inputFileActionText = node.InnerText.Trim();
 			}
 			inputFileActionD = ServiceInterfaces.InputFileLoadAction.None;
 			try
 			{
-				inputFileActionD = (ServiceInterfaces.InputFileLoadAction)Enum.Parse(typeof(ServiceInterfaces.InputFileLoadAction), s1);
+				inputFileActionD = (ServiceInterfaces.InputFileLoadAction)Enum.Parse(typeof(ServiceInterfaces.InputFileLoadAction), inputFileActionText);
 			}
 			catch
 			{
-                throw new Exception("Неизвестное значение для InputFileAction : " + s1);
+                throw new Exception("Неизвестное значение для InputFileAction : " + inputFileActionText);
             }
-			listSettings["InputFileAction"] = s1;
+			listSettings["InputFileAction"] = inputFileActionText;
 
 
 

@@ -109,8 +109,7 @@ namespace LorroDex
                 XmlNode node = null;
                 this.nsmgr = new XmlNamespaceManager(xNode.OwnerDocument.NameTable);
                 string namespaceURI = "";
-                XmlNodeList list = null;
-                list = xNode.SelectNodes("Namespaces/Namespace");
+                XmlNodeList list = xNode.SelectNodes("Namespaces/Namespace");
                 foreach (XmlNode eList in list)
                 {
                     node = eList.SelectSingleNode("Uri");

@@ -36,13 +36,11 @@ namespace LorroDex
             {
                 xpathstart = xpathstart.Substring(1);
             }
-            IDictionary<string, String> NmSp = null;
-            NmSp = nsmgr.GetNamespacesInScope(XmlNamespaceScope.All);
+            IDictionary<string, String> NmSp = nsmgr.GetNamespacesInScope(XmlNamespaceScope.All);
 
             XmlNode current = elem;
             StringBuilder sb = new StringBuilder();
             
-            elem.CreateNavigator();
             string xpath_segment = "";
             string element = "";
             string name = "";
@@ -80,13 +78,12 @@ namespace LorroDex
                 // is selected from elem rather than from current.
                 sb = sb.Append(xpath_segment);
 
-                string sb1 = sb.ToString();
-                if (sb1[0] == '/')
+                string pathSoFar = sb.ToString();
+                if (pathSoFar[0] == '/')
                 {
-                    sb1 = sb1.Substring(1);
+                    pathSoFar = pathSoFar.Substring(1);
                 }
-                XmlNode selElement = null;
-                selElement = elem.SelectSingleNode(sb1, nsmgr);
+                XmlNode selElement = elem.SelectSingleNode(pathSoFar, nsmgr);
                 // Building the node.
                 if (selElement == null)
                 {
@@ -95,34 +92,34 @@ namespace LorroDex
                         ((XmlElement)current).SetAttribute(attribute, "");
                         // The attribute is selected again so that the attribute node, not its
                         // owner element, becomes the returned node.
-                        selElement = elem.SelectSingleNode(sb1, nsmgr);
+                        selElement = elem.SelectSingleNode(pathSoFar, nsmgr);
                     }
                     else if(!String.IsNullOrEmpty(pNsp))
                     {
-                        XmlElement appendElemt = null;
+                        XmlElement appendElement = null;
                         if (pId.Length > 0)
                         {
                             // The prefix must be registered in nsmgr, or the dictionary lookup
                             // throws KeyNotFoundException.
-                            appendElemt = elem.OwnerDocument.CreateElement(pNsp, NmSp[pId]);
+                            appendElement = elem.OwnerDocument.CreateElement(pNsp, NmSp[pId]);
                         }
                         else
                         {
-                            appendElemt = elem.OwnerDocument.CreateElement(pNsp);
+                            appendElement = elem.OwnerDocument.CreateElement(pNsp);
                         }
                         if (!String.IsNullOrEmpty(name))
                         {
                             // The filter attribute is written onto the new element so the same
                             // step selects it on later calls instead of creating a duplicate.
-                            appendElemt.SetAttribute(name, value);
+                            appendElement.SetAttribute(name, value);
                         }
 
-                        current.AppendChild(appendElemt);
-                        selElement = appendElemt;
+                        current.AppendChild(appendElement);
+                        selElement = appendElement;
                     }
                     else
                     {
-                        throw new FormatException("The given xPath is not supported " + sb1);
+                        throw new FormatException("The given xPath is not supported " + pathSoFar);
                     }
                 }
                 current = selElement;
