@@ -24,20 +24,19 @@ namespace DP_TxtToExcelConverter
 
 
         #region вывод сообщений
-        private EventSetText onEventSetTextD = null;
         /// <summary>
         /// Logging is skipped when nobody subscribed; the color overload passes a color object
         /// along for the message.
         /// </summary>
         private void SetLog(string text, string textError)
             {
-            if (onEventSetTextD != null)
-                onEventSetTextD((int)TypeMessage.TM_AddLog, text, textError, null);
+            if (onEventSetText != null)
+                onEventSetText((int)TypeMessage.TM_AddLog, text, textError, null);
             }
         private void SetLog(string text, string textError, Object color)
             {
-            if (onEventSetTextD != null)
-                onEventSetTextD((int)TypeMessage.TM_AddLog, text, textError, color);
+            if (onEventSetText != null)
+                onEventSetText((int)TypeMessage.TM_AddLog, text, textError, color);
             }
         #endregion вывод сообщений
 
@@ -71,89 +70,14 @@ namespace DP_TxtToExcelConverter
         #region интерфейс IDataProcessing
         #region IDataProcessing.доп.события
         /// <summary>
-        /// The add and remove accessors swap the delegate with CompareExchange and retry until no
-        /// other thread changed it in between, so subscribing from several threads loses no
-        /// handler.
+        /// Field-like events: their add and remove are thread-safe, so subscribing from several
+        /// threads loses no handler.
         /// </summary>
-        public event EventSetText onEventSetText
-            {
-            add 
-                {
-                EventSetText oldEvent;
-                EventSetText assumedEvent = this.onEventSetTextD;
-                do
-                    {
-                    oldEvent = assumedEvent;
-                    EventSetText newEvent = (EventSetText)System.Delegate.Combine(oldEvent, value);
-                    assumedEvent = System.Threading.Interlocked.CompareExchange(ref this.onEventSetTextD, newEvent, oldEvent);
-                    } while ((object)assumedEvent != (object)oldEvent);
-                }
-            remove
-                {
-                EventSetText oldEvent;
-                EventSetText assumedEvent = this.onEventSetTextD;
-                do
-                    {
-                    oldEvent = assumedEvent;
-                    EventSetText newEvent = (EventSetText)System.Delegate.Remove(oldEvent, value);
-                    assumedEvent = System.Threading.Interlocked.CompareExchange(ref this.onEventSetTextD, newEvent, oldEvent);
-                    } while ((object)assumedEvent != (object)oldEvent);
-                }
-            }
+        public event EventSetText onEventSetText;
 
-        private EventSetProgress onEventSetProgressD = null;
-        public event EventSetProgress onEventSetProgress
-            {
-            add
-                {
-                EventSetProgress oldEvent;
-                EventSetProgress assumedEvent = this.onEventSetProgressD;
-                do
-                    {
-                    oldEvent = assumedEvent;
-                    EventSetProgress newEvent = (EventSetProgress)System.Delegate.Combine(oldEvent, value);
-                    assumedEvent = System.Threading.Interlocked.CompareExchange(ref this.onEventSetProgressD, newEvent, oldEvent);
-                    } while ((object)assumedEvent != (object)oldEvent);
-                }
-            remove
-                {
-                EventSetProgress oldEvent;
-                EventSetProgress assumedEvent = this.onEventSetProgressD;
-                do
-                    {
-                    oldEvent = assumedEvent;
-                    EventSetProgress newEvent = (EventSetProgress)System.Delegate.Remove(oldEvent, value);
-                    assumedEvent = System.Threading.Interlocked.CompareExchange(ref this.onEventSetProgressD, newEvent, oldEvent);
-                    } while ((object)assumedEvent != (object)oldEvent);
-                }
-            }
+        public event EventSetProgress onEventSetProgress;
 
-        private EventBreakService onEventBreakServiceD = null;
-        public event EventBreakService onEventBreakService
-            {
-            add 
-                {
-                EventBreakService oldEvent;
-                EventBreakService assumedEvent = this.onEventBreakServiceD;
-                do
-                    {
-                    oldEvent = assumedEvent;
-                    EventBreakService newEvent = (EventBreakService)System.Delegate.Combine(oldEvent, value);
-                    assumedEvent = System.Threading.Interlocked.CompareExchange(ref this.onEventBreakServiceD, newEvent, oldEvent);
-                    } while ((object)assumedEvent != (object)oldEvent);
-                }
-            remove 
-                {
-                EventBreakService oldEvent;
-                EventBreakService assumedEvent = this.onEventBreakServiceD;
-                do
-                    {
-                    oldEvent = assumedEvent;
-                    EventBreakService newEvent = (EventBreakService)System.Delegate.Remove(oldEvent, value);
-                    assumedEvent = System.Threading.Interlocked.CompareExchange(ref this.onEventBreakServiceD, newEvent, oldEvent);
-                    } while ((object)assumedEvent != (object)oldEvent);
-                }
-            }
+        public event EventBreakService onEventBreakService;
         #endregion IDataProcessing.доп.события
 
         #region инициализация
@@ -290,7 +214,7 @@ namespace DP_TxtToExcelConverter
                     System.Windows.Forms.Application.DoEvents();
                     // A break stops the whole run: the exception leaves the loop, skips the
                     // summary and is turned into code 9008 by the outer catch.
-                    if (onEventBreakServiceD != null && onEventBreakServiceD(this))
+                    if (onEventBreakService != null && onEventBreakService(this))
                         throw new Exception("Прервано пользователем!");
 
                     ws = null;
