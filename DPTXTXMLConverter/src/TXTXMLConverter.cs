@@ -458,8 +458,7 @@ namespace DP_TXTXMLConverter {
 
 		//Функция загрузки объекта обработки дополнительных действий
         private void InitAdditionalActions() {
-            XmlNode nc = null;
-            nc = docSettings.DocumentElement.SelectSingleNode("Settings/AdditionalActions/Dll");
+            XmlNode nc = docSettings.DocumentElement.SelectSingleNode("Settings/AdditionalActions/Dll");
             // Additional actions are optional; once a Dll is given, Class becomes required.
             if (nc == null || nc.InnerText.Trim().Length <= 0)
                 return;
@@ -476,8 +475,7 @@ namespace DP_TXTXMLConverter {
         //Функция загрузки действий
         private void InitActions() {
             listActions.Clear();
-            XmlNodeList nl = null;
-            nl = docSettings.DocumentElement.SelectNodes("Settings/Actions/Action");
+            XmlNodeList nl = docSettings.DocumentElement.SelectNodes("Settings/Actions/Action");
             foreach (XmlNode ndf in nl) {
                 // Action names are stored trimmed and upper-cased, so lookups such as
                 // "BEFOREOPENROOT" must be upper-case. A repeated name throws.
@@ -496,8 +494,7 @@ namespace DP_TXTXMLConverter {
             listFormats.Clear();
             TXTFormat fr = null;
 
-            XmlNodeList nl = null;
-            nl = docSettings.DocumentElement.SelectNodes("Settings/ProcessingFormats/Format");
+            XmlNodeList nl = docSettings.DocumentElement.SelectNodes("Settings/ProcessingFormats/Format");
             foreach (XmlNode nc in nl) {
                 fr = new TXTFormat(bLoadExtDoc);
                 fr.Init(nc);

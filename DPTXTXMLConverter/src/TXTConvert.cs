@@ -1051,14 +1051,12 @@ namespace DP_TXTXMLConverter
 
 		public string GetKeyValue(string line, XmlNode nf, bool bRequired, string name)
 		{
-			string str = "";
-			return str;
+			return "";
 		}
 
 		public string GetConstValue(XmlNode nf, XmlNode node, string name)
 		{
-			string str = "";
-			str = node.InnerText;
+			string str = node.InnerText;
 			// Escaped \r and \n in a constant become real carriage-return and line-feed
 			// characters.
 			str = str.Replace("\\r", "\r");
@@ -1468,8 +1466,7 @@ namespace DP_TXTXMLConverter
 			XmlNode node = null;
 			XmlNode nodeNew = null;
 			
-			XmlNode nodeP = null;
-			nodeP = pNode;
+			XmlNode nodeP = pNode;
 			string[] arr = null;
 			string name = "";
 			int idx = -1;
@@ -1538,8 +1535,7 @@ namespace DP_TXTXMLConverter
 			if (path[0] == '/')
 				path = path.Substring(1);
 			
-			IDictionary<string,string> ns = null;
-			ns = nsmgr.GetNamespacesInScope(XmlNamespaceScope.All);
+			IDictionary<string,string> ns = nsmgr.GetNamespacesInScope(XmlNamespaceScope.All);
 
 			XmlNode node = elem;
 			StringBuilder cpath = new StringBuilder();
@@ -1578,15 +1574,14 @@ namespace DP_TXTXMLConverter
 				xpath1 = cpath.Append(xpath1).ToString();
 				if (xpath1[0] == '/')
 					xpath1 = xpath1.Substring(1);
-				XmlNode node1 = null;
-				node1 = (XmlNode)elem.SelectSingleNode(xpath1, nsmgr);
+				XmlNode node1 = elem.SelectSingleNode(xpath1, nsmgr);
 				if (node1 == null)
 				{
 					// A trailing /@name step creates an empty attribute on the current element.
 					if (n2.Length > 0)
 					{
 						((XmlElement)node).SetAttribute(n2, "");
-						node1 = (XmlNode)elem.SelectSingleNode(xpath1, nsmgr);
+						node1 = elem.SelectSingleNode(xpath1, nsmgr);
 					}
 					else if (n1.Length > 0)
 					{
@@ -1619,8 +1614,7 @@ namespace DP_TXTXMLConverter
 		{
 			if (node.Attributes[nameAttr] == null)
 			{
-				XmlAttribute attr  = null;
-				attr = node.OwnerDocument.CreateAttribute(nameAttr);
+				XmlAttribute attr = node.OwnerDocument.CreateAttribute(nameAttr);
 				node.Attributes.Append(attr);
 			}
 			node.Attributes[nameAttr].Value = data;

@@ -231,8 +231,7 @@ namespace DP_TXTXMLConverter
                     byte[] bNew = Encoding.Convert(encoding, Encoding.GetEncoding(1251), bOld);
                     str = Encoding.GetEncoding(1251).GetString(bNew);
                 }
-                XmlNodeList nl = null;
-                nl = xFindData.SelectNodes("Field");
+                XmlNodeList nl = xFindData.SelectNodes("Field");
                 if (nl.Count <= 0) throw new Exception("Не найдены описания полей");
 
                 object objData = str;
