@@ -56,12 +56,12 @@ namespace NormeNo
               try
               {
                   
-                  string Out = Path.GetDirectoryName(sdata) + "\\Tmp_" + Path.GetFileName(sdata);
-                  string Save=Path.GetDirectoryName(sdata) + "\\" + Path.GetFileNameWithoutExtension(sdata) + ".sav";
+                  string tmpFile = Path.GetDirectoryName(sdata) + "\\Tmp_" + Path.GetFileName(sdata);
+                  string savFile=Path.GetDirectoryName(sdata) + "\\" + Path.GetFileNameWithoutExtension(sdata) + ".sav";
                   
-                  file = new StreamWriter(Out, false, Encoding.GetEncoding("Windows-1251"));
+                  file = new StreamWriter(tmpFile, false, Encoding.GetEncoding("Windows-1251"));
                   file.WriteLine("<?xml version=\"1.0\" encoding=\"windows-1251\"?>");
-                  file .WriteLine("<XMLData>");
+                  file.WriteLine("<XMLData>");
                   string str = "";
                   // Each line is decoded as Windows-1251 and written back unchanged inside
                   // XMLData, so the encoding in the declaration matches both the bytes and the new
@@ -70,20 +70,20 @@ namespace NormeNo
                   while (fileRead.Peek() > -1)
                   {
                       str = fileRead.ReadLine();
-                      file .WriteLine(str);
+                      file.WriteLine(str);
                   }
-                  file .WriteLine ("</XMLData>");
-                  file .Flush ();
-                  file .Close ();
+                  file.WriteLine("</XMLData>");
+                  file.Flush();
+                  file.Close();
                   file = null;
 
                   fileRead.Close();
                   fileRead = null;
-                  // Out must be fully written and both streams closed before this call, because
+                  // tmpFile must be fully written and both streams closed before this call, because
                   // File.Replace needs the files unlocked. The .sav backup exists only for the
                   // swap and is removed right after.
-                  File.Replace(Out, sdata, Save);
-                  File.Delete(Save);
+                  File.Replace(tmpFile, sdata, savFile);
+                  File.Delete(savFile);
               }
               catch (Exception ExIN) { throw ExIN; }
               finally
