@@ -25,7 +25,7 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(dir, "failed"));
             File.Copy(Path.Combine(Example, "jobs", "Tmpl", "job.xml"), Path.Combine(dir, "jobs", "Tmpl", "job.xml"), true);
             XmlDocument doc = new XmlDocument();
-            doc.Load(Path.Combine(Harness.BinDir, "..", "..", "011_DPService", "DPService.xml"));
+            doc.Load(Path.Combine(Harness.BinDir, "..", "..", "DPService", "DPService.xml"));
             XmlNode module = doc.SelectSingleNode("Settings/Processing/Modules/Module[Dll='DPMIVOVIAPrint.dll']");
             module.SelectSingleNode("Settings/PathIn").InnerText = Path.Combine(dir, "in");
             module.SelectSingleNode("Settings/PathJob").InnerText = Path.Combine(dir, "jobs");

@@ -71,7 +71,7 @@ namespace DPService
         /// </summary>
         public override void ServiceStart(string[] args)
         {
-            // Unlike OnStart, failures here are rethrown after logging so the caller sees them.
+            // As in OnStart, failures are rethrown after logging so the caller sees them.
             try
             {
                 thread.Start();

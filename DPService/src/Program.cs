@@ -10,9 +10,7 @@ namespace DPService
         /// </summary>
         static void Main()
         {
-            ServiceBase[] ServicesToRun;
-        
-            ServicesToRun = new ServiceBase[] 
+            ServiceBase[] ServicesToRun = new ServiceBase[] 
 			{ 
 				new DPService()
 			};

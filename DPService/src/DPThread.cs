@@ -654,8 +654,7 @@ namespace DPService
         /// </summary>
         protected string GetIniXML()
         {
-            string ret = "";
-            ret = GetExecutablePath();
+            string ret = GetExecutablePath();
             ret = ret + SettingsName + ".xml";
             return ret;
         }
