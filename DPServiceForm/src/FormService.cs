@@ -348,8 +348,7 @@ namespace DPServiceForm
 
         protected string GetExecutablePath()
         {
-            string path = "";
-            path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             // Ensures a trailing backslash so file names can be appended directly.
             if (path[path.Length - 1] != '\\')
@@ -362,8 +361,7 @@ namespace DPServiceForm
 
         protected string GetIniXML()
         {
-            string FullPath = "";
-            FullPath = GetExecutablePath();
+            string FullPath = GetExecutablePath();
             // For example, SettingsName "Proc" gives "<exe folder>\Proc.xml".
             FullPath = FullPath + SettingsName + ".xml";
             return FullPath;
@@ -1572,12 +1570,10 @@ namespace DPServiceForm
                     rk.SetValue(processingControl.GetServiceName(), Application.ExecutablePath);
                     rk.Close();            
                     
-                    string exeServiceName = "";
                     // The installer runs on "<SettingsName>.exe" in this executable's folder. For
                     // example, SettingsName "Proc" gives "<folder>\Proc.exe".
-                    exeServiceName = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + processingControl.GetSettingsName() + ".exe";
-                    string[] args = null;
-                    args = new string[] { exeServiceName };
+                    string exeServiceName = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + processingControl.GetSettingsName() + ".exe";
+                    string[] args = new string[] { exeServiceName };
                     ManagedInstallerClass.InstallHelper(args);
  
                     GetServiceController();
@@ -1607,8 +1603,7 @@ namespace DPServiceForm
                 if (controller != null)
                 {
 
-                    string exeServiceName = "";
-                    exeServiceName = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + processingControl.GetSettingsName() + ".exe";
+                    string exeServiceName = Path.GetDirectoryName(Application.ExecutablePath) + "\\" + processingControl.GetSettingsName() + ".exe";
 
                     string[] args = null;
                     // "/u" makes the installer remove the service. The Run entry is deleted

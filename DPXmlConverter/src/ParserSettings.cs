@@ -148,8 +148,7 @@ namespace DPXmlConverter
             string sUri = "";
             string sPrefix = "";
 
-            XmlNodeList nodeList = null;
-            nodeList = docIni.DocumentElement.SelectNodes("XPathSettings/Namespace");
+            XmlNodeList nodeList = docIni.DocumentElement.SelectNodes("XPathSettings/Namespace");
             foreach (XmlNode nn in nodeList)
             {
                 node = nn.SelectSingleNode("Uri");
@@ -354,8 +353,7 @@ namespace DPXmlConverter
             rsp = rsp.Substring(4, 33);
             listKeys.Add("ZMK", rsp);
 
-            XmlNode node = null;
-            node = docIni.DocumentElement.SelectSingleNode("Keys/KEK");
+            XmlNode node = docIni.DocumentElement.SelectSingleNode("Keys/KEK");
             if (node != null)
             {
                 foreach (XmlNode nk in node.ChildNodes)

@@ -197,15 +197,14 @@ namespace DPXmlConverter
         private ParserSettings ps = new ParserSettings();
 
         // ======================================================================
-        // ============================================================= Iнициализация 
+        // ============================================================= Инициализация 
         // ======================================================================
 
         public uint Init(XmlDocument docSettings, out string errMessage)
         {
             // Nothing is prepared here. All work and all settings checks happen in Run.
             errMessage = "";
-            uint ret = 0;
-            return ret;
+            return 0;
         }
 
         // ======================================================================
@@ -230,8 +229,7 @@ namespace DPXmlConverter
                 if (node == null || node.InnerText.Trim().Length <= 0)
                     throw new Exception("Не задан путь к файлам настроек.");
 
-                string pathSettings = "";
-                pathSettings = node.InnerText.Trim();
+                string pathSettings = node.InnerText.Trim();
 
                 // относительный путь отсчитать от каталога сборки
                 if (!System.IO.Directory.Exists(pathSettings) && !System.IO.Path.IsPathRooted(pathSettings))
