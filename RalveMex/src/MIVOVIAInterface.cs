@@ -51,7 +51,6 @@ namespace RalveMex
             if (lmi != null)
                 Disconnect();
 
-            lmi = null;
             lmi = new Machine_Interface(true, IPPrinter);
             // Removing the handler before adding it keeps a single subscription if this line is
             // ever run twice on one instance.
