@@ -103,25 +103,25 @@ namespace LighterDll
 					// indexes: with the Command layout, index 5 is Type, 11 is Return and 13 is
 					// Error. A reply with fewer than 14 pieces throws here and ends the reader
 					// thread.
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					string Left = array[5].ToString().ToUpper();
-					if (Operators.CompareString(Left, "PRINT", TextCompare: false) == 0)
+					string[] array = text.Split('"');
+					string replyType = array[5].ToUpper();
+					if (replyType == "PRINT")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Print, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Print, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Print, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Print, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "REPORT", TextCompare: false) == 0)
+					else if (replyType == "REPORT")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
@@ -130,12 +130,12 @@ namespace LighterDll
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Report, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Report, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "ABORT", TextCompare: false) == 0)
+					else if (replyType == "ABORT")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
@@ -144,91 +144,91 @@ namespace LighterDll
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Abort, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Abort, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "STATUS", TextCompare: false) == 0)
+					else if (replyType == "STATUS")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Status, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Status, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Status, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Status, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "CHIP", TextCompare: false) == 0)
+					else if (replyType == "CHIP")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Chip, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Chip, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Chip, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Chip, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "EJECT", TextCompare: false) == 0)
+					else if (replyType == "EJECT")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Eject, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Eject, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Eject, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Eject, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "CONFIGURE", TextCompare: false) == 0)
+					else if (replyType == "CONFIGURE")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Configure, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Configure, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Configure, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Configure, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "PROCESS", TextCompare: false) == 0)
+					else if (replyType == "PROCESS")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Process, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Process, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Process, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Process, array[13]);
 						}
 					}
-					else if (Operators.CompareString(Left, "DISPLAY", TextCompare: false) == 0)
+					else if (replyType == "DISPLAY")
 					{
-						if (Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false))
+						if (array[13] == "")
 						{
 							if (this.Reply != null)
 							{
-								this.Reply(true, Comand.Display, Conversions.ToString(array[11]));
+								this.Reply(true, Comand.Display, array[11]);
 							}
 						}
 						else if (this.Reply != null)
 						{
-							this.Reply(false, Comand.Display, Conversions.ToString(array[13]));
+							this.Reply(false, Comand.Display, array[13]);
 						}
 					}
 				}
@@ -269,12 +269,12 @@ namespace LighterDll
 			machine_Configuration.Template = Conversions.ToString(dataSet.Tables["Param"].Rows[0]["Template"]);
 			// Any Source value other than EXTERNAL, whatever its case, maps to Internal. CLI_MLI
 			// and Olo_Front_Rear below fall back to MLI and Rear the same way.
-			machine_Configuration.Layout_Sources = ((Operators.CompareString(dataSet.Tables["Param"].Rows[0]["Source"].ToString().ToUpper(), "EXTERNAL", TextCompare: false) != 0) ? Machine_Configuration.Sources.Internal : Machine_Configuration.Sources.External);
+			machine_Configuration.Layout_Sources = ((dataSet.Tables["Param"].Rows[0]["Source"].ToString().ToUpper() != "EXTERNAL") ? Machine_Configuration.Sources.Internal : Machine_Configuration.Sources.External);
 			machine_Configuration.Laser_Front = Conversions.ToBoolean(dataSet.Tables["Param"].Rows[0]["Laser_Front"]);
 			machine_Configuration.Laser_Rear = Conversions.ToBoolean(dataSet.Tables["Param"].Rows[0]["Laser_Rear"]);
 			machine_Configuration.Olographic = Conversions.ToBoolean(dataSet.Tables["Param"].Rows[0]["Olographic"]);
-			machine_Configuration.Olographic_Field = ((Operators.CompareString(dataSet.Tables["Param"].Rows[0]["CLI_MLI"].ToString().ToUpper(), "CLI", TextCompare: false) != 0) ? Machine_Configuration.CLIMLI.MLI : Machine_Configuration.CLIMLI.CLI);
-			machine_Configuration.Olo_Side = ((Operators.CompareString(dataSet.Tables["Param"].Rows[0]["Olo_Front_Rear"].ToString().ToUpper(), "FRONT", TextCompare: false) != 0) ? Machine_Configuration.Side.Rear : Machine_Configuration.Side.Front);
+			machine_Configuration.Olographic_Field = ((dataSet.Tables["Param"].Rows[0]["CLI_MLI"].ToString().ToUpper() != "CLI") ? Machine_Configuration.CLIMLI.MLI : Machine_Configuration.CLIMLI.CLI);
+			machine_Configuration.Olo_Side = ((dataSet.Tables["Param"].Rows[0]["Olo_Front_Rear"].ToString().ToUpper() != "FRONT") ? Machine_Configuration.Side.Rear : Machine_Configuration.Side.Front);
 			machine_Configuration.CLI_Horizontal_Shift = Conversions.ToInteger(dataSet.Tables["Param"].Rows[0]["Horizontal_shift"]);
 			machine_Configuration.Camera_Autopositioning.XY_Front = Conversions.ToBoolean(dataSet.Tables["Autopositioning"].Rows[0]["XY_Front"]);
 			machine_Configuration.Camera_Autopositioning.XY_Rear = Conversions.ToBoolean(dataSet.Tables["Autopositioning"].Rows[0]["XY_Rear"]);
@@ -326,12 +326,12 @@ namespace LighterDll
 			dataSet.Tables["OCR"].Columns.Add("OCR_Name_Ins_Rear");
 			dataSet.Tables["Param"].Rows.Add();
 			dataSet.Tables["Param"].Rows[0]["Template"] = Config.Template;
-			dataSet.Tables["Param"].Rows[0]["Source"] = ((Enum)Config.Layout_Sources).ToString().ToUpper();
+			dataSet.Tables["Param"].Rows[0]["Source"] = Config.Layout_Sources.ToString().ToUpper();
 			dataSet.Tables["Param"].Rows[0]["Laser_Front"] = Config.Laser_Front;
 			dataSet.Tables["Param"].Rows[0]["Laser_Rear"] = Config.Laser_Rear;
 			dataSet.Tables["Param"].Rows[0]["Olographic"] = Config.Olographic;
-			dataSet.Tables["Param"].Rows[0]["CLI_MLI"] = ((Enum)Config.Olographic_Field).ToString().ToUpper();
-			dataSet.Tables["Param"].Rows[0]["Olo_Front_Rear"] = ((Enum)Config.Olo_Side).ToString().ToUpper();
+			dataSet.Tables["Param"].Rows[0]["CLI_MLI"] = Config.Olographic_Field.ToString().ToUpper();
+			dataSet.Tables["Param"].Rows[0]["Olo_Front_Rear"] = Config.Olo_Side.ToString().ToUpper();
 			dataSet.Tables["Param"].Rows[0]["Horizontal_shift"] = Config.CLI_Horizontal_Shift;
 			dataSet.Tables["Autopositioning"].Rows.Add();
 			dataSet.Tables["Autopositioning"].Rows[0]["XY_Front"] = Config.Camera_Autopositioning.XY_Front;
@@ -339,16 +339,16 @@ namespace LighterDll
 			// Substring(4) drops the first four characters of the enum member name, leaving the
 			// number that GetConfiguration parses back with ToInteger. Members with names shorter
 			// than four characters throw.
-			dataSet.Tables["Autopositioning"].Rows[0]["Num_Ins_Front"] = ((Enum)Config.Camera_Autopositioning.XY_Inspection_Front_Number).ToString().Substring(4);
-			dataSet.Tables["Autopositioning"].Rows[0]["Num_Ins_Rear"] = ((Enum)Config.Camera_Autopositioning.XY_Inspection_Rear_Number).ToString().Substring(4);
+			dataSet.Tables["Autopositioning"].Rows[0]["Num_Ins_Front"] = Config.Camera_Autopositioning.XY_Inspection_Front_Number.ToString().Substring(4);
+			dataSet.Tables["Autopositioning"].Rows[0]["Num_Ins_Rear"] = Config.Camera_Autopositioning.XY_Inspection_Rear_Number.ToString().Substring(4);
 			dataSet.Tables["Autopositioning"].Rows[0]["Name_Ins_Front"] = Config.Camera_Autopositioning.XY_Inspection_Front_Name;
 			dataSet.Tables["Autopositioning"].Rows[0]["Name_Ins_Rear"] = Config.Camera_Autopositioning.XY_Inspection_Rear_Name;
 			dataSet.Tables["OCR"].Rows.Add();
 			dataSet.Tables["OCR"].Rows[0]["OCR_Front"] = Config.Camera_OCR.OCR_Front;
 			dataSet.Tables["OCR"].Rows[0]["OCR_Rear"] = Config.Camera_OCR.OCR_Rear;
 			dataSet.Tables["OCR"].Rows[0]["OCR_After_Marking"] = Config.Camera_OCR.OCR_After_Marking;
-			dataSet.Tables["OCR"].Rows[0]["OCR_Num_Ins_Front"] = ((Enum)Config.Camera_OCR.OCR_Inspection_Front_Number).ToString().Substring(4);
-			dataSet.Tables["OCR"].Rows[0]["OCR_Num_Ins_Rear"] = ((Enum)Config.Camera_OCR.OCR_Inspection_Rear_Number).ToString().Substring(4);
+			dataSet.Tables["OCR"].Rows[0]["OCR_Num_Ins_Front"] = Config.Camera_OCR.OCR_Inspection_Front_Number.ToString().Substring(4);
+			dataSet.Tables["OCR"].Rows[0]["OCR_Num_Ins_Rear"] = Config.Camera_OCR.OCR_Inspection_Rear_Number.ToString().Substring(4);
 			dataSet.Tables["OCR"].Rows[0]["OCR_Name_Ins_Front"] = Config.Camera_OCR.OCR_Inspection_Front_Name;
 			dataSet.Tables["OCR"].Rows[0]["OCR_Name_Ins_Rear"] = Config.Camera_OCR.OCR_Inspection_Rear_Name;
 			// The file is written to the temporary folder first (a drive path has no meaning here).
@@ -360,8 +360,8 @@ namespace LighterDll
 			{
 				if (_Connected)
 				{
-					object obj = Arr_byte(string.Format(Command, "CONFIGURE", "", "") + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "CONFIGURE", "", "") + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 				}
 				else if (this.Reply != null)
 				{
@@ -370,18 +370,18 @@ namespace LighterDll
 			}
 			else if (_Connected)
 			{
-				object obj2 = Arr_byte(string.Format(Command, "CONFIGURE", "", "") + Environment.NewLine + Environment.NewLine);
-				Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
-				string text3 = "";
+				byte[] request = Arr_byte(string.Format(Command, "CONFIGURE", "", "") + Environment.NewLine + Environment.NewLine);
+				Stream.Write(request, 0, request.Length);
+				string reply = "";
 				do
 				{
-					text3 = text3 + Strings.Chr(Stream.ReadByte());
+					reply = reply + Strings.Chr(Stream.ReadByte());
 				}
 				while (Stream.DataAvailable);
-				string[] array = text3.Split(Conversions.ToCharArrayRankOne("\""));
+				string[] array = reply.Split('"');
 				// On failure this message reports array[11], the Return field, and not the Error
 				// text.
-				text = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? Conversions.ToString(Operators.ConcatenateObject("Error loading new configuration job: ", array[11])) : "Ok");
+				text = ((array[13] != "") ? "Error loading new configuration job: " + array[11] : "Ok");
 			}
 			else
 			{
@@ -486,15 +486,13 @@ namespace LighterDll
 							}
 						}
 					}
-					catch (Exception ex)
+					catch
 					{
-						ProjectData.SetProjectError(ex);
 						_Connected = false;
 						if (this.Reply != null)
 						{
 							this.Reply(false, Comand.Connect, "Error while connection");
 						}
-						ProjectData.ClearProjectError();
 					}
 				}
 			}
@@ -504,15 +502,15 @@ namespace LighterDll
 				{
 					Client.Connect(IpAddress, 25000);
 					Stream = Client.GetStream();
-					string text2 = "";
+					string greeting = "";
 					do
 					{
-						text2 = text2 + Strings.Chr(Stream.ReadByte());
+						greeting = greeting + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					if (text2.ToUpper().Contains("READY"))
+					if (greeting.ToUpper().Contains("READY"))
 					{
-						if (text2.ToUpper().Contains("NOT"))
+						if (greeting.ToUpper().Contains("NOT"))
 						{
 							_Configured = false;
 						}
@@ -529,12 +527,10 @@ namespace LighterDll
 						result = "Another master already connected";
 					}
 				}
-				catch (Exception ex2)
+				catch
 				{
-					ProjectData.SetProjectError(ex2);
 					_Connected = false;
 					result = "Error while connection";
-					ProjectData.ClearProjectError();
 				}
 			}
 			return result;
@@ -551,10 +547,8 @@ namespace LighterDll
 					thread_read.Abort();
 				Client.Close();
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			// A closed TcpClient cannot connect again: the next Connect gets a new one.
 			Client = new TcpClient();
@@ -575,8 +569,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "ABORT", "", "") + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "ABORT", "", "") + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -585,26 +579,24 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "ABORT", "", "") + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "ABORT", "", "") + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error aborting job" : "Ok");
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error aborting job" : "Ok");
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -618,8 +610,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "EJECT", "", "") + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "EJECT", "", "") + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -630,27 +622,25 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "EJECT", "", "") + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "EJECT", "", "") + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
+					string[] array = text.Split('"');
 					// The failure text here is the same as in Abort, even though this is EJECT.
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error aborting job" : "Ok");
+					result = ((array[13] != "") ? "Error aborting job" : "Ok");
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -671,8 +661,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "CHIP", Str, ((Enum)Protocol).ToString()) + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "CHIP", Str, Protocol.ToString()) + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -681,26 +671,24 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "CHIP", Str, ((Enum)Protocol).ToString()) + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "CHIP", Str, Protocol.ToString()) + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error encoding chip" : Conversions.ToString(array[11]));
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error encoding chip" : array[11]);
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -734,18 +722,16 @@ namespace LighterDll
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error creating report" : "Ok");
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error creating report" : "Ok");
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -760,8 +746,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "PRINT", Str, "") + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "PRINT", Str, "") + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -770,26 +756,24 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "PRINT", Str, "") + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "PRINT", Str, "") + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error printing card" : "Ok");
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error printing card" : "Ok");
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -803,8 +787,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "STATUS", "", "") + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "STATUS", "", "") + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -814,26 +798,24 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "STATUS", "", "") + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "STATUS", "", "") + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error getting status" : Conversions.ToString(array[11]));
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error getting status" : array[11]);
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -849,8 +831,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "PROCESS", Str, Str2) + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "PROCESS", Str, Str2) + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -861,26 +843,24 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "PROCESS", Str, Str2) + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "PROCESS", Str, Str2) + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error during Extenal Process Execution" : "Ok");
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error during Extenal Process Execution" : "Ok");
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -895,8 +875,8 @@ namespace LighterDll
 				{
 					if (_Connected)
 					{
-						object obj = Arr_byte(string.Format(Command, "DISPLAY", Str, "") + Environment.NewLine + Environment.NewLine);
-						Stream.Write((byte[])obj, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj, null, "Length", new object[0], null, null, null)));
+						byte[] request = Arr_byte(string.Format(Command, "DISPLAY", Str, "") + Environment.NewLine + Environment.NewLine);
+						Stream.Write(request, 0, request.Length);
 					}
 					else if (this.Reply != null)
 					{
@@ -905,26 +885,24 @@ namespace LighterDll
 				}
 				else if (_Connected)
 				{
-					object obj2 = Arr_byte(string.Format(Command, "DISPLAY", Str, "") + Environment.NewLine + Environment.NewLine);
-					Stream.Write((byte[])obj2, 0, Conversions.ToInteger(NewLateBinding.LateGet(obj2, null, "Length", new object[0], null, null, null)));
+					byte[] request = Arr_byte(string.Format(Command, "DISPLAY", Str, "") + Environment.NewLine + Environment.NewLine);
+					Stream.Write(request, 0, request.Length);
 					string text = "";
 					do
 					{
 						text = text + Strings.Chr(Stream.ReadByte());
 					}
 					while (Stream.DataAvailable);
-					string[] array = text.Split(Conversions.ToCharArrayRankOne("\""));
-					result = ((!Operators.ConditionalCompareObjectEqual(array[13], "", TextCompare: false)) ? "Error during sending display message Execution" : "Ok");
+					string[] array = text.Split('"');
+					result = ((array[13] != "") ? "Error during sending display message Execution" : "Ok");
 				}
 				else
 				{
 					result = "Error - You are not connected";
 				}
 			}
-			catch (Exception ex)
+			catch
 			{
-				ProjectData.SetProjectError(ex);
-				ProjectData.ClearProjectError();
 			}
 			return result;
 		}
@@ -946,10 +924,8 @@ namespace LighterDll
 					ftpA.Method = "MKD";
 					ftpR = (FtpWebResponse)ftpA.GetResponse();
 				}
-				catch (Exception ex)
+				catch
 				{
-					ProjectData.SetProjectError(ex);
-					ProjectData.ClearProjectError();
 				}
 				try
 				{
@@ -959,11 +935,7 @@ namespace LighterDll
 				}
 				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					string result = "Error " + ex2.Message;
-					ProjectData.ClearProjectError();
-					return result;
+					return "Error " + ex.Message;
 				}
 			}
 			// This message is also returned when the machine is connected but not configured.
@@ -987,10 +959,8 @@ namespace LighterDll
 					ftpA.Method = "MKD";
 					ftpR = (FtpWebResponse)ftpA.GetResponse();
 				}
-				catch (Exception ex)
+				catch
 				{
-					ProjectData.SetProjectError(ex);
-					ProjectData.ClearProjectError();
 				}
 				try
 				{
@@ -1001,11 +971,7 @@ namespace LighterDll
 				}
 				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					string result = "Error " + ex2.Message;
-					ProjectData.ClearProjectError();
-					return result;
+					return "Error " + ex.Message;
 				}
 			}
 			return "Error - You are not connected";
@@ -1027,10 +993,8 @@ namespace LighterDll
 					ftpA.Method = "MKD";
 					ftpR = (FtpWebResponse)ftpA.GetResponse();
 				}
-				catch (Exception ex)
+				catch
 				{
-					ProjectData.SetProjectError(ex);
-					ProjectData.ClearProjectError();
 				}
 				try
 				{
@@ -1043,11 +1007,7 @@ namespace LighterDll
 				}
 				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					string result = "Error " + ex2.Message;
-					ProjectData.ClearProjectError();
-					return result;
+					return "Error " + ex.Message;
 				}
 			}
 			return "Error - You are not connected";
@@ -1081,21 +1041,18 @@ namespace LighterDll
 					ftpA.Method = "MKD";
 					ftpR = (FtpWebResponse)ftpA.GetResponse();
 				}
-				catch (Exception ex)
+				catch
 				{
-					ProjectData.SetProjectError(ex);
-					ProjectData.ClearProjectError();
 				}
 				try
 				{
 					ftp.Credentials = new NetworkCredential(ftp_n, ftp_p);
-					int upperBound = FileName.Length - 1;
-					for (int i = 0; i <= upperBound; i++)
+					for (int i = 0; i < FileName.Length; i++)
 					{
 						// The paths are normalised in place, so the caller's array is changed. A
 						// path with no separator is used whole as the remote name.
 						FileName[i] = FileName[i].Replace("/", "\\");
-						string[] array = FileName[i].Split(Conversions.ToCharArrayRankOne("\\"));
+						string[] array = FileName[i].Split('\\');
 						string address = "ftp://" + IpAddress + "/jobs/" + Job_Name + "/" + array[array.Length - 1];
 						ftp.UploadFile(address, FileName[i]);
 					}
@@ -1103,11 +1060,7 @@ namespace LighterDll
 				}
 				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
-					string result = "Error " + ex2.Message;
-					ProjectData.ClearProjectError();
-					return result;
+					return "Error " + ex.Message;
 				}
 			}
 			return "Machine not jet connecred";

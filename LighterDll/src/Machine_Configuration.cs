@@ -12,7 +12,7 @@ namespace LighterDll {
 		private CLIMLI _CLI_MLI;
 		private Side _Olo_Front_Rear;
 		private int _Horizontal_shift;
-		private Autopositioning _Autopositionig;
+		private Autopositioning _Autopositioning;
 		/// <summary>
 		/// The two nested camera settings objects are created in the constructor, so a new
 		/// configuration never starts with them null; the setters accept any value, including null.
@@ -47,10 +47,9 @@ namespace LighterDll {
 			this._Olographic = false;
 			this._CLI_MLI = CLIMLI.CLI;
 			this._Olo_Front_Rear = Side.Front;
-			// new int() is zero, so a fresh configuration applies no horizontal shift until
-			// CLI_Horizontal_Shift is set.
-			this._Horizontal_shift = new int();
-			this._Autopositionig = new Autopositioning();
+			// A fresh configuration applies no horizontal shift until CLI_Horizontal_Shift is set.
+			this._Horizontal_shift = 0;
+			this._Autopositioning = new Autopositioning();
 			this._OCR = new OCR();
 		}
 
@@ -60,8 +59,8 @@ namespace LighterDll {
 		}
 		
 		public Autopositioning Camera_Autopositioning {
-			get { return this._Autopositionig; }
-			set { this._Autopositionig = value; }
+			get { return this._Autopositioning; }
+			set { this._Autopositioning = value; }
 		}
 
 		public int CLI_Horizontal_Shift {
