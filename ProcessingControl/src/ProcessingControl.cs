@@ -4,17 +4,10 @@ namespace ProcessingControl
     using System.Collections.Generic;
     using System.Xml;
     using System.Reflection;
-    using System.Threading;
     using ServiceInterfaces;
 
     public class ProcessingControl : IProcessingControl, ICustomCommand
     {
-        private EventSetText eventSetText;
-        private EventSetIcon eventSetIcon;
-        private EventBreakService eventBreakService;
-        private EventCustomCommand eventCustomCommand;
-        private EventEnabledButtons eventEnabledButtons;
-
         private XmlDocument docIni;
         private object objLock = new object();
 
@@ -24,158 +17,15 @@ namespace ProcessingControl
         
         private IDataProcessing currentDll;
 
-        public event EventSetText onEventSetText
-        {
-            add
-            {
-                // Lock-free add. The combined delegate is published only if the field still holds
-                // the value read, and otherwise the loop retries with the newer value. Concurrent
-                // subscribers are never lost. The same pattern repeats for every event below.
-                EventSetText mulDel = this.eventSetText;
-                EventSetText prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventSetText value2 = (EventSetText)Delegate.Combine(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventSetText>(
-                        ref this.eventSetText, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-            remove
-            {
-                EventSetText mulDel = this.eventSetText;
-                EventSetText prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventSetText value2 = (EventSetText)Delegate.Remove(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventSetText>(
-                        ref this.eventSetText, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-        }
+        public event EventSetText onEventSetText;
 
-        public event EventSetIcon onEventSetIcon
-        {
-            add
-            {
-                EventSetIcon mulDel = this.eventSetIcon;
-                EventSetIcon prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventSetIcon value2 = (EventSetIcon)Delegate.Combine(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventSetIcon>(
-                        ref this.eventSetIcon, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-            remove
-            {
-                EventSetIcon mulDel = this.eventSetIcon;
-                EventSetIcon prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventSetIcon value2 = (EventSetIcon)Delegate.Remove(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventSetIcon>(
-                        ref this.eventSetIcon, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-        }
+        public event EventSetIcon onEventSetIcon;
 
-        public event EventBreakService onEventBreakService
-        {
-            add
-            {
-                EventBreakService mulDel = this.eventBreakService;
-                EventBreakService prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventBreakService value2 = (EventBreakService)Delegate.Combine(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventBreakService>(
-                        ref this.eventBreakService, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-            remove
-            {
-                EventBreakService mulDel = this.eventBreakService;
-                EventBreakService prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventBreakService value2 = (EventBreakService)Delegate.Remove(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventBreakService>(
-                        ref this.eventBreakService, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-        }
+        public event EventBreakService onEventBreakService;
 
-        public event EventCustomCommand onEventCustomCommand
-        {
-            add
-            {
-                EventCustomCommand mulDel = this.eventCustomCommand;
-                EventCustomCommand prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventCustomCommand value2 = (EventCustomCommand)Delegate.Combine(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventCustomCommand>(
-                        ref this.eventCustomCommand, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-            remove
-            {
-                EventCustomCommand mulDel = this.eventCustomCommand;
-                EventCustomCommand prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventCustomCommand value2 = (EventCustomCommand)Delegate.Remove(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventCustomCommand>(
-                        ref this.eventCustomCommand, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-        }
+        public event EventCustomCommand onEventCustomCommand;
 
-        public event EventEnabledButtons onEventEnabledButtons
-        {
-            add
-            {
-                EventEnabledButtons mulDel = this.eventEnabledButtons;
-                EventEnabledButtons prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventEnabledButtons value2 = (EventEnabledButtons)Delegate.Combine(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventEnabledButtons>(
-                        ref this.eventEnabledButtons, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-            remove
-            {
-                EventEnabledButtons mulDel = this.eventEnabledButtons;
-                EventEnabledButtons prevDel;
-                do
-                {
-                    prevDel = mulDel;
-                    EventEnabledButtons value2 = (EventEnabledButtons)Delegate.Remove(prevDel, value);
-                    mulDel = Interlocked.CompareExchange<EventEnabledButtons>(
-                        ref this.eventEnabledButtons, value2, prevDel);
-                }
-                while (!object.ReferenceEquals(mulDel, prevDel));
-            }
-        }
+        public event EventEnabledButtons onEventEnabledButtons;
 
         /// <summary>
         ///  Создать экземпляр класса сервиса (для сервиса в процессе)
@@ -285,10 +135,10 @@ namespace ProcessingControl
 
                 // Handlers are checked for null before each raise because every event is optional
                 // for the host.
-                if (this.eventSetIcon != null)
-                    this.eventSetIcon(1, "Обработка запущена", DPStateProcessing.Running);
-                if (this.eventSetText != null)
-                    this.eventSetText(1, "--------- Обработка запущена", "", System.Drawing.Color.Navy);
+                if (this.onEventSetIcon != null)
+                    this.onEventSetIcon(1, "Обработка запущена", DPStateProcessing.Running);
+                if (this.onEventSetText != null)
+                    this.onEventSetText(1, "--------- Обработка запущена", "", System.Drawing.Color.Navy);
 
                 // Modules run strictly in configuration order, one after another on the calling
                 // thread.
@@ -299,8 +149,8 @@ namespace ProcessingControl
                     {
                         if (!pinfo.autoRun)
                             continue;
-                        if (this.eventSetText != null)
-                            this.eventSetText(1, pinfo.title, "", System.Drawing.Color.Navy);
+                        if (this.onEventSetText != null)
+                            this.onEventSetText(1, pinfo.title, "", System.Drawing.Color.Navy);
 
                         if (pinfo.dll == null)
                             throw new Exception("Не загружен модуль обработки!");
@@ -338,8 +188,8 @@ namespace ProcessingControl
                             else
                                 throw new Exception("Неизвестная ошибка обработки!");
                         }
-                        if (this.eventSetIcon != null)
-                            this.eventSetIcon(1, "Успешно", DPStateProcessing.OK);
+                        if (this.onEventSetIcon != null)
+                            this.onEventSetIcon(1, "Успешно", DPStateProcessing.OK);
 
                     }
                     catch (Exception exError)
@@ -349,13 +199,13 @@ namespace ProcessingControl
                         // stop. If no handler is attached or it returns false, the error is
                         // reported and the loop moves on to the next module. If it returns true,
                         // the exception escapes to the outer catch and ends the whole run.
-                        if (this.eventBreakService == null || !this.eventBreakService(null))
+                        if (this.onEventBreakService == null || !this.onEventBreakService(null))
                         {
 
-                            if (this.eventSetText != null)
-                                this.eventSetText(1, "", exError.Message, null);
-                            if (this.eventSetIcon != null)
-                                this.eventSetIcon(1, "Ошибка", DPStateProcessing.Error);
+                            if (this.onEventSetText != null)
+                                this.onEventSetText(1, "", exError.Message, null);
+                            if (this.onEventSetIcon != null)
+                                this.onEventSetIcon(1, "Ошибка", DPStateProcessing.Error);
                             // errMessage and err are reset after a handled module failure, so a
                             // failed module that was skipped leaves Run returning 0. Failures are
                             // reported only through the texts and icons and counted in
@@ -394,17 +244,17 @@ namespace ProcessingControl
                 // single failure selects the "ended with errors" message and icon.
                 if(errProcessing == 0)
                 {
-                    if (this.eventSetText != null)
-                        this.eventSetText(1, "----- Обработка закончена успешно", "", System.Drawing.Color.Green);
-                    if (this.eventSetIcon != null)
-                        this.eventSetIcon(1, "Обработка закончена успешно", DPStateProcessing.Ended);
+                    if (this.onEventSetText != null)
+                        this.onEventSetText(1, "----- Обработка закончена успешно", "", System.Drawing.Color.Green);
+                    if (this.onEventSetIcon != null)
+                        this.onEventSetIcon(1, "Обработка закончена успешно", DPStateProcessing.Ended);
                 }
                 else
                 {
-                    if (this.eventSetText != null)
-                        this.eventSetText(1, "", "----- Обработка закончена с ошибками", null);
-                    if (this.eventSetIcon != null)
-                        this.eventSetIcon(1, "Обработка закончена с ошибками", DPStateProcessing.EndedWithErrors);
+                    if (this.onEventSetText != null)
+                        this.onEventSetText(1, "", "----- Обработка закончена с ошибками", null);
+                    if (this.onEventSetIcon != null)
+                        this.onEventSetIcon(1, "Обработка закончена с ошибками", DPStateProcessing.EndedWithErrors);
                 }
             }
             catch (Exception ex)
@@ -415,10 +265,10 @@ namespace ProcessingControl
                     err = 9009;
                 // The same break handler is asked a second time. If it still returns true, the
                 // abort message is not shown, so a user-requested stop ends silently.
-                if (this.eventBreakService == null || !this.eventBreakService(null))
+                if (this.onEventBreakService == null || !this.onEventBreakService(null))
                 {
-                    if (this.eventSetText != null)
-                        this.eventSetText(1, "", ex.Message, null);
+                    if (this.onEventSetText != null)
+                        this.onEventSetText(1, "", ex.Message, null);
                 }
             }
             return err;
@@ -430,8 +280,8 @@ namespace ProcessingControl
         /// </summary>
         private bool dll_onEventBreakService(object info)
         {
-            if (this.eventBreakService != null)
-                return this.eventBreakService(info);
+            if (this.onEventBreakService != null)
+                return this.onEventBreakService(info);
             return false;
         }
 
@@ -447,20 +297,20 @@ namespace ProcessingControl
 
         private void dll_onEventSetText(int id, string text, string textError, object color)
         {
-            if (this.eventSetText != null)
-                this.eventSetText(id, text, textError, color);
+            if (this.onEventSetText != null)
+                this.onEventSetText(id, text, textError, color);
         }
 
         private void dll_onEventCustomCommand(object info)
         {
-            if (this.eventCustomCommand != null)
-                this.eventCustomCommand(info);
+            if (this.onEventCustomCommand != null)
+                this.onEventCustomCommand(info);
         }
 
         private void dll_onEventEnabledButtons(object info)
         {
-            if (this.eventEnabledButtons != null)
-                this.eventEnabledButtons(info);
+            if (this.onEventEnabledButtons != null)
+                this.onEventEnabledButtons(info);
         }
 
         /// <summary>
@@ -611,8 +461,8 @@ namespace ProcessingControl
                             // keeps a module out of the list.
                             if (processingInfo.dll.Init(processingInfo.docSettings, out err) != 0)
                             {
-                                if(this.eventSetText != null)
-                                    this.eventSetText(1, "", "Модуль '" + processingInfo.title + "' : "  + err, null);
+                                if(this.onEventSetText != null)
+                                    this.onEventSetText(1, "", "Модуль '" + processingInfo.title + "' : "  + err, null);
                             }
                         }
                         finally
@@ -626,8 +476,8 @@ namespace ProcessingControl
                     catch (Exception exError)
                     {
                         allErrors += "\r\n" + exError.Message;
-                        if (this.eventSetText != null)
-                            this.eventSetText(1, "", exError.Message, null);
+                        if (this.onEventSetText != null)
+                            this.onEventSetText(1, "", exError.Message, null);
                     }
                 }
             }
