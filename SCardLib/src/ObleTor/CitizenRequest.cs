@@ -226,8 +226,7 @@ namespace ObleTor
                     throw new Exception("Не заданы входные данные");
                 String lastname = (String)GetDataInput(CR_Const.LASTNAME, inputInfo, true);
                 String firstname = (String)GetDataInput(CR_Const.FIRSTNAME, inputInfo, true);
-                String middlename = null;
-                    middlename = (String)GetDataInput(CR_Const.MIDDLENAME, inputInfo, false);
+                String middlename = (String)GetDataInput(CR_Const.MIDDLENAME, inputInfo, false);
                 DateTime birthdate = (DateTime)GetDataInput(CR_Const.BIRTHDATE, inputInfo, true);
                 String sex = (String)GetDataInput(CR_Const.SEX, inputInfo, false);
                 passportSeries = (String)GetDataInput(CR_Const.PASSPORTSERIES, inputInfo, true);
