@@ -659,8 +659,7 @@ namespace ServiceInterfaces
                         }
                         string an = "";
                         XmlNodeType t = XmlNodeType.Text;
-                        XmlAttribute a = null;
-                        a = nf.Attributes["Type"];
+                        XmlAttribute a = nf.Attributes["Type"];
                         if (a != null && a.Value.Trim().Length > 0)
                         {
                             if (!Enum.TryParse<XmlNodeType>(a.Value.Trim(), out t))

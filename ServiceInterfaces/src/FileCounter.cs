@@ -32,8 +32,7 @@ namespace ServiceInterfaces
         }
         protected static string GetConfigFileName()
         {
-            string pathSettings = "";
-            pathSettings = GetExecutablePath();
+            string pathSettings = GetExecutablePath();
             pathSettings += FileName;
             return pathSettings;
         }
