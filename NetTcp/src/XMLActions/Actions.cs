@@ -82,8 +82,7 @@ namespace XMLActions
                 throw new Exception("Не задан сервер");
             }
 
-            string kek = "";
-            kek = GetKey(ic, nodeSettings);
+            string kek = GetKey(ic, nodeSettings);
 
             string oid = "";
             string sc = "";
@@ -297,8 +296,7 @@ namespace XMLActions
         private string GetKey(LorroDex.InputConvert ic, XmlNode nf)
         {
             string key = "";
-            XmlNode n = null;
-            n = nf.SelectSingleNode("Key");
+            XmlNode n = nf.SelectSingleNode("Key");
             if (n == null || n.InnerText.Trim().Length <= 0)
             {
                 throw new Exception("Не найден элемент данных 'Key'");
@@ -377,7 +375,6 @@ namespace XMLActions
                     + kek
                     + resp;
 
-            resp = "";
             resp = client.SendAndReceive(sMsg).ToUpper();
             if (!resp.StartsWith("VH.CRPA"))
             {
@@ -402,7 +399,6 @@ namespace XMLActions
                     + kek
                     + "0003000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000"
                     + sdata;
-            resp = "";
             resp = client.SendAndReceive(sMsg).ToUpper();
             if (!resp.StartsWith("VH.DCRP"))
             {
