@@ -14,64 +14,9 @@ namespace LorroDex
 {
     public class InputWhile
     {
-        private EventSetLog setLog;
+        public event EventSetLog onSetLog;
 
-        public event EventSetLog onSetLog
-        {
-            add
-            {
-                EventSetLog setLogOld;
-                EventSetLog setLogNew;
-
-                do
-                {
-                    setLogOld = setLog;
-                    setLogNew = (EventSetLog)Delegate.Combine(setLogOld, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref setLog, setLogNew, setLogOld) != setLogOld);
-            }
-
-            remove
-            {
-                EventSetLog setLogOld;
-                EventSetLog setLogNew;
-                do
-                {
-                    setLogOld = setLog;
-                    setLogNew = (EventSetLog)Delegate.Remove(setLogOld, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref setLog, setLogNew, setLogOld) != setLogOld); 
-            }
-         
-        }
-
-
-        EventBreakService eventBreakService;
-        
-        public event EventBreakService onEventBreakService
-        {
-            add
-            {
-                EventBreakService eventBreakServiceOld;
-                EventBreakService eventBreakServiceNew;
-
-                do
-                {
-                    eventBreakServiceOld = eventBreakService;
-                    eventBreakServiceNew = (EventBreakService)Delegate.Combine(eventBreakServiceOld, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref eventBreakService, eventBreakServiceNew, eventBreakServiceOld) != eventBreakServiceOld);
-            }
-
-            remove
-            {
-                EventBreakService eventBreakServiceOld;
-                EventBreakService eventBreakServiceNew;
-                
-                do
-                {
-                    eventBreakServiceOld = eventBreakService;
-                    eventBreakServiceNew = (EventBreakService)Delegate.Remove(eventBreakServiceOld, value);
-                } while (System.Threading.Interlocked.CompareExchange(ref eventBreakService, eventBreakServiceNew, eventBreakServiceOld) != eventBreakServiceOld); 
-            }
-        }
+        public event EventBreakService onEventBreakService;
 
 
         public Dictionary<string, ParseData> listConverters = new Dictionary<string, ParseData>();
@@ -182,9 +127,9 @@ namespace LorroDex
 
         public void SetLog(string text, string textError, object color)
         {
-            if (setLog != null)
+            if (onSetLog != null)
             {
-                setLog(text, textError, color);
+                onSetLog(text, textError, color);
             }
         }
 
@@ -584,9 +529,9 @@ namespace LorroDex
                         // Keeps the form responsive and lets the break handler see a user cancel
                         // between records.
                         Application.DoEvents();
-                        if (eventBreakService != null)
+                        if (onEventBreakService != null)
                         {
-                            if (eventBreakService(this))
+                            if (onEventBreakService(this))
                             {
                                 // A user cancel is marked critical so the outer handlers abort the
                                 // whole file.
