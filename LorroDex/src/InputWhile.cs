@@ -315,8 +315,6 @@ namespace LorroDex
         // Формирование имени файла
         public static string CreatePath(string sP, string sF, string sFS)
         {
-            string sTmp1 = "";
-
             string sPath = sP;
             string sFile = sF;
 
@@ -363,8 +361,7 @@ namespace LorroDex
             if (sFile.Length <= 0)
                 return "";
 
-            sTmp1 = sPath + sFile;
-            return sTmp1;
+            return sPath + sFile;
         }
 
 
@@ -405,8 +402,8 @@ namespace LorroDex
                 CYTAVOExtensions.ClearParseData(listConverters);
             }
 
-            var line_1 = "";
-            var logFile_1 = "";
+            var detailLine = "";
+            var detailLogFile = "";
             bool IsDetailLog = true;
             bool IsExitError = true;
             bool IsXmlError = true;
@@ -470,7 +467,7 @@ namespace LorroDex
             code = 1;
             if (IsDetailLog)
             {
-                logFile_1 = CreatePath(Path.GetDirectoryName(fileIn) + @"\Detail\", "", Path.GetFileNameWithoutExtension(fileIn) + ".log");
+                detailLogFile = CreatePath(Path.GetDirectoryName(fileIn) + @"\Detail\", "", Path.GetFileNameWithoutExtension(fileIn) + ".log");
 
                 sKeyName = "";
                 if (ff.listKV.ContainsKey("ProcessingType") && ff.listKV["ProcessingType"].ToUpper() == "TEST")
@@ -478,7 +475,7 @@ namespace LorroDex
                     sKeyName = "---(TEST)---";
                 }
 
-                Log.WriteLog(logFile_1, LogDelimiter + "---------- Начало обработки -------------" + LogDelimiter + sKeyName);
+                Log.WriteLog(detailLogFile, LogDelimiter + "---------- Начало обработки -------------" + LogDelimiter + sKeyName);
             }
 
 
@@ -521,7 +518,7 @@ namespace LorroDex
                         // receives 0 as its record number.
                         numRecord = 0;
                         bChecked = false;
-                        line_1 = "";
+                        detailLine = "";
                         sLog = "";
                         sRec = "";
                         sConverterSettings = "";
@@ -625,16 +622,16 @@ namespace LorroDex
                             pData.ic.onSetLog -= SetLog;
                         }
                         sLog = (code) + LogDelimiter + "[" + sRec + "]" + LogDelimiter + sConverterSettings + LogDelimiter + "OK";
-                        line_1 = (code) + LogDelimiter + sRec + LogDelimiter + "OK"; //для Log-файла
+                        detailLine = (code) + LogDelimiter + sRec + LogDelimiter + "OK"; //для Log-файла
                         if (IsDetailLog)
                         {
                             if (IsDetailLogAllRecord)
                             {
-                                Log.WriteLog(logFile_1, LogDelimiter + "№" + LogDelimiter + line_1);
+                                Log.WriteLog(detailLogFile, LogDelimiter + "№" + LogDelimiter + detailLine);
                             }
 
                         }
-                        // The finally below still runs and counts the record; line_1 is non-empty
+                        // The finally below still runs and counts the record; detailLine is non-empty
                         // here, so it is counted in countOk.
                         continue;
                     }
@@ -655,7 +652,7 @@ namespace LorroDex
                             errorMessage = Exc.Message;
                         }
 
-                        line_1 = (code) + LogDelimiter + errorMessage + LogDelimiter; //запись в detail-log для файла с несколькими дочерними элементами
+                        detailLine = (code) + LogDelimiter + errorMessage + LogDelimiter; //запись в detail-log для файла с несколькими дочерними элементами
                         sLog = (code) + LogDelimiter + "[" + errorMessage + "]" + LogDelimiter + sConverterSettings + LogDelimiter + Exc.Message; //запись в detail-log файл со случаем с одним дочерним элементом
 
 
@@ -705,16 +702,16 @@ namespace LorroDex
                                 {
                                     if (pData != null && pData.ic != null && pData.ic.procType == DPProcessingType.Test)
                                     {
-                                        Log.WriteLog(logFile_1, LogDelimiter + "(!!!)" + LogDelimiter + line_1 + errorMessage);
+                                        Log.WriteLog(detailLogFile, LogDelimiter + "(!!!)" + LogDelimiter + detailLine + errorMessage);
                                     }
                                     else
                                     {
-                                        Log.WriteLog(logFile_1, LogDelimiter + "№" + LogDelimiter + line_1 + errorMessage);
+                                        Log.WriteLog(detailLogFile, LogDelimiter + "№" + LogDelimiter + detailLine + errorMessage);
                                     }
                                 }
                                 else
                                 {
-                                    Log.WriteLog(logFile_1, LogDelimiter + "№" + LogDelimiter + line_1 + errorMessage);
+                                    Log.WriteLog(detailLogFile, LogDelimiter + "№" + LogDelimiter + detailLine + errorMessage);
                                 }
                             }
                         }
@@ -731,7 +728,7 @@ namespace LorroDex
                             errorMessage = bChecked ? "" : Exc.Message;
                             if (IsDetailLog && (pData == null || pData.ic == null || pData.ic.procType != DPProcessingType.Test))
                             {
-                                Log.WriteLog(logFile_1, LogDelimiter + "===== (!!! Critical Error)" + LogDelimiter);
+                                Log.WriteLog(detailLogFile, LogDelimiter + "===== (!!! Critical Error)" + LogDelimiter);
                             }
 
                             if (errorMessage.Length > 0)
@@ -775,9 +772,9 @@ namespace LorroDex
                     {
                         Application.DoEvents();
 
-                        // line_1 is also set in the error path, so countOk counts every record
+                        // detailLine is also set in the error path, so countOk counts every record
                         // that got a log line, failed ones included.
-                        if (line_1.Length > 0)
+                        if (detailLine.Length > 0)
                         {
                             countOk++;
                         }
@@ -791,7 +788,7 @@ namespace LorroDex
 
                 if (IsDetailLog)
                 {
-                    Log.WriteLog(logFile_1, LogDelimiter + "===== Обработано " + countOk + " записей. Из них с ошибками " + countError + "." + LogDelimiter);
+                    Log.WriteLog(detailLogFile, LogDelimiter + "===== Обработано " + countOk + " записей. Из них с ошибками " + countError + "." + LogDelimiter);
                 }
 
                 // With no errors any error file left from a previous run is removed.

@@ -129,20 +129,20 @@ namespace LorroDex
             docWork.LoadXml("  <Format>   <Namespaces>   </Namespaces>   <FindData>   </FindData>   <ExternalFile>       <File/>       <SettingsPath/>   </ExternalFile>  </Format>");
             XmlNode qNode = this.parentSet.OwnerDocument.ImportNode(docWork.DocumentElement, true);
 
-            XmlNode qw = this.parentSet.SelectSingleNode("ProcessingFormats");
-            if(qw == null)
+            XmlNode section = this.parentSet.SelectSingleNode("ProcessingFormats");
+            if(section == null)
             {
                 throw  new Exception("Не найден элемент 'ProcessingFormats'");
             }
-            qw.AppendChild(qNode);
+            section.AppendChild(qNode);
 
             // NAMESPACES
-            qw = qNode.SelectSingleNode("Namespaces");
-            if (qw == null)
+            section = qNode.SelectSingleNode("Namespaces");
+            if (section == null)
             {
                 throw new Exception("Не найден элемент 'Namespaces'");
             }
-            AddNamespace(qw);
+            AddNamespace(section);
         }
 
         private void AddNamespace(XmlNode np)
@@ -158,12 +158,12 @@ namespace LorroDex
             XmlDocument docWork = new XmlDocument();
             docWork.LoadXml("  <Dir>   <Path>   </Path>  </Dir>");
             XmlNode qNode = this.parentSet.OwnerDocument.ImportNode(docWork.DocumentElement, true);
-            XmlNode qw = this.parentSet.SelectSingleNode("WorkingDirectories");
-            if (qw == null)
+            XmlNode section = this.parentSet.SelectSingleNode("WorkingDirectories");
+            if (section == null)
             {
                 throw new Exception("Не найден элемент 'WorkingDirectories'");
             }
-            qw.AppendChild(qNode);
+            section.AppendChild(qNode);
         }
         #endregion
 
@@ -268,16 +268,16 @@ namespace LorroDex
         {
             TreeNode qp = null;
             List<string> listNames = new List<string>();
-            foreach (XmlNode qq in xp.ChildNodes)
+            foreach (XmlNode child in xp.ChildNodes)
             {
-                if (qq.NodeType != XmlNodeType.Element)
+                if (child.NodeType != XmlNodeType.Element)
                     continue;
-                if (qq.Attributes["Value"] == null || qq.Attributes["Value"].Value == null || qq.Attributes["Value"].Value.Trim().Length <= 0)
+                if (child.Attributes["Value"] == null || child.Attributes["Value"].Value == null || child.Attributes["Value"].Value.Trim().Length <= 0)
                     continue;
                 
-                if (listNames.Contains(qq.Name))
+                if (listNames.Contains(child.Name))
                     continue;
-                listNames.Add(qq.Name);                
+                listNames.Add(child.Name);                
             }
             TreeNodeCollection qNodes = tp == null ? this.treeViewEX.Nodes : tp.Nodes; 
             foreach (string q in listNames)
@@ -297,21 +297,21 @@ namespace LorroDex
         /// </summary>
         private void SetTitles(XmlNode xp)
         {
-            foreach (XmlNode qq in xp.ChildNodes)
+            foreach (XmlNode child in xp.ChildNodes)
             {
-                if (qq.NodeType != XmlNodeType.Element)
+                if (child.NodeType != XmlNodeType.Element)
                     continue;
-                if (qq.Attributes["Value"] == null || qq.Attributes["Value"].Value == null || qq.Attributes["Value"].Value.Trim().Length <= 0)
+                if (child.Attributes["Value"] == null || child.Attributes["Value"].Value == null || child.Attributes["Value"].Value.Trim().Length <= 0)
                     continue;
 
-                if(!this.listTitles.ContainsKey(qq.Name))
-                    this.listTitles.Add(qq.Name, qq.Name);
+                if(!this.listTitles.ContainsKey(child.Name))
+                    this.listTitles.Add(child.Name, child.Name);
 
-                if (qq.Attributes["Title"] != null && qq.Attributes["Title"].Value != null && qq.Attributes["Title"].Value.Length > 0
-                    && this.listTitles[qq.Name] == qq.Name)
-                    this.listTitles[qq.Name] = qq.Attributes["Title"].Value;
+                if (child.Attributes["Title"] != null && child.Attributes["Title"].Value != null && child.Attributes["Title"].Value.Length > 0
+                    && this.listTitles[child.Name] == child.Name)
+                    this.listTitles[child.Name] = child.Attributes["Title"].Value;
 
-                SetTitles(qq);                
+                SetTitles(child);                
             }
         }
         /// <summary>
@@ -322,19 +322,19 @@ namespace LorroDex
         private void SetTreeExternalData(XmlNode xp, TreeNode tnp, string title)
         {
             TreeNode qp = null;
-            foreach (XmlNode qq in xp.ChildNodes)
+            foreach (XmlNode child in xp.ChildNodes)
             {
-                if (qq.NodeType != XmlNodeType.Element)
+                if (child.NodeType != XmlNodeType.Element)
                     continue;
-                if (qq.Name != title)
+                if (child.Name != title)
                     continue;
-                if (qq.Attributes["Value"] == null || qq.Attributes["Value"].Value == null || qq.Attributes["Value"].Value.Trim().Length <= 0)
+                if (child.Attributes["Value"] == null || child.Attributes["Value"].Value == null || child.Attributes["Value"].Value.Trim().Length <= 0)
                     continue;
 
-                qp = new TreeNode(qq.Attributes["Value"].Value.Trim());
-                qp.Tag = qq;
+                qp = new TreeNode(child.Attributes["Value"].Value.Trim());
+                qp.Tag = child;
                 tnp.Nodes.Add(qp);
-                SetTreeExternalData(qq, qp);
+                SetTreeExternalData(child, qp);
             }
         }
         #endregion
@@ -424,18 +424,18 @@ namespace LorroDex
                 if (nodeP != null)
                 {
                     DataRow newRow;
-                    foreach (XmlNode qq in nodeP.ChildNodes)
+                    foreach (XmlNode child in nodeP.ChildNodes)
                     {
-                        if (qq.NodeType != XmlNodeType.Element)
+                        if (child.NodeType != XmlNodeType.Element)
                             continue;
                         // Names that appear anywhere as Value-bearing elements are tree branches,
                         // so they are left out of the grid. Every other child element becomes a
                         // name/value row, with duplicates kept.
-                        if (this.listTitles.ContainsKey(qq.Name))
+                        if (this.listTitles.ContainsKey(child.Name))
                             continue;
                         newRow = table.NewRow();
-                        newRow["EName"] = qq.Name;
-                        newRow["EValue"] = qq.InnerText.Trim();
+                        newRow["EName"] = child.Name;
+                        newRow["EValue"] = child.InnerText.Trim();
 
                         table.Rows.Add(newRow); 
                     }
@@ -475,12 +475,12 @@ namespace LorroDex
                 // itself.
                 if (np.Tag == null) // корневая ветка T
                 {
-                    foreach(TreeNode qq in np.Nodes)
+                    foreach(TreeNode child in np.Nodes)
                     {
-                        if(qq.Tag != null)
+                        if(child.Tag != null)
                         {
-                            xp = (XmlNode)qq.Tag;
-                            tp = new TreeNode(qq.Text);
+                            xp = (XmlNode)child.Tag;
+                            tp = new TreeNode(child.Text);
                             tp.Tag = xp;
                             this.treeViewT.Nodes.Add(tp);
                         }
