@@ -92,7 +92,7 @@ namespace GOST
            u = new uint[8], v = new uint[8], w = new uint[8], s1 = new uint[8];
 
             int i;
-            int int1 = 0;
+            int step = 0;
 
             for (i = 0; i < 8; i++)
             {
@@ -129,10 +129,10 @@ namespace GOST
                     ((w[1] & 0xff000000) >> 24) | ((w[3] & 0xff000000) >> 16) | ((w[5] & 0xff000000) >>
                                                                                 8) | (w[7] & 0xff000000);
 
-                GOST_ENCRYPT(int1, key, hash, out s1[int1], out s1[int1 + 1]);
+                GOST_ENCRYPT(step, key, hash, out s1[step], out s1[step + 1]);
 
 
-                if (int1 == 0)
+                if (step == 0)
                 {
                     w[0] = u[2] ^ v[4];
                     w[1] = u[3] ^ v[5];
@@ -143,9 +143,9 @@ namespace GOST
                     w[6] = (u[0] ^= u[2]) ^ (v[2] ^= v[4]);
                     w[7] = (u[1] ^= u[3]) ^ (v[3] ^= v[5]);
                 }
-                else if ((int1 & 2) != 0)
+                else if ((step & 2) != 0)
                 {
-                    if (int1 == 6)
+                    if (step == 6)
                         break;
                     u[2] ^= u[4] ^ 0xFF;
                     u[3] ^= u[5] ^ 0xFF00FFFF;
@@ -177,7 +177,7 @@ namespace GOST
                     w[7] = (u[5] ^= u[7]) ^ (v[3] ^= v[5]);
                 }
 
-                int1 = int1 + 2;
+                step = step + 2;
             }
             while (true);
 
