@@ -672,12 +672,12 @@ namespace DP_LineConverter
             if (addActions == null)
                 throw new Exception("Не задан модуль дополнительной обработки");
             string errMessage = "";
-            object oo = null;
+            object outData = null;
             // Return code 0 gives the module's result object and 1 gives an empty string. Any
             // other code throws with the module's message.
-            uint ret = addActions.Run(action, sdata, nc, null, this, null, out oo, out errMessage);
+            uint ret = addActions.Run(action, sdata, nc, null, this, null, out outData, out errMessage);
             if (ret == 0)
-                return oo;
+                return outData;
             else if (ret == 1)
                 return "";
             throw new Exception(errMessage);
