@@ -921,7 +921,7 @@ namespace DP_TXTXMLConverter
 				if (index >= line.Length)
 					throw new Exception("Индекс данных для поля '" + name + "' больше длины данных.");
 
-				str = GetIndexValue1(line, index, nPosition, true, name);
+				str = GetPositionValue(line, index, nPosition, true, name);
 			}
 			catch (Exception e)
 			{
@@ -966,7 +966,7 @@ namespace DP_TXTXMLConverter
 			return n;
 		}
 
-		public string GetIndexValue1(string line, int idx, XmlNode node, bool bRequired, string name)
+		public string GetPositionValue(string line, int idx, XmlNode node, bool bRequired, string name)
 		{
 			string str = "";
 			int Length = 0;
